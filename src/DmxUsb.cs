@@ -9,6 +9,7 @@ namespace WelraRen;
 /// </summary>
 public sealed class DmxUsb:IDisposable
 {
+    public const int UniverseSize = 512;
     const string Dll = "ftd2xx.dll";
     readonly object gate = new object();
     readonly object lifecycle = new object();
@@ -153,7 +154,9 @@ public sealed class DmxUsb:IDisposable
         // the head of the combined report.
         try{var r=ScanD2xx();if(r.Length>0)return r;d2xxReport=scanReport;}catch(Exception e){d2xxReport=Explain(e);}
         devices.Clear();
-        var coms=OpenDmxCom.Scan();
+        string[] coms;
+        // A registry failure is kept in the report before it reaches the caller's status line.
+        try{coms=OpenDmxCom.Scan();}catch(Exception e){scanReport=d2xxReport+"\nVCP FT232R (0403:6001): "+Explain(e);throw;}
         foreach(var p in coms)devices["FT232R USB UART | Open DMX | "+p]=("VCP:"+p,0,-1);
         scanReport=d2xxReport+"\nVCP FT232R (0403:6001): "+(coms.Length==0?"nenhum":string.Join(", ",coms));
         return devices.Keys.ToArray();

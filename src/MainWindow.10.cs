@@ -17,7 +17,7 @@ public partial class MainWindow : Window
         {
             // The width check stops a division by a zero width before the pad is laid out. While
             // audio is recording the pad writes nothing.
-            if (aid.audioRec || pad.ActualWidth < 1) return;
+            if (window.audioRec || pad.ActualWidth < 1) return;
             var point = e.GetPosition(pad);
             var x = Math.Clamp(point.X / pad.ActualWidth, 0, 1);
             // Screen Y grows downward, so it is flipped: on a 120-pixel pad, Y = 30 gives 1 - 0.25
@@ -25,17 +25,17 @@ public partial class MainWindow : Window
             var y = 1 - Math.Clamp(point.Y / pad.ActualHeight, 0, 1);
             // Pass true because the pad always writes pan/tilt. The fader path passes true only
             // when one of its addresses is a motion channel.
-            aid.BeginStageManual(true);
+            window.BeginStageManual(true);
             foreach (Fixture f in targets.SelectedItems)
             {
-                aid.Axis(aid.show.Frame, f, "pan", x);
-                aid.Axis(aid.show.Frame, f, "tilt", y);
+                window.Axis(window.show.Frame, f, "pan", x);
+                window.Axis(window.show.Frame, f, "tilt", y);
             }
             state.PadX = x;
             state.PadY = y;
-            aiu();
-            ait();
-            aid.Tick();
+            UpdatePad();
+            RefreshChannelSliders();
+            window.Tick();
         }
 
         internal void PadMouseDown(object sender, MouseButtonEventArgs e)
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         {
             state.FullUniverse = all.IsChecked == true;
             state.Programmer = targets.SelectedItems.Cast<Fixture>().Select(f => f.Id).ToList();
-            ail();
+            RefreshScanners();
             sliders.Children.Clear();
             channelSliders.Clear();
             // Fixture.Address is 1-based and each role takes the next channel. A fixture at 10
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             // fader mappings.
             if (channels.Count == 0)
             {
-                var empty = aid.T("Selecione aparelhos no scanner", 12);
+                var empty = window.T("Selecione aparelhos no scanner", 12);
                 empty.TextWrapping = TextWrapping.Wrap;
                 sliders.Children.Add(empty);
                 return;
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             foreach (var ch in channels.Skip(state.ConsolePage * 8).Take(8))
             {
                 var strip = new StackPanel { Margin = new Thickness(2), Background = new SolidColorBrush(ColorFrom("#343839")) };
-                var name = aid.T(ch.Label, 10);
+                var name = window.T(ch.Label, 10);
                 name.TextAlignment = TextAlignment.Center;
                 name.TextWrapping = TextWrapping.NoWrap;
                 name.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -141,8 +141,8 @@ public partial class MainWindow : Window
                 strip.Children.Add(name);
                 // Shows MIX when the grouped addresses differ. The slider itself starts at the
                 // first address's value.
-                var value = aid.T(ch.Addresses.All(i => aid.show.Frame[i] == aid.show.Frame[ch.Addresses[0]])
-                    ? aid.show.Frame[ch.Addresses[0]].ToString("000")
+                var value = window.T(ch.Addresses.All(i => window.show.Frame[i] == window.show.Frame[ch.Addresses[0]])
+                    ? window.show.Frame[ch.Addresses[0]].ToString("000")
                     : "MIX", 11);
                 value.TextAlignment = TextAlignment.Center;
                 value.Margin = new Thickness(1);
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                     Orientation = Orientation.Vertical,
                     Minimum = 0,
                     Maximum = 255,
-                    Value = aid.show.Frame[ch.Addresses[0]],
+                    Value = window.show.Frame[ch.Addresses[0]],
                     IsEnabled = ch.Enabled,
                     Height = 122,
                     Width = 37,
@@ -171,11 +171,11 @@ public partial class MainWindow : Window
                     value.Text = ((int)s.Value).ToString("000");
                     // The refreshing guard keeps sliders set from code from writing into the
                     // frame. Disabled strips and audio recording also block writes.
-                    if (refreshing || aid.audioRec || !s.IsEnabled) return;
-                    aid.BeginStageManual(ch.Addresses.Any(IsMotionAddress));
+                    if (refreshing || window.audioRec || !s.IsEnabled) return;
+                    window.BeginStageManual(ch.Addresses.Any(IsMotionAddress));
                     foreach (var address in ch.Addresses)
-                        aid.show.Frame[address] = (byte)Math.Round(s.Value);
-                    aid.Tick();
+                        window.show.Frame[address] = (byte)Math.Round(s.Value);
+                    window.Tick();
                 };
             }
         }

@@ -5,6 +5,49 @@ using System.Windows;using System.Windows.Controls;using System.Windows.Input;us
 public partial class MainWindow : Window
     {
         /// <summary>
+        /// Builds the TIMELINE page around a TimelinePage. Lane 0 holds the cues; each kind then has
+        /// a group lane and a lane per fixture, plus " / FX" and " / COR" lanes for fixtures with
+        /// light-effect or colour-layer clips. The track spans the show (or cursor) plus
+        /// MaxTimelineSpeed seconds, at least 30, at zoom pixels per second.
+        /// </summary>
+        void Timeline()
+        {
+            timelineFilter??="Todos";inspector=new();
+            timelineLength=Math.Max(30,Math.Max(ShowEnd(),cursor)+MaxTimelineSpeed);trackWidth=Math.Clamp(timelineLength*zoom,600,100000);
+            var tp=new TimelinePage{owner=this,posBox=Box($"{cursor:0.00}",70),restoreX=timelineScrollX,restoreY=timelineScrollY,workspace=new Grid{Focusable=true,Height=Math.Max(480,PageScroll.ActualHeight-190)}};
+            var bar=Row();timeLabel=T(TimeSpan.FromSeconds(cursor).ToString(@"mm\:ss\.f"),16);timelineUndoButton=B("↶ DESFAZER",UndoTimeline);timelineRedoButton=B("↷ REFAZER",RedoTimeline);
+            foreach(var b in new UIElement[]{B("● GRAVAR CUE",tp.RecordCue,"#A92336"),B("⏮ INÍCIO",tp.Rewind),B("▶ PLAY",StartTimeline,"#198754"),B("■ STOP",tp.Stop),B("LOOP",tp.ToggleLoop,loop?"#0D6EFD":null),B("SNAP",tp.ToggleSnap,snap?"#0D6EFD":null),B("ZOOM +",tp.ZoomIn),B("ZOOM −",tp.ZoomOut),B("AJUSTAR AO SHOW",tp.FitToShow),tp.posBox,B("IR",tp.GoToPosition),timeLabel,timelineUndoButton,timelineRedoButton,B("SAMPLES",tp.OpenSamples),B("PAD XY",tp.OpenMovingPad),B("PRÉVIA DMX OFFLINE",tp.PreviewDmx)})bar.Children.Add(b);
+            RefreshTimelineHistoryButtons();tp.filter=Combo(["Todos","Moving","Strobo","PAR LED"]);tp.filter.SelectedItem=timelineFilter;tp.filter.SelectionChanged+=tp.FilterChanged;bar.Children.Add(tp.filter);
+            BuildMasterSpeed(Row());BuildDeckControls(Row());
+            var lanes=new List<(string name,string kind,Guid? id,bool motion)>{("CUES","",null,false)};
+            foreach(var k in new[]{"Moving","Strobo","PAR LED"}.Where(tp.MatchesFilter)){lanes.Add((k,k,null,false));foreach(var f in show.Fixtures.Where(f=>Kind(f)==k).OrderBy(f=>f.Address)){lanes.Add((f.Name,k,f.Id,k=="Moving"));if(k=="Moving"&&show.Clips.Any(c=>c.FixtureId==f.Id&&!c.ColorLayer&&!IsMotion(c)))lanes.Add((f.Name+" / FX",k,f.Id,false));if(show.Clips.Any(c=>c.FixtureId==f.Id&&c.ColorLayer))lanes.Add((f.Name+" / COR",k,f.Id,false));}}
+            tp.lanes=lanes;double height=34+lanes.Count*56;
+            timeline=new Canvas{Width=trackWidth,Height=height,Background=new SolidColorBrush(ColorFrom("#1B1E21")),ClipToBounds=true};var names=new Canvas{Width=150,Height=height};
+            for(int i=0;i<lanes.Count;i++){var label=T(lanes[i].name,12);label.Width=140;Canvas.SetLeft(label,4);Canvas.SetTop(label,44+i*56);names.Children.Add(label);}
+            PrepareMultiSelection();
+            foreach(var q in show.Cues)Block(q,q.Name,0,q.Start,q.Fade+q.Hold,(s,d)=>{q.Start=s;q.Hold=Math.Max(0,d-q.Fade);},multiBlocks.Contains(q),"#495057");
+            foreach(var c in show.Clips)if(tp.LaneOf(c) is int lane and >=0)Block(c,c.Name,lane,c.Start,c.Duration,(s,d)=>{c.Start=s;c.Duration=d;},multiBlocks.Contains(c),ClipColor(c));
+            double x=cursor*trackWidth/timelineLength;head=new System.Windows.Shapes.Line{X1=x,X2=x,Y1=0,Y2=height,Stroke=Brushes.Red,StrokeThickness=2,IsHitTestVisible=false};timeline.Children.Add(head);
+            DrawSceneMarkers(height);InstallRangeSelection(tp.workspace,tp.posBox,height,bar);InstallTrackDrop(timeline,lanes);
+            tp.scroll=trackScroll=new ScrollViewer{Content=timeline,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
+            tp.labelScroll=new ScrollViewer{Content=names,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden};
+            tp.scroll.ScrollChanged+=tp.ScrollChanged;tp.scroll.PreviewMouseWheel+=tp.ZoomWheel;tp.scroll.Loaded+=tp.RestoreScroll;
+            // Insert tab: the stored kind, group and targets come back on every rebuild.
+            tp.kind=Combo(["Moving","Strobo","PAR LED"]);tp.kind.SelectedItem=lastInsertKind??"Moving";tp.fx=Combo([]);tp.targetGroup=Combo(GroupNames());tp.targetGroup.SelectedItem=timelineTargetGroup;tp.insertGroup=Combo(GroupNames());
+            tp.targets=new ListBox{SelectionMode=SelectionMode.Extended,Height=150};tp.RefreshTargets();
+            tp.kind.SelectionChanged+=tp.KindChanged;tp.fx.SelectionChanged+=tp.EffectChanged;tp.targetGroup.SelectionChanged+=tp.TargetGroupChanged;tp.targets.SelectionChanged+=tp.TargetsSelectionChanged;
+            var sequential=new CheckBox{Content="Inserção sequencial (após o último bloco)",IsChecked=sequentialInsert,Margin=new Thickness(4)};sequential.Checked+=tp.EnableSequentialInsert;sequential.Unchecked+=tp.DisableSequentialInsert;
+            tp.insertButton=B("INSERIR POR APARELHO",tp.InsertPerFixture,"#0D6EFD");var insert=new StackPanel{Margin=new Thickness(3)};
+            foreach(var e in new UIElement[]{T("Tipo e efeito",12),tp.kind,tp.fx,T("Grupo dos aparelhos",12),tp.targetGroup,tp.targets,new WrapPanel{Children={B("TODOS",tp.SelectAllTargets),B("NENHUM",tp.UnselectAllTargets),tp.insertButton}},T("Bloco de grupo",12),tp.insertGroup,B("INSERIR BLOCO DE GRUPO",tp.InsertGroupClip),sequential,DragTile("ARRASTAR BLOCO PARA A PISTA",tp.NewGroupClip)})insert.Children.Add(e);
+            tp.tabs=new TabControl();foreach(var (h,c) in new (string,UIElement)[]{("INSERIR",insert),("CORES",BuildColorTab()),("CENAS",BuildSceneTab())})tp.tabs.Items.Add(new TabItem{Header=h,Content=new ScrollViewer{Content=c}});
+            tp.tabs.SelectedIndex=colorTabActive?1:sceneTabActive?2:0;tp.tabs.SelectionChanged+=tp.TabsChanged;
+            // Tracks on top (labels, canvas); the side tabs and the inspector share the bottom row.
+            var w=tp.workspace;w.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(150)});w.ColumnDefinitions.Add(new ColumnDefinition());w.ColumnDefinitions.Add(new ColumnDefinition());
+            w.RowDefinitions.Add(new RowDefinition{Height=new GridLength(3,GridUnitType.Star)});w.RowDefinitions.Add(new RowDefinition{Height=new GridLength(2,GridUnitType.Star)});
+            foreach(var (e,row,col,span) in new (UIElement,int,int,int)[]{(tp.labelScroll,0,0,1),(tp.scroll,0,1,2),(tp.tabs,1,0,2),(new ScrollViewer{Content=inspector},1,2,1)}){Grid.SetRow(e,row);Grid.SetColumn(e,col);Grid.SetColumnSpan(e,span);w.Children.Add(e);}
+            w.KeyDown+=tp.KeyDown;w.Loaded+=tp.FocusWorkspace;Page.Children.Add(w);Inspect();
+        }
+        /// <summary>
         /// Timeline page controls and handlers. They keep editor state on the owning window so it
         /// survives when Navigate rebuilds the page.
         /// </summary>
@@ -264,11 +307,11 @@ public partial class MainWindow : Window
             internal void SelectOnly(Clip c){owner.multiBlocks.Clear();owner.multiBlocks.Add(c);owner.Primary(c);}
             internal void MoveToTrack(Clip c,double y,double start,bool copy)
             {
-                if(!CanPlace(c,RowAt(y),out string kind,out Guid? id)){MessageBox.Show("Pista incompatível. Use uma pista de aparelho ou grupo compatível.");return;}
+                if(!CanPlace(c,TimelineTrack(y),out string kind,out Guid? id)){MessageBox.Show("Pista incompatível. Use uma pista de aparelho ou grupo compatível.");return;}
                 owner.PushTimelineUndo(copy?"Copiar bloco para outra pista":"Mover bloco para outra pista");
                 Clip target=copy?owner.CopyClip(c):c;
                 // A copy gets a sequential start, while a moved clip keeps the exact start.
-                AssignLane(target,kind,id,copy?owner.SequentialStart(start):start);
+                PositionClip(target,kind,id,copy?owner.SequentialStart(start):start);
                 // A moved clip is already in Clips, so only a copy is added.
                 if(copy){owner.show.Clips.Add(target);owner.AdvanceInsert();}
                 SelectOnly(target);
@@ -279,7 +322,7 @@ public partial class MainWindow : Window
                 e.Handled=true;
                 // Copy is allowed only when stopped and on a compatible lane. None shows the
                 // no-drop cursor.
-                e.Effects=!owner.playing&&e.Data.GetData(TrackDragFormat) is Clip clip&&CanPlace(clip,RowAt(e.GetPosition(canvas).Y),out _,out _)?DragDropEffects.Copy:DragDropEffects.None;
+                e.Effects=!owner.playing&&e.Data.GetData(TrackDragFormat) is Clip clip&&CanPlace(clip,TimelineTrack(e.GetPosition(canvas).Y),out _,out _)?DragDropEffects.Copy:DragDropEffects.None;
             }
             internal void Drop(object sender,DragEventArgs e)
             {
@@ -288,11 +331,11 @@ public partial class MainWindow : Window
                 e.Handled=true;e.Effects=DragDropEffects.None;
                 if(owner.playing||e.Data.GetData(TrackDragFormat) is not Clip clip)return;
                 Point p=e.GetPosition(canvas);
-                if(!CanPlace(clip,RowAt(p.Y),out string kind,out Guid? id))return;
+                if(!CanPlace(clip,TimelineTrack(p.Y),out string kind,out Guid? id))return;
                 owner.PushTimelineUndo("Inserir bloco da biblioteca");
                 // Converts X to time, then quantizes it. For example, X 300 on width 1200 over 60
                 // s gives 15 s.
-                AssignLane(clip,kind,id,owner.SequentialStart(owner.Quant(p.X/owner.trackWidth*owner.timelineLength)));
+                PositionClip(clip,kind,id,owner.SequentialStart(owner.Quant(p.X/owner.trackWidth*owner.timelineLength)));
                 owner.show.Clips.Add(clip);owner.AdvanceInsert();SelectOnly(clip);
                 e.Effects=DragDropEffects.Copy;
                 // Deferred so the page, including this canvas, is rebuilt only after the drop

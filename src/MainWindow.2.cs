@@ -27,27 +27,27 @@ public partial class MainWindow : Window
   var tools=Row();
   tools.Children.Add(B("FIXTURE MAPPER / DETECTOR",FixtureDetector,"#6741A5"));
   tools.Children.Add(B("+ AUTO PATCH",()=>{Navigate("AUTO PATCH");},"#0D6EFD"));
-  var list=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),Height=240,Margin=new System.Windows.Thickness(4),FontSize=14};
-  tools.Children.Add(B("COPIAR  Ctrl+C",()=>{if(list.SelectedItem is Fixture f)CopiedFixture=CloneFixture(f);list.Focus();}));
-  tools.Children.Add(B("COLAR  Ctrl+V",()=>{PasteCopy(list);list.Focus();}));
-  tools.Children.Add(B("DUPLICAR  Ctrl+D",()=>{if(list.SelectedItem is Fixture f){CopiedFixture=CloneFixture(f);PasteCopy(list,true);}list.Focus();}));
-  tools.Children.Add(B("REMOVER  Del",()=>DeleteSelected(list),"#B02A37"));
+  var list=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),Height=240,Margin=new System.Windows.Thickness(4),FontSize=14};var pg=new PatchPage{xv=this,list=list};
+  tools.Children.Add(B("COPIAR  Ctrl+C",()=>{if(list.SelectedItem is Fixture f)patchClipboard=CloneFixture(f);list.Focus();}));
+  tools.Children.Add(B("COLAR  Ctrl+V",()=>{pg.PasteFixture();list.Focus();}));
+  tools.Children.Add(B("DUPLICAR  Ctrl+D",()=>{if(list.SelectedItem is Fixture)pg.DuplicateSelected();list.Focus();}));
+  tools.Children.Add(B("REMOVER  Del",()=>pg.RemoveSelected(),"#B02A37"));
   Page.Children.Add(list);
   H("Propriedades do aparelho");
-  var r=Row();var p=Combo(Profiles.All.Keys);var name=Box("Moving 1",120);var address=Box("1",65);var grp=Box("",180);
-  Lbl("Personalidade (novo)",p);Lbl("Nome",name);Lbl("Endereço DMX",address);Lbl("Grupo personalizado",grp);
-  r.Children.Add(B("ADICIONAR",()=>{var pr=p.SelectedItem as string;if(pr==null||!int.TryParse(address.Text,out int a))return;var f=new Fixture{Name=name.Text,Profile=pr,Address=(int)Limit(address,1,512),Roles=Profiles.All[pr],Group=grp.Text};try{Validate(show.Fixtures.Append(f).ToArray());show.Fixtures.Add(f);list.ItemsSource=show.Fixtures.OrderBy(x=>x.Address).ToList();Navigate("PATCH");}catch(Exception ex){MessageBox.Show("PATCH INVÁLIDO - NADA FOI ADICIONADO\n\n"+ex.Message+"\n\nEscolha um endereço livre.");}}));
-  var reference=T("",12);Page.Children.Add(reference);
-  p.SelectionChanged+=(_,_)=>reference.Text=p.SelectedItem is string sp?Reference(sp):"";
-  void Update(){var sp=p.SelectedItem as string;reference.Text=sp==null?"":Reference(sp);if(list.SelectedItem is Fixture f){f.Profile=sp;f.Roles=Profiles.All[sp];}}
+  var r=Row();var p=Combo(Profiles.All.Keys);var name=Box("Moving 1",120);var address=Box("1",65);var grp=Box("",180);pg.r=r;pg.p=p;pg.name=name;pg.address=address;pg.grp=grp;
+  pg.AddField("Personalidade (novo)",p);pg.AddField("Nome",name);pg.AddField("Endereço DMX",address);pg.AddField("Grupo personalizado",grp);
+  r.Children.Add(B("ADICIONAR",()=>{try{pg.AddFixture();}catch(Exception ex){MessageBox.Show("PATCH INVÁLIDO - NADA FOI ADICIONADO\n\n"+ex.Message+"\n\nEscolha um endereço livre.");}}));
+  var reference=T("",12);Page.Children.Add(reference);pg.reference=reference;
+  p.SelectionChanged+=pg.OnProfileChanged;
+  void Update(){var sp=p.SelectedItem as string;reference.Text=sp==null?"":FixtureLibrary.Reference(sp);if(list.SelectedItem is Fixture f){f.Profile=sp;f.Roles=Profiles.All[sp];}}
   Update();
-  H("Mapa de canais DMX");var roles=Box("",650);roles.HorizontalAlignment=System.Windows.HorizontalAlignment.Left;Page.Children.Add(roles);
-  list.SelectionChanged+=(_,_)=>{if(list.SelectedItem is Fixture f)FillPatchEditor(f.Name,f.Profile,f.Address,f.Group,roles);};
-  Page.Children.Add(B("SALVAR PROPRIEDADES",()=>{if(list.SelectedItem is not Fixture o)return;var existing=show.Fixtures.Where(x=>!ReferenceEquals(x,o)).ToList();var values=ApplyPatchEditor(existing,name,p,address,grp,roles);o.Name=values.name;o.Profile=values.profile;o.Address=values.address;o.Roles=values.roles;o.Group=values.group;FixtureScene.DefaultPositions(o);list.ItemsSource=show.Fixtures.OrderBy(x=>x.Address).ToList();},"#0D6EFD"));
-  list.PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Delete){DeleteSelected(list);e.Handled=true;}else if((e.Key==System.Windows.Input.Key.D)&&(Keyboard.Modifiers&ModifierKeys.Control)>0){PasteCopy(list,true);e.Handled=true;}else if(((e.Key==System.Windows.Input.Key.V)||(e.Key==System.Windows.Input.Key.Y))&&(Keyboard.Modifiers&ModifierKeys.Control)>0){PasteCopy(list);e.Handled=true;}else if((e.Key==System.Windows.Input.Key.Z)&&(Keyboard.Modifiers&ModifierKeys.Control)>0){Undo();e.Handled=true;}else if((e.Key==System.Windows.Input.Key.S)&&(Keyboard.Modifiers&ModifierKeys.Control)>0){SaveStartupPatch();e.Handled=true;}};
-  list.SelectedItem=show.Fixtures.FirstOrDefault(f=>f.Name.Contains("Lava",StringComparison.OrdinalIgnoreCase));
- list.Loaded+=(_,_)=>list.Focus();
-  Page.Children.Add(T("Atalhos: Del remove, Ctrl+C copia, Ctrl+V cola, Ctrl+D duplica, Ctrl+Y refaz, Ctrl+Z desfaz, Ctrl+S salva, Delete remove. Alterações de patch são gravadas automaticamente. Salve o patch como padrão na aba STARTUP para todos os testes.",11));
+  H("Mapa de canais DMX");var roles=Box("",650);roles.HorizontalAlignment=System.Windows.HorizontalAlignment.Left;Page.Children.Add(roles);pg.roles=roles;
+  list.SelectionChanged+=pg.OnListSelectionChanged;
+  Page.Children.Add(B("SALVAR PROPRIEDADES",pg.UpdateSelected,"#0D6EFD"));
+  list.PreviewKeyDown+=pg.OnListKeyDown;list.PreviewKeyDown+=(_,e)=>{if((e.Key==System.Windows.Input.Key.S)&&(Keyboard.Modifiers&ModifierKeys.Control)>0){SaveStartupPatch();e.Handled=true;}};
+  list.SelectedItem=show.Fixtures.FirstOrDefault(pg.IsSelected)??show.Fixtures.FirstOrDefault(f=>f.Name.Contains("Lava",StringComparison.OrdinalIgnoreCase));
+ list.Loaded+=pg.OnLoaded;
+  Page.Children.Add(T("Atalhos: Del remove, Ctrl+C copia, Ctrl+V cola, Ctrl+D duplica, Ctrl+S salva, Delete remove. Alterações de patch são gravadas automaticamente. Salve o patch como padrão na aba STARTUP para todos os testes.",11));
  }
  static List<Fixture> PlanAutoPatch(IEnumerable<Fixture> existing,string profile,string[] roles,int quantity,int start,string prefix,bool skipOccupied)
  {var keep=existing.ToList();Validate(keep);if(roles.Length<1||roles.Length>512) throw new Exception("Quantidade de canais inválida.");if(quantity<1||quantity>512||start<1||start>512)throw new Exception("Quantidade e endereço inicial devem estar entre 1 e 512.");
@@ -67,66 +67,20 @@ public partial class MainWindow : Window
  void BuildAutoPatch()
  {H("AUTO PATCH • Adicionar em lote");Page.Children.Add(T("",14));var host=new Border{Background=new SolidColorBrush(ColorFrom("#1A1D20")),CornerRadius=new System.Windows.CornerRadius(8),Padding=new System.Windows.Thickness(12),Margin=new System.Windows.Thickness(0,8,0,8)};var panel=new StackPanel();host.Child=panel;Page.Children.Add(host);var row=new WrapPanel();panel.Children.Add(row);
   var profile=Combo(Profiles.All.Keys);var quantity=Box("1",75);var start=Box(Math.Min(512,show.Fixtures.Select(f=>f.Address+f.Roles.Length).DefaultIfEmpty(1).Max()).ToString(),90);var channels=Box("16",85);var prefix=Box("",160);var batchGroup=Box("",150);
-
-  Lbl("Modelo / personalidade",profile);Lbl("Quantidade",quantity);Lbl("Endereço inicial",start);Lbl("Canais por aparelho",channels);Lbl("Prefixo (opcional)",prefix);Lbl("Grupo",batchGroup);
-  var skip=new CheckBox{Content="Pular canais ocupados (opcional)",Margin=new System.Windows.Thickness(4)};panel.Children.Add(skip);
-  var mapping=T("",12);panel.Children.Add(mapping);
-  var custom=Box("",650);custom.HorizontalAlignment=System.Windows.HorizontalAlignment.Left;panel.Children.Add(custom);
-  var info=T("",13);panel.Children.Add(info);
-  var preview=new ListBox{Height=140};panel.Children.Add(preview);
-  var buttons=new WrapPanel();panel.Children.Add(buttons);var apply=B("FAZER PATCH AUTOMÁTICO",Apply,"#0D6EFD");
-  buttons.Children.Add(B("ATUALIZAR PRÉVIA",Update));buttons.Children.Add(apply);
-  void Update()
-  {preview.Items.Clear();apply.IsEnabled=false;var profileName=profile.SelectedItem as string;bool valid=true;const int maxPatchableDmxChannel=513;
-   try{
-    if(!GetNumber(start,16,null,out int firstAddress)){info.Text="Endereço inicial inválido.";valid=false;}
-    else if(firstAddress<1||firstAddress>512){info.Text="Endereço inicial precisa estar de 1 a 512.";valid=false;}
-    else if(!GetNumber(quantity,5,null,out int count)){info.Text="Quantidade inválida.";valid=false;}
-    else if(count<1||count>512){info.Text="Quantidade precisa estar de 1 a 512.";valid=false;}
-    else if(!GetNumber(channels,1,null,out int roleCount)){info.Text="Canais por aparelho inválido.";valid=false;}
-    else if(profileName==null||roleCount<1||roleCount>512){info.Text="Selecione um perfil e informe canais de 1 a 512.";valid=false;}
-    else{int sourceChannels=Profiles.All[profileName].Length;int existingUsed=show.Fixtures.Sum(f=>f.Roles.Length);string[] roles;int mappedChannels=0;string inputPreview="";
-     if(custom.Text.Trim().Length>0){var parsed=CustomRoleParser.Parse(custom.Text,roleCount);roles=parsed.Roles;mappedChannels=parsed.MappedChannels;inputPreview=parsed.Preview;
-      if(roles.Length!=roleCount)info.Text=$"A lista informa {roles.Length} canais. O patch usará esse tamanho e ignorará o número anterior.";}
-     else{roles=Profiles.RolesFor(profileName,roleCount);mappedChannels=Math.Min(roleCount,sourceChannels);inputPreview=string.Join(", ",roles.Take(32))+(roles.Length>32?"…":"");}
-     int channelsNeeded=Enumerable.Range(firstAddress,count).Sum(i=>roles.Length);int channelsNewlyOccupied=Enumerable.Range(firstAddress,count).Sum(i=>Math.Max(0,i+roles.Length-maxPatchableDmxChannel));int firstCurrentSave=Enumerable.Range(firstAddress,count).Select(i=>i+roles.Length).FirstOrDefault(x=>x>maxPatchableDmxChannel);
-     foreach(var warning in ValidateCustomMapping(roles,roleCount,CustomRoleParser.StandardCapacities(roleCount),false)) if(!info.Text.EndsWith(warning,StringComparison.Ordinal)) info.Text+=" "+warning;
-     info.Text=$"Origem: {sourceChannels} • Entrada: {roleCount} • Mapeados: {mappedChannels} • G1:A1 • {existingUsed} canais atuais • {channelsNeeded} para {count} aparelho(s)"+(firstCurrentSave>0?$" • primeiro fora: A{firstCurrentSave:000}":channelsNewlyOccupied>0?$" • {channelsNewlyOccupied} canal(is) são ignorados na transmissão":"")+"\nSaída: jamais expande além de A513/G1:A1 • primeiros canais repetidos em cada módulo de 16 • sem mesclar células.\n"+(inputPreview.Length>128?inputPreview[..128]+"…":inputPreview);
-     var list=PlanAutoPatch(show.Fixtures,profileName,roles,count,firstAddress,prefix.Text,skip.IsChecked==true);
-   foreach(var f in list)preview.Items.Add($"{f.Name}  ·  {f.Profile}  ·  {f.Address}-{f.Address+f.Roles.Length-1}  ·  {f.JsonRoles()}");apply.IsEnabled=true;
-   }
-  }catch(Exception ex){info.Text=valid?"PATCH INVÁLIDO - NADA FOI ADICIONADO\n"+ex.Message:info.Text;}
-  }
-  profile.SelectionChanged+=(_,_)=>{if(profile.SelectedItem is string n)channels.Text=Profiles.All[n].Length.ToString();Update();};
-  quantity.TextChanged+=(_,_)=>Update();start.TextChanged+=(_,_)=>Update();channels.TextChanged+=(_,_)=>Update();
-  prefix.TextChanged+=(_,_)=>Update();custom.TextChanged+=(_,_)=>Update();skip.Checked+=(_,_)=>Update();skip.Unchecked+=(_,_)=>Update();
-  void Apply()
-  {if(!int.TryParse(quantity.Text,out int n)||!int.TryParse(start.Text,out int a)||!int.TryParse(channels.Text,out int c))return;
-   string[] roles=custom.Text.Trim().Length>0?CustomRoleParser.Parse(custom.Text,c).Roles:Profiles.RolesFor((string)profile.SelectedItem,c);
-   var list=PlanAutoPatch(show.Fixtures,(string)profile.SelectedItem,roles,n,a,prefix.Text,skip.IsChecked==true);
-   if(list.Count==0)throw new Exception();
- int backupPosition=Math.Clamp(show.SelectedFixtureIndex,0,Math.Max(0,show.Fixtures.Count-1));var backup=show.Fixtures.ToList();
-   if(!SaveStartupPatch(true)){info.Text="PATCH INVÁLIDO - NADA FOI ADICIONADO";return;}
-   UndoFixtures.Clear();RedoFixtures.Clear();var oldSelected=show.SelectedFixtureIndex;int position=0;
-   try
-   {
-   foreach(var f in list)FixtureScene.DefaultPositions(f);
-   foreach(var f in list){int i=0;for(;i<show.Fixtures.Count;i++)if(f.Address<show.Fixtures[i].Address||(f.Address==show.Fixtures[i].Address&&string.CompareOrdinal(f.Name,show.Fixtures[i].Name)<0))break;show.Fixtures.Insert(i,f);position=i;}
- show.MarkChanged();
-   show.SelectedFixtureIndex=position;
-   ApplyCustomRoleChannels();
-   bool saved=SaveStartupPatch();
-   FixtureMap.Rebuild(show.Fixtures);NavigatingPages=false;panel.Children.Clear();BuildAutoPatch();
-   MessageBox.Show((saved?$"{list.Count} aparelho(s) adicionado(s) e salvo(s).":"PATCH INVÁLIDO - NADA FOI ADICIONADO") +(saved?$"\n{list[0].Name}: A{list[0].Address:000}  •  {list.Last().Name}: A{list.Last().Address:000}":""));
-   }
-   catch(Exception ex)
-   {
-  for(int i=0;i<list.Count;i++)show.Fixtures.Remove(list[i]);
-  for(int i=0;i<backup.Count;i++)if(!show.Fixtures.Contains(backup[i]))show.Fixtures.Insert(Math.Min(i,show.Fixtures.Count),backup[i]);
-  show.MarkChanged();show.SelectedFixtureIndex=Math.Clamp(backupPosition,0,Math.Max(0,show.Fixtures.Count-1));SaveStartupPatch(false);show.SelectedFixtureIndex=oldSelected;RefreshSelector();FixtureMap.Rebuild(show.Fixtures);NavigatingPages=false;throw new Exception("PATCH INVÁLIDO. O sistema voltou ao patch anterior e não adicionou aparelhos.\n"+ex.Message);
-   }}
+  var ed=new AutoPatchEditor{owner=this,row=row,profile=profile,quantity=quantity,start=start,channels=channels,prefix=prefix,batchGroup=batchGroup};
+  ed.AddField("Modelo / personalidade",profile);ed.AddField("Quantidade",quantity);ed.AddField("Endereço inicial",start);ed.AddField("Canais por aparelho",channels);ed.AddField("Prefixo (opcional)",prefix);ed.AddField("Grupo",batchGroup);
+  var skip=new CheckBox{Content="Pular canais ocupados (opcional)",Margin=new System.Windows.Thickness(4)};panel.Children.Add(skip);ed.skip=skip;
+  var mapping=T("",12);panel.Children.Add(mapping);ed.mapping=mapping;
+  var custom=Box("",650);custom.HorizontalAlignment=System.Windows.HorizontalAlignment.Left;panel.Children.Add(custom);ed.custom=custom;
+  var info=T("",13);panel.Children.Add(info);ed.info=info;
+  var preview=new ListBox{Height=140};panel.Children.Add(preview);ed.preview=preview;
+  var buttons=new WrapPanel();panel.Children.Add(buttons);var apply=B("FAZER PATCH AUTOMÁTICO",ed.Apply,"#0D6EFD");ed.apply=apply;
+  buttons.Children.Add(B("ATUALIZAR PRÉVIA",ed.RefreshPreview));buttons.Children.Add(apply);
+  profile.SelectionChanged+=ed.OnProfileChanged;
+  quantity.TextChanged+=ed.OnQuantityChanged;start.TextChanged+=ed.OnStartChanged;channels.TextChanged+=ed.OnChannelsChanged;
+  prefix.TextChanged+=ed.OnPrefixChanged;custom.TextChanged+=ed.OnCustomChanged;skip.Checked+=ed.OnSkipChecked;skip.Unchecked+=ed.OnSkipUnchecked;
   if(profile.SelectedItem is string selectedProfile)channels.Text=Profiles.All[selectedProfile].Length.ToString();
-  Update();}
+  ed.RefreshPreview();}
  static void Validate(IEnumerable<Fixture> fixtures)
  {var occupied=new HashSet<int>();foreach(var f in fixtures){if(f.Roles.Length==0||f.Address<1||f.Address>513-f.Roles.Length)throw new Exception("Endereço inválido");foreach(int ch in Enumerable.Range(f.Address,f.Roles.Length))if(!occupied.Add(ch))throw new Exception("Endereços sobrepostos");if(!double.IsFinite(f.PanMin)||!double.IsFinite(f.PanMax)||!double.IsFinite(f.TiltMin)||!double.IsFinite(f.TiltMax)||f.PanMin<0||f.PanMax>100||f.PanMin>f.PanMax||f.TiltMin<0||f.TiltMax>100||f.TiltMin>f.TiltMax)throw new Exception("Calibração inválida");}}
 

@@ -100,6 +100,7 @@ public partial class MainWindow
         usb.Publish(new byte[512]);
     }
     void BlackClick(object s, RoutedEventArgs e) { black = !black; BlackButton.Content = black ? "BLACKOUT ATIVO" : "BLACKOUT"; BlackButton.Background = new SolidColorBrush(ColorFrom(black ? "#EF334D" : "#B02A37")); }
+    void GlobalPlayClick(object s, RoutedEventArgs e) { if (playing) { playing = false; playback.Stop(); } else StartTimeline(); }
     void SaveClick(object s, RoutedEventArgs e)
     {
         captureStageView?.Invoke();
@@ -117,72 +118,43 @@ public partial class MainWindow
         root.Children.Add(T("", 18)); root.Children.Add(T("", 14)); var list = new ListBox { ItemsSource = lights, SelectionMode = SelectionMode.Multiple, Height = 105 }; root.Children.Add(list);
         var initial = recording ? insertTargets : Selected().Select(f => f.Id).ToHashSet();
         foreach (var light in lights) if (initial.Contains(light.Id)) list.SelectedItems.Add(light);
+        // The pad's state and handlers live in PanTiltPad; PadRecorder writes its clips.
+        var p = new PanTiltPad { owner = this, list = list, dialog = dialog, recording = recording, x = .5, y = .5 };
         var targetButtons = new WrapPanel(); root.Children.Add(targetButtons);
-        targetButtons.Children.Add(B("TODOS", () => { list.SelectAll(); list.Focus(); })); targetButtons.Children.Add(B("NENHUM", () => list.SelectedItems.Clear()));
-        double x = 0.5, y = .5; bool touched = false, locked = false; string? before = null;
+        targetButtons.Children.Add(B("TODOS", () => { p.SelectAll(); list.Focus(); })); targetButtons.Children.Add(B("NENHUM", p.SelectNone));
         var label = T("", 15); root.Children.Add(label); var status = T("", 14); root.Children.Add(status);
         var pad = new Canvas { Width = 300, Height = 220, Background = new SolidColorBrush(ColorFrom("#111820")), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, ClipToBounds = true }; root.Children.Add(pad);
         for (int i = 0; i <= 10; i++) { var gx = i * 30; var gy = i * 22; pad.Children.Add(new Line { X1 = gx, X2 = gx, Y1 = 0, Y2 = 220, Stroke = i == 5 ? Brushes.SlateGray : Brushes.DarkSlateGray, StrokeThickness = 1, IsHitTestVisible = false }); pad.Children.Add(new Line { X1 = 0, X2 = 300, Y1 = gy, Y2 = gy, Stroke = i == 5 ? Brushes.SlateGray : Brushes.DarkSlateGray, StrokeThickness = 1, IsHitTestVisible = false }); }
         var dot = new Ellipse { Width = 16, Height = 16, Fill = Brushes.DeepSkyBlue, Stroke = Brushes.White, StrokeThickness = 2, IsHitTestVisible = false }; pad.Children.Add(dot);
         var lockButton = B("TRAVAR PAD (F8)", () => { });
-        lockButton.Click += (_, _) =>
-        {
-            locked = !locked;
-            lockButton.Content = locked ? "DESTRAVAR PAD (F8)" : "TRAVAR PAD (F8)";
-            lockButton.Background = new SolidColorBrush(ColorFrom(locked ? "#075985" : "#31668C"));
-            status.Text = locked ? "Pad travado: clicar, arrastar ou usar scroll não altera saída." : "Pad destravado.";
-            status.Foreground = Brushes.White;
-        };
+        p.dot = dot; p.label = label; p.status = status; p.pad = pad; p.lockButton = lockButton;
+        lockButton.Click += p.OnLockClick;
         pad.Cursor = System.Windows.Input.Cursors.Cross;
-        pad.PreviewMouseRightButtonDown += (_, e) => { pad.ReleaseMouseCapture(); e.Handled = true; };
-        pad.MouseMove += (_, e) => { if (e.LeftButton == MouseButtonState.Pressed) Move(e.GetPosition(pad)); else pad.ReleaseMouseCapture(); };
-        pad.MouseLeftButtonDown += (_, e) => { pad.CaptureMouse(); Move(e.GetPosition(pad)); };
-        pad.PreviewMouseWheel += (_, e) => { Place(x, y + Math.Sign(e.Delta) * .02); e.Handled = true; };
-        showPoint();
+        pad.PreviewMouseRightButtonDown += p.OnPadToggleLock;
+        pad.MouseMove += p.OnPadMouseMove;
+        pad.MouseLeftButtonDown += p.OnPadMouseDown;
+        pad.PreviewMouseWheel += p.OnPadWheel;
+        p.UpdateDot();
         var padButtons = new WrapPanel(); root.Children.Add(padButtons);
         padButtons.Children.Add(lockButton);
-        padButtons.Children.Add(B("CENTRO", () => Place(.5, .5)));
-        padButtons.Children.Add(B("TILT 0%", () => Place(x, 0)));
-        padButtons.Children.Add(B("TILT 100%", () => Place(x, 1)));
-        padButtons.Children.Add(B("PAN 0%", () => Place(0, y)));
-        padButtons.Children.Add(B("PAN 100%", () => Place(1, y)));
+        padButtons.Children.Add(B("CENTRO", p.Center));
+        padButtons.Children.Add(B("TILT 0%", p.TiltMin));
+        padButtons.Children.Add(B("TILT 100%", p.TiltMax));
+        padButtons.Children.Add(B("PAN 0%", p.PanMin));
+        padButtons.Children.Add(B("PAN 100%", p.PanMax));
         Action? record = null;
         if (recording)
         {
             var d = Box("5", 80);
             var row = new WrapPanel(); root.Children.Add(row);
             row.Children.Add(T($"Cursor: {cursor:0.00}s • Duração (s)", 14)); row.Children.Add(d);
-            record = () => {SignalTarget();};
+            record = new PadRecorder { duration = d, pad = p }.Record;
             row.Children.Add(B("GRAVAR POSIÇÃO (F9)", record, "#198754")); root.Children.Add(T("", 14));
         }
-        dialog.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == System.Windows.Input.Key.Escape)
-            { dialog.Close(); e.Handled = true; return; }
-            if (e.OriginalSource is System.Windows.Controls.TextBox) return;
-            switch (e.Key)
-            {
-                case System.Windows.Input.Key.F8: lockButton.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Button.ClickEvent)); e.Handled = true; break;
-                case System.Windows.Input.Key.F9: if (record != null) record(); e.Handled = true; break;
-            }
-        };
-        dialog.Closed += (_, _) => { locked = false; pad.ReleaseMouseCapture(); };
-        root.Children.Add(B("FECHAR", dialog.Close)); dialog.ShowDialog();
-
-        void apply()
-        {
-            var fixtures = list.SelectedItems.Count > 0 ? list.SelectedItems.Cast<Fixture>().ToList() : lights;
-            foreach (var f in fixtures) { Axis(show.Frame, f, "pan", x); Axis(show.Frame, f, "tilt", y); }
-            status.Text = $"PAN {x:0.00} • TILT {y:0.00} • DMX {Math.Round(x * 255):000}/{Math.Round(y * 255):000}";
-        }
-        void showPoint() { dot.Margin = new Thickness(7 + x * 286, 7 + (1 - y) * 206, 0, 0); label.Text = $"X={x:0.000} ({Math.Round(x * 255):000}) • Y={y:0.000} ({Math.Round(y * 255):000})"; }
-        void Place(double nx, double ny)
-        {
-            if (locked) return;
-            x = Math.Clamp(nx, 0, 1); y = Math.Clamp(ny, 0, 1);
-            touched = true; apply(); showPoint();
-        }
-        void Move(Point p) => Place((p.X - 7) / 286, 1 - (p.Y - 7) / 206);
+        p.record = record;
+        dialog.PreviewKeyDown += p.OnKeyDown;
+        dialog.Closed += p.OnClosed;
+        root.Children.Add(B("FECHAR", p.Close)); dialog.ShowDialog();
     }
     static bool IsFastMotion(string name) => Array.IndexOf(FastMotionEffects, name) >= 0;
     static double DefaultMotionCycle(string name) => IsFastMotion(name) ? 3 : 8;

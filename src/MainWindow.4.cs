@@ -25,9 +25,11 @@ namespace WelraRen {
             var ip=Combo(ips);
             panel.Children.Add(T("Rede local",14)); panel.Children.Add(ip);
             var info=new TextBox{IsReadOnly=true,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(4)};
-            void On(){try{var m=new TextInputDialog("PIN remoto","4 a 12 digitos.","1234");if(m.ShowDialog()!=true)return;string pin=m.value.Trim();if(pin.Length<4||!pin.All(char.IsAsciiDigit))throw new Exception("PIN invalido");StopRemote();remoteKey=pin;remoteListener=new TcpListener(IPAddress.Parse(ip.SelectedItem as string??""),5117);remoteListener.Start();remoteCancel=new CancellationTokenSource();_=RemoteLoop(remoteListener,pin,remoteCancel.Token);info.Text="Controle remoto ativo. DJ deve mesclar e utilizar TCP 5117.";}catch(Exception ex){MessageBox.Show(ex.Message,"Controle remoto");}}
+            void On(){try{var m=new TextInputDialog("PIN remoto","4 a 12 digitos.","1234"){Owner=w};if(m.ShowDialog()!=true)return;string pin=m.value.Trim();if(pin.Length<4||pin.Length>12||!pin.All(char.IsAsciiDigit))throw new Exception("PIN invalido");StopRemote();remoteKey=pin;remoteListener=new TcpListener(IPAddress.Parse(ip.SelectedItem as string??""),5117);remoteListener.Start();remoteCancel=new CancellationTokenSource();_=RemoteLoop(remoteListener,pin,remoteCancel.Token);info.Text="Controle remoto ativo. DJ deve mesclar e utilizar TCP 5117.";}catch(Exception ex){MessageBox.Show(ex.Message,"Controle remoto");}}
             void Copy(){try{string url="http://"+(ip.SelectedItem as string??"")+":5117/";Clipboard.SetText(url);info.Text=url;}catch(Exception ex){info.Text=ex.Message;}}
             void Off(){StopRemote();info.Text="Luz web e controle remoto desativados.";}
+            // Shows in the dialog whether the remote is on and the address it listens on.
+            void RefreshRemote()=>info.Text=remoteListener is {} l?"Controle remoto ativo: http://"+l.LocalEndpoint+"/":"Luz web e controle remoto desativados.";
             panel.Children.Add(info);
             panel.Children.Add(B("ATIVAR / NOVO PIN",On,null)); panel.Children.Add(B("COPIAR LINK WEB",Copy,null));
             panel.Children.Add(B("DESATIVAR",Off,null));
@@ -90,6 +92,16 @@ namespace WelraRen {
                     }else throw new Exception("Comando desconhecido");Tick();}
                 return JsonSerializer.Serialize(new {ok=true,protocol=5,registeredUser=RemoteRegisteredUser,blackout=black,playing,auto,recording=audioRec,loop,motion,effect,cycle,amplitude,phase,bpm=autoBpm,master=autoMaster,autoAmplitude,fade=autoFade,preset=autoPreset,palette=autoPalette,palettes=AutoPalettes.Keys.ToArray(),audioActive=audioInput!=null,audioBpm=audioRate,presets=AutoPresetNames,motions=MotionEffects,deck=show.TimelineName,decks=show.OtherTimelines.Select(d=>d.Name).Prepend(show.TimelineName).ToArray(),position=cursor,duration=ShowEnd(),cues=show.Cues.Take(200).Select(c=>new{name=c.Name,start=c.Start,fade=c.Fade}),fixtures=show.Fixtures.Select(f=>new{Id=f.Id.ToString(), f.Name, Group=Node(f), f.Address, shape=Fx(f), roles=f.Roles, levels=Levels(f)}),dmx=black?new int[512]:output.Select(b=>(int)b).ToArray(),groups=GroupNames().Where(g=>show.Fixtures.Any(f=>Node(f)==g)).ToArray(),patch=show.Fixtures.Count,usb=usb.Status});
         }
+
+        // "stop" from the remote: timeline playback, the live movement and the live effect stop.
+        void StopProgrammer(){playing=false;playback.Stop();SetLiveMotion("Parado",[]);effect="Nenhum";}
+        static double RequiredDouble(JsonElement req,string name){double v=req.GetProperty(name).GetDouble();return double.IsFinite(v)?v:throw new Exception("Valor inválido");}
+        static int remoteInt(JsonElement req,string name)=>Math.Clamp(req.GetProperty(name).GetInt32(),0,255);
+        // What the fixture's channels send now (zeros during blackout, like the status reply's dmx).
+        int[] Levels(Fixture f)=>output.Skip(f.Address-1).Take(f.Roles.Length).Select(b=>black?0:(int)b).ToArray();
+        // The remote's group of a fixture is its patch group; Fx is the kind the page draws.
+        static string Node(Fixture f)=>f.Group;
+        string Fx(Fixture f)=>Kind(f);
 
         static double EaseSample(double t){t=Math.Clamp(t,0,1);return t*t*(3-2*t);}
         Clip? PreviousSample(Clip c)=>show.Clips.LastOrDefault(p=>p!=c&&p.SmoothSample&&p.Track==c.Track&&p.Group==c.Group&&p.FixtureId==c.FixtureId&&Math.Abs(p.Start+p.Duration-c.Start)<.001);

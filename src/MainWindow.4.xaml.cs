@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using ObsaRa;
+using WelraRen;
 using NAudio.Wave;
 using System.Diagnostics;
 using System.Text.Json;
@@ -17,24 +17,6 @@ namespace WelraRen;
 
 public partial class MainWindow : Window
 {
-    private Show show = new();
-    private string motion = "Parado";
-    private string page = "Live";
-    private bool auto = false;
-    private bool playing = false;
-    private Stopwatch playback = new();
-    private byte[]? initial;
-    private string? effect;
-    private static readonly string[] MotionEffects = ["Parado", "Círculo", "Pulso de Cores"];
-    private readonly HashSet<object> multiBlocks = [];
-    private SceneMarker? activeScene;
-    private bool audioRec;
-    private double cursor;
-    private Clip? selectedClip;
-    private double playOffset = 0;
-    private const double MinTimelineSpeed = 0.25;
-    private const double MaxTimelineSpeed = 10.0;
-    private double timelineSpeed = 1;
 
     /// <summary>
     /// DefaultIfEmpty keeps Max from throwing on an empty show.

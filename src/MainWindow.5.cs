@@ -107,7 +107,7 @@ namespace WelraRen
                 if(list.SelectedItem is SceneMarker sm){ nm.Text=sm.Name;
                     sm.Start=Math.Clamp(cursor,0,ShowEnd()); // marco NA linha do tempo
                     chosenScene=sm; rangeStart=sm.Start; rangeEnd=sm.End;
-                    UpdateTimeline(); Render(); }
+                    Refresh(); }
             };
             p.Children.Add(B("+ SALVAR INTERVALO",()=>{
                 if(rangeStart==null||rangeEnd==null){Status("Defina o intervalo na timeline arrastando (pano).");return;}
@@ -130,14 +130,22 @@ namespace WelraRen
             list.MouseDoubleClick += (_,_) => {if(list.SelectedItem is not SceneMarker m){Status("Selecione uma cena para executar.");return;}
                 Goto(Math.Clamp(m.Start,0,86400));playback.Restart();playing=true;Status("EXECUTANDO: "+m.Name);};
             p.Children.Add(B("RENOMEAR",()=>{if(!show.Markers.Contains(chosenScene)||chosenScene==null){Status("Escolha uma CENA na seleção de intervalos.");return;}
-                PushCurrentUndoOncePerSession("Renomear cena");
+                PushTimelineUndo("Renomear cena");
                 chosenScene.Name=Safe(nm.Text);Refresh();Status("CENA RENOMEADA: "+chosenScene.Name);},null));
             p.Children.Add(B("REMOVER MARCADOR",()=>{if(!show.Markers.Contains(chosenScene)||chosenScene==null){Status("Escolha uma CENA na seleção de intervalos.");return;}
-                PushCurrentUndoOncePerSession("Remover cena");
-                show.Markers.Remove(chosenScene!);chosenScene=null;show.ActiveSceneName=null;Refresh();Status("CENA REMOVIDA");},null));
+                PushTimelineUndo("Remover cena");
+                show.Markers.Remove(chosenScene!);chosenScene=null;activeScene=null;Refresh();Status("CENA REMOVIDA");},null));
             p.Children.Add(T("",11));
+            p.Children.Add(sceneMessage=T("",12));
             return p;
+            // Messages go to the tab's line, which the page rebuild of Refresh replaces.
+            void Status(string text){if(sceneMessage!=null)sceneMessage.Text=text;}
+            static string Safe(string name)=>string.IsNullOrWhiteSpace(name)?"Cena":name.Trim();
+            void Refresh()=>Navigate(page);
+            // Moves the cursor and playhead; playback (GO) continues from there.
+            void Goto(double seconds){cursor=playOffset=seconds;if(playing)playback.Restart();if(head!=null)head.X1=head.X2=seconds*trackWidth/timelineLength;if(timeLabel!=null)timeLabel.Text=TimeSpan.FromSeconds(seconds).ToString(@"mm\:ss\.f");}
         }
+        TextBlock? sceneMessage;
         void DrawSceneMarkers(double h) {
             if(timeline==null) return;
             foreach(var marker in show!.Markers) {

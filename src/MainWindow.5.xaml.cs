@@ -26,6 +26,10 @@ namespace WelraRen
     public partial class MainWindow : Window
     {
         internal static string Family(string key) { return FixtureLibrary.Family(key); }
+        // The truss geometry that StageBar and StageFrame add to, passed by ref while the static scene is built.
+        struct StageScene { public Model3DGroup structure; }
+        // The camera shift that RenderingOffset applies to a dragged lamp.
+        struct StageCamera { public Vector3D shift; }
         static void StageBar(Point3D p1, Point3D p2, ref StageScene scene)
         {
             Vector3D d = p2 - p1;
@@ -92,7 +96,7 @@ namespace WelraRen
             }
         }
         internal static bool NavigationKey(Key k) { return k == Key.W || k == Key.A || k == Key.S || k == Key.D || k == Key.E || k == Key.Q; }
-        static Transform3D RenderingOffset(Transform3D basis, ref StageCamera c)
+        static Transform3D RenderingOffset(Transform3D? basis, ref StageCamera c)
         {
             var group = new Transform3DGroup();
             if (basis != null) group.Children.Add(basis);
@@ -248,7 +252,7 @@ namespace WelraRen
             {
                 var group = new MaterialGroup();
                 group.Children.Add(new DiffuseMaterial(new SolidColorBrush(ColorFrom(color))));
-                if (shine > 0) group.Children.Add(new SpecularMaterial(new SolidColorBrush(Color.FromRgb(52, 52, 52)), shine));
+                if (shine > 0) group.Children.Add(new SpecularMaterial(new SolidColorBrush(System.Windows.Media.Color.FromRgb(52, 52, 52)), shine));
                 group.Freeze();
                 return group;
             }

@@ -76,12 +76,12 @@ public partial class MainWindow
 
     private void InstallRangeSelection(Grid workspace, TextBox posBox, double height, WrapPanel toolbar)
     {
-        var canvas = timeline;
+        var canvas = timeline!;
         var scale = trackWidth / timelineLength;
         var shade = new Rectangle
             {
                 Height = height,
-                Fill = new SolidColorBrush(Color.FromArgb(55, 34, 211, 238)),
+                Fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb(55, 34, 211, 238)),
                 Stroke = Brushes.Cyan,
                 StrokeThickness = 1,
                 IsHitTestVisible = false,
@@ -91,79 +91,18 @@ public partial class MainWindow
         if (head is not null) Panel.SetZIndex(head, 11);
         var info = T("", 12);
         toolbar.Children.Add(info);
+        // The range holder draws the shade, moves the cursor and keeps rangeStart/rangeEnd.
+        var picker = new RangePicker { owner = this, shade = shade, scale = scale, info = info, posBox = posBox, workspace = workspace, canvas = canvas };
         toolbar.Children.Add(B("LIMPAR INTERVALO", () =>
             {
-                rangeStart = rangeEnd = null;
-                ClearTimelineNativeSelection();
+                picker.ClearRange();
                 Navigate("TIMELINE");
             }));
-        void Update()
-        {
-            if (rangeStart is double start && rangeEnd is double end)
-            {
-                var left = Math.Min(start, end) * scale - timelineScrollX;
-                shade.Width = Math.Max(2, Math.Abs(end - start) * scale);
-                Canvas.SetLeft(shade, left);
-                shade.Visibility = Visibility.Visible;
-                info.Text = $"Intervalo {Science.Format(start)} → {Science.Format(end)} ({Math.Abs(end - start):0.00}s)";
-            }
-            else
-            {
-                shade.Visibility = Visibility.Collapsed;
-                info.Text = "Arraste na pista para marcar o intervalo do efeito";
-            }
-        }
-        Update();
-        var dragging = false;
-        var moved = false;
-        double origin = 0, px = 0;
-        canvas.MouseLeftButtonDown += (_, e) =>
-        {
-            if (posBox.IsKeyboardFocused) return;
-            var p = e.GetPosition(canvas);
-            px = p.X;
-            origin = Math.Clamp((p.X + timelineScrollX) / scale, 0, timelineLength);
-            if (NativeScreenTimeline && IsFreeTimelineArea(canvas, p) &&
-                TryStartNativeSelection(canvas, px, p.Y, false))
-                return;
-            dragging = true;
-            moved = false;
-            canvas.CaptureMouse();
-            workspace.Cursor = Cursors.ScrollWE;
-        };
-        canvas.MouseMove += (_, e) =>
-        {
-            if (!dragging) return;
-            var p = e.GetPosition(canvas);
-            if (RefreshNativeSelection(canvas, p.X, p.Y)) { moved = true; Update(); return; }
-            var now = Math.Clamp((p.X + timelineScrollX) / scale, 0, timelineLength);
-            if (!moved && Math.Abs(p.X - px) < 4) return;
-            moved = true;
-            rangeStart = origin;
-            rangeEnd = p.X <= 30 ? Math.Max(0, (rangeEnd ?? cursor) - 0.6) :
-                p.X >= trackWidth + 108 - 30 ? Math.Min(timelineLength, (rangeEnd ?? cursor) + 0.6) : now;
-            Update();
-        };
-        canvas.MouseLeftButtonUp += (_, e) =>
-        {
-            if (NativeScreenTimeline)
-            {
-                dragging = false; workspace.Cursor = Cursors.Arrow; canvas.ReleaseMouseCapture(); return;
-            }
-            if (!dragging) return;
-            dragging = false;
-            workspace.Cursor = Cursors.Arrow;
-            canvas.ReleaseMouseCapture();
-            if (!moved)
-            {
-                cursor = Math.Clamp((e.GetPosition(canvas).X + timelineScrollX) / scale, 0, timelineLength);
-                rangeStart = rangeEnd = null;
-                masterTick.Restart();
-                SyncAudio();
-                Navigate("TIMELINE");
-            }
-        };
-        canvas.LostMouseCapture += (_, _) => { dragging = false; workspace.Cursor = Cursors.Arrow; };
+        picker.RefreshRange();
+        canvas.MouseLeftButtonDown += picker.CanvasMouseDown;
+        canvas.MouseMove += picker.CanvasMouseMove;
+        canvas.MouseLeftButtonUp += picker.CanvasMouseUp;
+        canvas.LostMouseCapture += picker.CanvasCaptureLost;
     }
 
 
@@ -171,95 +110,9 @@ public partial class MainWindow
     {
         var panel = new StackPanel { Margin = new Thickness(3) };
         panel.Children.Add(T("", 12));
-        var list = new ListBox
-            {
-                Height = 140,
-                SelectionMode = SelectionMode.Extended,
-                ItemsSource = show.Fixtures.OrderBy(f => f.Address).ToList(),
-            };
-        panel.Children.Add(list);
-        foreach (Fixture f in list.Items)
-            if (colorTargets.Contains(f.Id)) list.SelectedItems.Add(f);
-        list.SelectionChanged += (_, _) =>
-        {
-            colorTargets = list.SelectedItems.Cast<Fixture>().Select(f => f.Id).ToHashSet();
-            RefreshColorPreview();
-        };
-        panel.Children.Add(B("TODOS", () =>
-            {
-                list.SelectedItems.Clear();
-                foreach (Fixture f in list.Items) list.SelectedItems.Add(f);
-                colorTargets = show.Fixtures.Select(f => f.Id).ToHashSet();
-                RefreshColorPreview();
-            }));
-        panel.Children.Add(T("", 12));
-        var swatch = new Border { Height = 24, Margin = new Thickness(4) };
-        panel.Children.Add(swatch);
-        var wrap = new WrapPanel(); panel.Children.Add(wrap);
-        TextBox Channel(string label, int value, Action<int> set)
-        {
-            var b = Box(value.ToString(), 58);
-            b.TextChanged += (_, _) =>
-            {
-                set(Limit(b, 0, 255));
-                RefreshColorPreview();
-            };
-            var row = new DockPanel { Margin = new Thickness(2) };
-            row.Children.Add(T(label, 12)); row.Children.Add(b);
-            panel.Children.Add(row); return b;
-        }
-        var red = Channel("R", colorR, v => colorR = v);
-        var green = Channel("G", colorG, v => colorG = v);
-        var blue = Channel("B", colorB, v => colorB = v);
-        var white = Channel("W", colorW, v => colorW = v);
-        void Preview()
-        {
-            red.Text = colorR.ToString(); green.Text = colorG.ToString();
-            blue.Text = colorB.ToString(); white.Text = colorW.ToString();
-            RefreshColorPreview();
-        }
-        void ColorPreset(string name, int r, int g, int b, int w, string hex)
-        {
-            wrap.Children.Add(B(name, () =>
-            {
-                colorR = r; colorG = g; colorB = b; colorW = w;
-                Preview();
-            }, hex));
-        }
-        ColorPreset("Red", 255, 0, 0, 0, "#C52B3B");
-        ColorPreset("Green", 0, 255, 0, 0, "#198754");
-        ColorPreset("Blue", 0, 0, 255, 0, "#2447A8");
-        ColorPreset("Gold", 255, 170, 0, 0, "#926514");
-        ColorPreset("Roxo", 170, 0, 255, 0, "#7533A5");
-        ColorPreset("Ciano", 0, 255, 255, 0, "#0D6EFD");
-        ColorPreset("Branco", 255, 255, 255, 255, "#626E80");
-        ColorPreset("Preto", 0, 0, 0, 0, "#303030");
-        var dim = new CheckBox { Content = "Controlar dimmer", IsChecked = colorUseDim };
-        panel.Children.Add(dim);
-        dim.Checked += (_, _) => colorUseDim = true;
-        dim.Unchecked += (_, _) => colorUseDim = false;
-        Channel("Dimmer", colorDim, v => colorDim = v);
-        var wheel = new CheckBox { Content = "Roda de cor (DMX bruto)", IsChecked = colorUseWheel };
-        panel.Children.Add(wheel);
-        wheel.Checked += (_, _) => colorUseWheel = true;
-        wheel.Unchecked += (_, _) => colorUseWheel = false;
-        Channel("Color wheel", colorWheel, v => colorWheel = v);
-        panel.Children.Add(T("", 11));
-        var fade = Box(colorFade.ToString(), 75);
-        panel.Children.Add(fade);
-        Preview();
-        panel.Children.Add(B("+ INSERIR COR NO INTERVALO", () =>
-        {
-            if (selectedTrack is null ||
-                !show.Fixtures.Any(f => colorTargets.Contains(f.Id) && IsTrack(f, selectedTrack)))
-                throw new Exception("Selecione aparelhos compatíveis com a trilha escolhida.");
-            PushTimelineUndo("Inserir cor");
-            var added = show.Clips.Where(x => x.Track == selectedTrack &&
-                colorTargets.Contains(x.Fixture) && x.End > InsertStart && x.Start < InsertStart + InsertDuration).Count();
-            InsertClip(selectedTrack, AddColor);
-            Navigate($"Cor inserida em {added} unidade(s)");
-        }, "#0D6EFD"));
-        panel.Children.Add(DragTile("ARRASTAR COR PARA PISTA", () => AddColor(selectedTrack!)));
+        // OpenColors builds the list, swatch, channels, presets, fade and insert button into the
+        // panel and hands back the clip maker the drag tile drops on a lane.
+        panel.Children.Add(DragTile("ARRASTAR COR PARA PISTA", OpenColors(panel)));
         panel.Children.Add(T("", 11));
         return panel;
     }
@@ -352,7 +205,7 @@ public partial class MainWindow
                 show.TimelineName = name.Text.Trim(); Navigate(page);
             }
         }));
-        var fade = Combo("Imediato", "Fade 350ms", "Fade 1s");
+        var fade = Combo(new[] { "Imediato", "Fade 350ms", "Fade 1s" });
         fade.SelectedIndex = deckFadeSeconds == 0 ? 0 : deckFadeSeconds == 1 ? 2 : 1;
         fade.SelectionChanged += (_, _) => deckFadeSeconds = fade.SelectedIndex == 0 ? 0 : fade.SelectedIndex == 2 ? 1.0 : 0.35;
         host.Children.Add(fade);
@@ -378,7 +231,7 @@ public partial class MainWindow
             Math.Clamp(recDevice, 0, devices.Items.Count - 1);
         c.Children.Add(devices);
         c.Children.Add(T("", 14));
-        var styles = Combo("Banda / forró", "Eletrônica", "Valsa");
+        var styles = Combo(["Banda / forró", "Eletrônica", "Valsa"]);
         styles.SelectedItem = recStyle;
         c.Children.Add(styles);
         c.Children.Add(T("", 14));
@@ -391,7 +244,7 @@ public partial class MainWindow
         c.Children.Add(B("● INICIAR REC", () =>
         {
             if (devices.SelectedIndex < 0) throw new Exception("Selecione uma entrada.");
-            recDevice = devices.SelectedIndex; recStyle = (string)styles.SelectedItem!;
+            recDevice = devices.SelectedIndex; recStyle = styles.SelectedItem as string ?? recStyle;
             audioOffsetMs = Limit(offset, -500, 500); audioBandAmount = Limit(amount, 0, 100);
             BeginAudioRec(); w.Close();
         }, "#A92336"));

@@ -200,11 +200,11 @@ public partial class MainWindow
                 // it.
                 r = Math.Min(1, r + w) * master; g = Math.Min(1, g + w) * master; bl = Math.Min(1, bl + w) * master;
                 double level = Math.Max(r, Math.Max(g, bl));
-                lenses[i].Color = Color.FromRgb(B(r), B(g), B(bl));
+                lenses[i].Color = System.Windows.Media.Color.FromRgb(B(r), B(g), B(bl));
                 // The beam hue is normalised to its brightest channel, so alpha alone carries
                 // intensity. For example, r .4 and g .2 give colour 255,128,0 and, off atomic,
                 // alpha B(.08) = 20.
-                beams[i].Color = Color.FromArgb(enabled ? B(level * (atomic ? .09 : .20)) : (byte)0, B(level > 0 ? r / level : 0), B(level > 0 ? g / level : 0), B(level > 0 ? bl / level : 0));
+                beams[i].Color = System.Windows.Media.Color.FromArgb(enabled ? B(level * (atomic ? .09 : .20)) : (byte)0, B(level > 0 ? r / level : 0), B(level > 0 ? g / level : 0), B(level > 0 ? bl / level : 0));
             }
         }
         /// <summary>

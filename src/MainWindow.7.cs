@@ -55,10 +55,10 @@ public partial class MainWindow
             var groups=Combo(GroupNames()); groups.SelectedItem=c.Group;
             foreach(var (l,x) in new[]{("Efeito",name as Control),("Início",start),("Duração",duration),("Ciclo",cycleBox),("Amplitude",amp),("Fase",phaseBox)}){r.Children.Add(T(l,14)); r.Children.Add(x);}
             r.Children.Add(groups);
-            r.Children.Add(B("APLICAR",()=>{ if(playing)return; PushTimelineUndo("Editar propriedades do bloco"); var v=Limit(start,0,86400); var len=Limit(duration,.5,3600); var cyc=Limit(cycleBox,.5,120);var ampv=Limit(amp,0,100);var ph=Limit(phaseBox,0,360);
-                c.Name=name.SelectedItem as string??c.Name;c.Start=v;c.Duration=len;c.Cycle=cyc;c.Amplitude=ampv;c.Phase=ph; c.Group=groups.SelectedItem as string??"Todos";if(c.FixtureId.HasValue && !ClipFixtures(c).Any())c.Group="Todos";Navigate(page);}));
-            r.Children.Add(B("DUPLICAR",()=>{ if(playing)return; PushTimelineUndo("Duplicar bloco"); var copy=CopyClip(c); copy.Start=SequentialStart(c.Start+c.Duration); show.Clips.Add(copy); selectedClip=copy; AdvanceInsert(); Navigate(page);}));
-            r.Children.Add(B("EXCLUIR",()=>{ if(playing)return; PushTimelineUndo("Excluir bloco"); show.Clips.Remove(c); selectedClip=null;Navigate(page);}));
+            r.Children.Add(B("APLICAR",new ClipEditor{owner=this,clip=c,name=name,start=start,duration=duration,cycleBox=cycleBox,amp=amp,phaseBox=phaseBox,groups=groups}.Apply));
+            var actions=new ClipActions{owner=this,clip=c};
+            r.Children.Add(B("DUPLICAR",actions.Duplicate));
+            r.Children.Add(B("EXCLUIR",actions.Delete));
             r.Children.Add(B("CORTAR NO CURSOR",SplitClip));
             if(c.Pixel!=null){inspector.Children.Add(T("",12));return;} BuildNestedColors(c);BuildClipAttributes(c);
         }
@@ -66,8 +66,8 @@ public partial class MainWindow
         {
             var name=Box(q.Name,120);var start=Box($"{q.Start}",120);var fade=Box($"{q.Fade}",120);var hold=Box($"{q.Hold}",120);
             foreach(var (l,x) in new[]{("Nome",name),("Início",start),("Fade",fade),("Hold",hold)}){r.Children.Add(T(l,14));r.Children.Add(x);}
-            r.Children.Add(B("APLICAR",()=>{ if(playing)return; PushTimelineUndo("Editar CUE"); var v=Limit(start,0,86400);var f=Limit(fade,0,3600);var h=Limit(hold,0,3600);q.Name=name.Text;q.Start=v;q.Fade=f;q.Hold=h;Navigate(page);}));
-            r.Children.Add(B("EXCLUIR",()=>{ if(playing)return; PushTimelineUndo("Excluir CUE"); show.Cues.Remove(q);selectedCue=null;Navigate(page);}));
+            r.Children.Add(B("APLICAR",new CueEditor{owner=this,cue=q,name=name,start=start,fade=fade,hold=hold}.Apply));
+            r.Children.Add(B("EXCLUIR",new CueActions{owner=this,cue=q}.Delete));
             BuildCueChannels(q);
         }
         else r.Children.Add(T("",14));
@@ -139,50 +139,33 @@ public partial class MainWindow
         return tile;
     }
 
-    void InstallTrackDrop(Canvas canvas,List<(string Track,string Fixture,Guid? Id,bool Collective)> lanes)
+    void InstallTrackDrop(Canvas canvas,List<(string name,string kind,Guid? id,bool motion)> lanes)
     {
-        trackTransfer=(clip,y,startTime,copy)=>
-        {
-            var target=lanes[Math.Clamp((int)Math.Floor((y-30)/56),0,lanes.Count-1)];
-            bool compatible=target.Track==clip.Track;
-            if(!compatible)return;
-            if(playing)return;
-            PushTimelineUndo(copy?"Copiar bloco entre pistas":"Mover bloco entre pistas");
-            var target2=copy?CopyClip(clip):clip;
-            target2.Track=target.Track;
-            target2.FixtureId=target.Id;
-            target2.Group=target.Collective?"Todos":target.Fixture;
-            target2.Start=startTime;
-            if(copy)show.Clips.Add(target2);
-            selectedClip=target2;
-        };
+        // The drop holder checks each lane, moves or copies dragged blocks and rebuilds the page.
+        var drop=new TrackDrop{lanes=lanes,owner=this,canvas=canvas};
+        trackTransfer=drop.MoveToTrack;
         canvas.AllowDrop=true;
-        canvas.DragOver+=(_,e)=>e.Effects=e.Data.GetDataPresent(TrackDragFormat)?DragDropEffects.Copy:DragDropEffects.None;
-        canvas.Drop+=(_,e)=>
-        {
-            if(!e.Data.GetDataPresent(TrackDragFormat))return;
-            var p=e.GetPosition(canvas);var target=lanes[Math.Clamp((int)Math.Floor((p.Y-30)/56),0,lanes.Count-1)];
-            bool compatible=(e.Data.GetData(TrackDragFormat) as Clip ?? throw new InvalidOperationException("Bloco arrastrado inválido.")).Track==target.Track;
-            if(!compatible){return;}
-            if(playing)return;
-            PushTimelineUndo("Adicionar bloco pela timeline");
-            var item=CopyClip((Clip)e.Data.GetData(TrackDragFormat)!);item.Track=target.Track;item.FixtureId=target.Id;item.Group=target.Collective?"Todos":target.Fixture;item.Start=Math.Max(0,p.X/(canvas.ActualWidth/timelineLength));
-            show.Clips.Add(item);selectedClip=item;BuildTimeline();Inspect();
-        };
+        canvas.DragOver+=drop.DragOver;
+        canvas.Drop+=drop.Drop;
     }
 
     void UniversalDmxPanel()
     {
         Page.Children.Add(T("",14));var r=Row();var mode=Combo(new[]{"USB Pro","Open DMX COM","Art-Net","sACN"});r.Children.Add(mode);
-        var port=new ComboBox{MinWidth=100,ItemsSource=UniversalDmx.Ports(),SelectedIndex=0};r.Children.Add(port);var refresh=B("LISTAR COM",()=>port.ItemsSource=UniversalDmx.Ports());r.Children.Add(refresh);
+        var s=new DmxSettings{owner=this,mode=mode};
+        var port=new ComboBox{MinWidth=100};s.ports=port;r.Children.Add(port);var refresh=B("LISTAR COM",s.RefreshPorts);s.refresh=refresh;r.Children.Add(refresh);
         var target=Box("",150);var targetLabel=T("",14);r.Children.Add(targetLabel);r.Children.Add(target);var universe=Box("0",65);var universeLabel=T("",14);r.Children.Add(universeLabel);r.Children.Add(universe);
         var hint=T("",14);Page.Children.Add(hint);
-        void Sync(){bool serial=mode.SelectedIndex<2;port.Visibility=serial?Visibility.Visible:Visibility.Collapsed;refresh.Visibility=serial?Visibility.Visible:Visibility.Collapsed;targetLabel.Text=serial?"Porta COM":mode.SelectedIndex==2?"IP ArtDMX":"Multicast sACN";target.Text=serial?"":mode.SelectedIndex==2?FadeMe.Interop.ArtNetSender.DefaultTarget:FadeMe.Interop.sACNSender.DefaultTarget;universeLabel.Text=mode.SelectedIndex==3?"Universo sACN":"Net/SubNet/Universe Art-Net";hint.Text=mode.SelectedIndex==3?"sACN envia 512 canais pelo roteador; receptores sACN devem assinar o universo configurado.":"Conecte primeiro. Fixtures da lista recebem sinal pelo mesmo canal DMX da sua patch.";}
+        s.target=target;s.targetLabel=targetLabel;s.universe=universe;s.universeLabel=universeLabel;s.hint=hint;
+        void Sync(){bool serial=mode.SelectedIndex<2;targetLabel.Text=serial?"Porta COM":mode.SelectedIndex==2?"IP ArtDMX":"Multicast sACN";universeLabel.Text=mode.SelectedIndex==3?"Universo sACN":"Net/SubNet/Universe Art-Net";}
+        mode.SelectionChanged+=s.ModeChanged;s.UpdateMode();
         mode.SelectionChanged+=(_,_)=>Sync();Sync();r=Row();
-        r.Children.Add(B("CONECTAR PROTOCOLO",()=>{UniversalDmx.Stop();uint.TryParse(universe.Text,out var serialUniverse);ushort.TryParse(universe.Text,out var netUniverse);UniversalDmx.Start(mode.SelectedIndex, (string?)port.SelectedItem, target.Text, mode.SelectedIndex==2 ? serialUniverse : netUniverse);},"#0D6EFD"));
-        r.Children.Add(B("DESCONECTAR",()=>UniversalDmx.Stop()));
-        r.Children.Add(B("ARMAR",()=>{if(UniversalDmx.IsConnected)UniversalDmx.Armed=true;},"#198754"));
-        r.Children.Add(B("DESARMAR",()=>{UniversalDmx.Armed=false;},"#B02A37"));
+        // The COM list reads the registry; a failure shows in the hint instead of stopping the page.
+        try{s.RefreshPorts();}catch(Exception e){hint.Text=e.Message;}
+        r.Children.Add(B("CONECTAR PROTOCOLO",s.Connect,"#0D6EFD"));
+        r.Children.Add(B("DESCONECTAR",s.Disconnect));
+        r.Children.Add(B("ARMAR",s.Arm,"#198754"));
+        r.Children.Add(B("DESARMAR",s.Disarm,"#B02A37"));
         Page.Children.Add(T("",14));
     }
     void InitUpdates() { UpdateButton.Click += async (_, _) => await CheckUpdates(true); Loaded += async (_, _) => { await Task.Delay(1500); await CheckUpdates(false); }; }

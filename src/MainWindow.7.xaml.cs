@@ -132,8 +132,9 @@ public partial class MainWindow : Window {
                         corners.Add(new Point3D(cx, cy, cz));
             // Projecting all eight box corners onto the screen axes gives the box's on-screen
             // extent from any angle. The .65 pads both sides.
-            double width = 2 * corners.Max(p => Math.Abs(Vector3D.DotProduct(p - cameraTarget, right))) + .65;
-            double height = 2 * corners.Max(p => Math.Abs(Vector3D.DotProduct(p - cameraTarget, up))) + .65;
+            CameraSpan span = new() { right = right, up = up, scene = this };
+            double width = 2 * corners.Max(span.Across) + .65;
+            double height = 2 * corners.Max(span.Upward) + .65;
             // Before layout the view has no height, so a 1.7 aspect is assumed.
             double aspect = view.ActualHeight > 1 ? view.ActualWidth / view.ActualHeight : 1.7;
             // This inverts the camera width from UpdateCamera, with 8% margin. For example, width
@@ -158,7 +159,7 @@ public partial class MainWindow : Window {
             // The floor, grid and structures are built once and frozen, then shared across
             // rebuilds. The toggle handlers null staticScene to force a rebuild.
             if (staticScene == null) {
-                de build;
+                StageScene build;
                 build.structure = new Model3DGroup();
                 build.structure.Children.Add(new AmbientLight(ColorFrom("#B0B0B0")));
                 build.structure.Children.Add(new DirectionalLight(Colors.White, new Vector3D(-1, -2, -1)));
@@ -170,21 +171,21 @@ public partial class MainWindow : Window {
                 if (trave.IsChecked == true) {
                     Point3D left = new(-1.5, 2.5, 5);
                     Point3D rightTop = new(1.5, 2.5, 5);
-                    lj(new Point3D(-1.5, 0, 5), left, ref build);
-                    lj(new Point3D(1.5, 0, 5), rightTop, ref build);
-                    lj(left, rightTop, ref build);
+                    StageFrame(new Point3D(-1.5, 0, 5), left, ref build);
+                    StageFrame(new Point3D(1.5, 0, 5), rightTop, ref build);
+                    StageFrame(left, rightTop, ref build);
                 }
                 if (roof.IsChecked == true) {
                     Point3D backLeft = new(-6, 5, -4);
                     Point3D backRight = new(6, 5, -4);
                     Point3D frontRight = new(6, 5, 4);
                     Point3D frontLeft = new(-6, 5, 4);
-                    foreach (Point3D corner in new[] { backLeft, backRight, frontRight, frontLeft }) lj(new Point3D(corner.X, 0, corner.Z), corner, ref build);
-                    lj(backLeft, backRight, ref build);
-                    lj(backRight, frontRight, ref build);
-                    lj(frontRight, frontLeft, ref build);
-                    lj(frontLeft, backLeft, ref build);
-                    for (int row = -3; row <= 3; row += 3) lj(new Point3D(-6, 5, row), new Point3D(6, 5, row), ref build);
+                    foreach (Point3D corner in new[] { backLeft, backRight, frontRight, frontLeft }) StageFrame(new Point3D(corner.X, 0, corner.Z), corner, ref build);
+                    StageFrame(backLeft, backRight, ref build);
+                    StageFrame(backRight, frontRight, ref build);
+                    StageFrame(frontRight, frontLeft, ref build);
+                    StageFrame(frontLeft, backLeft, ref build);
+                    for (int row = -3; row <= 3; row += 3) StageFrame(new Point3D(-6, 5, row), new Point3D(6, 5, row), ref build);
                 }
                 build.structure.Freeze();
                 staticScene = build.structure;
@@ -294,7 +295,7 @@ public partial class MainWindow : Window {
                 // They fill a 2.6-wide truss greedily with .065 gaps, and a fixture that does not
                 // fit is skipped rather than ending the row.
                 foreach (Fixture fixture in fixtures.OrderBy(f => f.Profile.Contains("Atomic", StringComparison.OrdinalIgnoreCase) ? 0 : f.Roles.Contains("pan") ? 1 : 2).ThenBy(f => f.Address)) {
-                    double width = lk(fixture) + (row.Count > 0 ? .065 : 0);
+                    double width = FootprintWidth(fixture) + (row.Count > 0 ? .065 : 0);
                     if (used + width <= 2.6) {
                         row.Add(fixture);
                         used += width;
@@ -306,10 +307,10 @@ public partial class MainWindow : Window {
                 List<Fixture> others = row.Where(f => !f.Roles.Contains("pan")).ToList();
                 // Pan fixtures flank the others. The first half, rounded up, goes left, so three
                 // pans split as 2 left and 1 right.
-                ln(pans.Take((pans.Count + 1) / 2).Concat(others).Concat(pans.Skip((pans.Count + 1) / 2)).ToList(), 2.3325, 5, "Trave");
+                PlaceEvenly(pans.Take((pans.Count + 1) / 2).Concat(others).Concat(pans.Skip((pans.Count + 1) / 2)).ToList(), 2.3325, 5, "Trave");
                 // Overflow goes to floor rows of 8, stepping back .65 from Z 4.15. Because i / 8
                 // is integer division, i = 8 gives 3.5.
-                for (int i = 0; i < rest.Count; i += 8) ln(rest.Skip(i).Take(8).ToList(), 0, 4.15 - i / 8 * .65, "");
+                for (int i = 0; i < rest.Count; i += 8) PlaceEvenly(rest.Skip(i).Take(8).ToList(), 0, 4.15 - i / 8 * .65, "");
             } else {
                 roof.IsChecked = true;
                 Queue<Fixture> queue = new(fixtures);
@@ -319,21 +320,21 @@ public partial class MainWindow : Window {
                     List<Fixture> row = [];
                     double used = 0;
                     while (queue.Count > 0) {
-                        double width = lk(queue.Peek()) + (row.Count > 0 ? .065 : 0);
+                        double width = FootprintWidth(queue.Peek()) + (row.Count > 0 ? .065 : 0);
                         // The first fixture that does not fit ends the row. It stays queued for
                         // the next row.
                         if (used + width > 11.4) break;
                         row.Add(queue.Dequeue());
                         used += width;
                     }
-                    ln(row, 4.8325, rowZ, "Grid");
+                    PlaceEvenly(row, 4.8325, rowZ, "Grid");
                 }
                 int floorRow = 0;
                 while (queue.Count > 0) {
                     List<Fixture> group = [];
                     while (group.Count < 16 && queue.Count > 0) group.Add(queue.Dequeue());
                     // Leftovers go to floor rows of 16, from Z 2 toward the back in .65 steps.
-                    ln(group, 0, 2 - floorRow++ * .65, "");
+                    PlaceEvenly(group, 0, 2 - floorRow++ * .65, "");
                 }
             }
             aez.SaveStartupPatch();

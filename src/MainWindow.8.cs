@@ -14,6 +14,7 @@ public partial class MainWindow : Window
 {
     private sealed partial class PatchPage
     {
+        public MainWindow xv; public ListBox list; public ComboBox p; public TextBox name; public TextBox grp; public TextBox address; public TextBox roles; public TextBlock reference; public WrapPanel r;
         internal void RemoveSelected()
         {
             // Without a selected fixture this does nothing. The clear-range, clip removal and
@@ -137,20 +138,20 @@ public partial class MainWindow : Window
         internal bool IsSelected(Fixture f){return f.Id==xv.patchSelection;}
         internal void OnLoaded(object sender,RoutedEventArgs e){list.Focus();}
     }
-    private sealed class AutoPatchPage
+    private sealed class AutoPatchEditor
     {
         public MainWindow owner; public WrapPanel row; public ComboBox profile; public TextBox channels; public TextBox custom; public TextBox quantity; public TextBox start; public TextBox prefix; public CheckBox skip; public TextBox batchGroup; public TextBlock mapping; public ListBox preview; public TextBlock info; public Button apply;
         internal void AddField(string label,FrameworkElement control){var panel=new StackPanel();panel.Children.Add(owner.T(label,12));panel.Children.Add(control);row.Children.Add(panel);}
         internal (string Profile,string[] Roles,bool Custom) ResolveProfile()
         {
             // Resolution order: the selected profile if its length equals the channel count, then
-            // any profile whose key matches it through `le` with that length, and only then a
+            // any profile whose key matches it through `Family` with that length, and only then a
             // custom map.
             if(profile.SelectedItem is not string key) throw new Exception("Selecione um aparelho.");
             // The channel count must be an integer from 1 to 512.
             if(!int.TryParse(channels.Text,out int n)||n<1||n>512) throw new Exception("Canais por aparelho: informe um inteiro de 1 a 512.");
             if(Profiles.All[key].Length==n) return (key,Profiles.All[key],false);
-            var match=Profiles.All.FirstOrDefault(p=>le(p.Key)==le(key)&&p.Value.Length==n);
+            var match=Profiles.All.FirstOrDefault(p=>Family(p.Key)==Family(key)&&p.Value.Length==n);
             if(match.Key!=null) return (match.Key,match.Value,false);
             custom.Visibility=Visibility.Visible;
             // An empty custom box gives placeholder names. Example: n=3 gives raw001 raw002
@@ -159,7 +160,7 @@ public partial class MainWindow : Window
             if(map.Length!=n) throw new Exception($"O mapa personalizado precisa conter exatamente {n} funções.");
             // The custom profile name carries the channel count. Example: 12 channels gives "…
             // 12CH (personalizado)".
-            return ($"{le(key)} {n}CH (personalizado)",map,true);
+            return ($"{Family(key)} {n}CH (personalizado)",map,true);
         }
         internal List<Fixture> Plan()
         {
@@ -399,7 +400,7 @@ public partial class MainWindow : Window
                 Canvas.SetTop(block,25);
                 bar.Children.Add(block);
             }
-            var selection=new Rectangle{Width=Math.Max(1,(to-from)*width),Height=53,Stroke=Brushes.Cyan,StrokeThickness=1,Fill=new SolidColorBrush(Color.FromArgb(35,0,220,255)),IsHitTestVisible=false};
+            var selection=new Rectangle{Width=Math.Max(1,(to-from)*width),Height=53,Stroke=Brushes.Cyan,StrokeThickness=1,Fill=new SolidColorBrush(System.Windows.Media.Color.FromArgb(35,0,220,255)),IsHitTestVisible=false};
             Canvas.SetLeft(selection,from*width);
             Canvas.SetTop(selection,21);
             bar.Children.Add(selection);

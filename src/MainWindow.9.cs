@@ -14,11 +14,19 @@ namespace WelraRen;
 public partial class MainWindow:Window{
 #region Moving lights
 private sealed partial class dc{
+ public MainWindow aez=null!;public Viewport3D view=null!;public Canvas overlay=null!;public List<Fixture> fixtures=null!;public ListBox list=null!;public CheckBox showLabels=null!,gizmo=null!,floorGrid=null!,trave=null!,roof=null!,live=null!,snap=null!,suspended=null!;public Slider zoom=null!;public Dictionary<Model3D,Fixture> map=new();public List<NativeLamp> lamps=new();public Model3DGroup? staticScene;public TextBox x=null!,y=null!,z=null!,yaw=null!;public TextBlock info=null!;
+ public string stageCamera="Perspectiva";public double orbitYaw,orbitPitch;public Point3D cameraTarget;public HashSet<Key> held=new();public DispatcherTimer cameraTimer=null!;public System.Diagnostics.Stopwatch cameraClock=new();public bool orbiting,vertical,moved;public Point orbitOrigin,origin;public Vector3D? dragAxis;public Fixture? dragging;public Point3D original;public NativeLamp? dragLamp;public Transform3D? originalBody,originalLight;public StageViewState? saved;public StageViewState state=null!;public Panel toolbar=null!;public FrameworkElement sidebar=null!,console=null!;public Grid grid=null!;public TabControl tabs=null!;
+ /// <summary>
+ /// World point to view pixels for the orthographic camera: the inverse of View_DragMouseMove's
+ /// basis (right = look × up, up = right × look), view.ActualWidth / camera.Width pixels per unit,
+ /// the camera target at the view centre and screen Y downwards.
+ /// </summary>
+ internal Point afe(Point3D p,OrthographicCamera camera){var forward=camera.LookDirection;forward.Normalize();var right=Vector3D.CrossProduct(forward,camera.UpDirection);right.Normalize();var up=Vector3D.CrossProduct(right,forward);up.Normalize();double scale=view.ActualWidth/camera.Width;var d=p-camera.Position;return new Point(view.ActualWidth/2+Vector3D.DotProduct(d,right)*scale,view.ActualHeight/2-Vector3D.DotProduct(d,up)*scale);}
  internal void CameraTimer_Tick(object? sender,EventArgs e){
   // Elapsed time is capped at 0.1 s, so a stalled tick moves the camera at most one step of 0.1 s
   // instead of jumping.
   double seconds=Math.Min(.1,cameraClock.Elapsed.TotalSeconds);cameraClock.Restart();
-  if(!view.IsKeyboardFocusWithin||!view.IsLoaded){agl();return;}
+  if(!view.IsKeyboardFocusWithin||!view.IsLoaded){StopCameraMotion();return;}
   if(view.IsMouseCaptured)return;if(view.Camera is not OrthographicCamera camera)return;
   // Movement uses the look direction flattened onto the floor. Looking straight down leaves almost
   // nothing horizontal, so the flattened up direction serves as forward instead.
@@ -32,22 +40,22 @@ private sealed partial class dc{
   // 4 units per second, 8 with Shift. With the 0.1 s cap, one tick moves at most 0.8 units.
   double speed=4*(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)?2:1);var next=cameraTarget+movement*(speed*seconds);
   cameraTarget=new Point3D(Math.Clamp(next.X,-25,25),Math.Clamp(next.Y,-5,17),Math.Clamp(next.Z,-20,20));
-  afg();
+  UpdateCamera();
  }
  internal void View_KeyDown(object sender,KeyEventArgs e){
-  if(e.Key==Key.F){afh(true);e.Handled=true;return;}
-  if(e.Key==Key.Home){afh(false);e.Handled=true;return;}
+  if(e.Key==Key.F){FitCamera(true);e.Handled=true;return;}
+  if(e.Key==Key.Home){FitCamera(false);e.Handled=true;return;}
   // Ctrl and Alt combinations are left unhandled so they still reach other shortcuts.
-  if(!lp(e.Key)||Keyboard.Modifiers.HasFlag(ModifierKeys.Control)||Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))return;
+  if(!NavigationKey(e.Key)||Keyboard.Modifiers.HasFlag(ModifierKeys.Control)||Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))return;
   // The clock restarts before the timer starts, so the first tick does not count time spent idle.
   held.Add(e.Key);if(!cameraTimer.IsEnabled){cameraClock.Restart();cameraTimer.Start();}e.Handled=true;
  }
  /// <summary>
  /// Only keys this view recorded as held are handled; other key-ups pass through.
  /// </summary>
- internal void View_KeyUp(object sender,KeyEventArgs e){if(!held.Remove(e.Key))return;if(held.Count==0)agl();e.Handled=true;}
- internal void View_FocusLost(object sender,KeyboardFocusChangedEventArgs e)=>agl();
- internal void View_Unloaded(object sender,RoutedEventArgs e)=>agl();
+ internal void View_KeyUp(object sender,KeyEventArgs e){if(!held.Remove(e.Key))return;if(held.Count==0)StopCameraMotion();e.Handled=true;}
+ internal void View_FocusLost(object sender,KeyboardFocusChangedEventArgs e)=>StopCameraMotion();
+ internal void View_Unloaded(object sender,RoutedEventArgs e)=>StopCameraMotion();
  /// <summary>
  /// Ignored while the left button is down, so an orbit cannot begin in the middle of a drag.
  /// </summary>
@@ -58,8 +66,8 @@ private sealed partial class dc{
  /// The origin moves with each event, so the delta is per move rather than since the press.
  /// Orbiting forces the perspective preset, and pitch stays between 8 and 85.
  /// </summary>
- internal void View_OrbitMouseMove(object sender,MouseEventArgs e){if(!orbiting||e.RightButton!=MouseButtonState.Pressed)return;var point=e.GetPosition(view);var delta=point-orbitOrigin;orbitOrigin=point;stageCamera="Perspectiva";orbitYaw-=delta.X*.4;orbitPitch=Math.Clamp(orbitPitch+delta.Y*.4,8,85);afg();}
- internal void List_SelectionChanged(object sender,SelectionChangedEventArgs e)=>afq();
+ internal void View_OrbitMouseMove(object sender,MouseEventArgs e){if(!orbiting||e.RightButton!=MouseButtonState.Pressed)return;var point=e.GetPosition(view);var delta=point-orbitOrigin;orbitOrigin=point;stageCamera="Perspectiva";orbitYaw-=delta.X*.4;orbitPitch=Math.Clamp(orbitPitch+delta.Y*.4,8,85);UpdateCamera();}
+ internal void List_SelectionChanged(object sender,SelectionChangedEventArgs e)=>ShowSelection();
  internal void View_MouseLeftButtonDown(object sender,MouseButtonEventArgs e){
   if(orbiting)return;view.Focus();Fixture? hit=null;dragAxis=null;double nearest=double.PositiveInfinity;var mousePosition=e.GetPosition(view);
   if(gizmo.IsChecked==true&&list.SelectedItem is Fixture selectedFixture&&view.Camera is OrthographicCamera gizmoCamera){
@@ -106,8 +114,8 @@ private sealed partial class dc{
   next=new Point3D(Math.Clamp(Snap(next.X),-20,20),Math.Clamp(Snap(next.Y),0,12),Math.Clamp(Snap(next.Z),-15,15));
   next=StageAttach(next,dragging.StageMount);StageStore(dragging,next);x.Text=next.X.ToString("0.##");y.Text=next.Y.ToString("0.##");z.Text=next.Z.ToString("0.##");
   // The lamp visuals are offset from their press-time transforms, not from their current ones.
-  if(dragLamp!=null){di offset=default;offset.shift=next-original;dragLamp.Body.Transform=lq(originalBody,ref offset);dragLamp.Light.Transform=lq(originalLight,ref offset);}
-  aff();
+  if(dragLamp!=null){StageCamera offset=default;offset.shift=next-original;dragLamp.Body.Transform=RenderingOffset(originalBody,ref offset);dragLamp.Light.Transform=RenderingOffset(originalLight,ref offset);}
+  DrawOverlay();
  }
  /// <summary>
  /// Snaps to quarter units. For example, 1.13 becomes 1.25.
@@ -119,7 +127,7 @@ private sealed partial class dc{
   // calls Drop again, and that second call must return at the null check.
   dragging=null;dragLamp=null;originalBody=null;originalLight=null;
   // A click that never moved past the dead zone saves nothing.
-  if(moved){aez.SaveStartupPatch();afq();}
+  if(moved){aez.SaveStartupPatch();ShowSelection();}
   if(view.IsMouseCaptured)view.ReleaseMouseCapture();
  }
  internal void View_MouseLeftButtonUp(object sender,MouseButtonEventArgs e)=>Drop();
@@ -129,18 +137,17 @@ private sealed partial class dc{
  /// The refit is queued at Loaded priority, so it runs after the new column width has been laid
  /// out.
  /// </summary>
- internal void ToggleWorkspace(){sidebar.Visibility=Visibility.Visible;grid.ColumnDefinitions[1].Width=new GridLength(310);console.Visibility=console.Visibility==Visibility.Visible?Visibility.Collapsed:Visibility.Visible;view.Dispatcher.BeginInvoke(new Action(()=>afh(false)),DispatcherPriority.Loaded);}
- internal void OrganizeStage(){if(MessageBox.Show("Redistribuir todos os aparelhos e substituir as posições atuais?","Organizar palco",MessageBoxButton.YesNo)==MessageBoxResult.Yes)afy(roof.IsChecked==true?"Grid":"Trave");}
- internal void ResetView()=>afh(false);
- internal void FocusSelection()=>afh(true);
- internal void FrontView(){stageCamera="Frente";afh(false);}
- internal void PerspectiveView(){stageCamera="Perspectiva";afh(false);}
- internal void TopView(){stageCamera="Superior";afh(false);}
- internal void ToggleSidebar(){sidebar.Visibility=sidebar.Visibility==Visibility.Visible?Visibility.Collapsed:Visibility.Visible;grid.ColumnDefinitions[1].Width=sidebar.Visibility==Visibility.Visible?new GridLength(310):new GridLength(0);view.Dispatcher.BeginInvoke(new Action(()=>afh(false)),DispatcherPriority.Loaded);}
- internal void View_FocusClick(object sender,MouseButtonEventArgs e)=>afh(true);
+ internal void ToggleWorkspace(){sidebar.Visibility=Visibility.Visible;grid.ColumnDefinitions[1].Width=new GridLength(310);console.Visibility=console.Visibility==Visibility.Visible?Visibility.Collapsed:Visibility.Visible;view.Dispatcher.BeginInvoke(new Action(()=>FitCamera(false)),DispatcherPriority.Loaded);}
+ internal void OrganizeStage(){if(MessageBox.Show("Redistribuir todos os aparelhos e substituir as posições atuais?","Organizar palco",MessageBoxButton.YesNo)==MessageBoxResult.Yes)AutoArrange(roof.IsChecked==true?"Grid":"Trave");}
+ internal void FocusSelection()=>FitCamera(true);
+ internal void FrontView(){stageCamera="Frente";FitCamera(false);}
+ internal void PerspectiveView(){stageCamera="Perspectiva";FitCamera(false);}
+ internal void TopView(){stageCamera="Superior";FitCamera(false);}
+ internal void ToggleSidebar(){sidebar.Visibility=sidebar.Visibility==Visibility.Visible?Visibility.Collapsed:Visibility.Visible;grid.ColumnDefinitions[1].Width=sidebar.Visibility==Visibility.Visible?new GridLength(310):new GridLength(0);view.Dispatcher.BeginInvoke(new Action(()=>FitCamera(false)),DispatcherPriority.Loaded);}
+ internal void View_FocusClick(object sender,MouseButtonEventArgs e)=>FitCamera(true);
  internal void View_Loaded(object sender,RoutedEventArgs e)=>view.Dispatcher.BeginInvoke(new Action(RestoreCamera),DispatcherPriority.Loaded);
- internal void RestoreCamera(){if(!view.IsLoaded)return;if(saved==null){afh(false);return;}afg();}
- internal void View_SizeChanged(object sender,SizeChangedEventArgs e)=>aff();
+ internal void RestoreCamera(){if(!view.IsLoaded)return;if(saved==null){FitCamera(false);return;}UpdateCamera();}
+ internal void View_SizeChanged(object sender,SizeChangedEventArgs e)=>DrawOverlay();
  /// <summary>
  /// A saved view's selection takes precedence over aez.stageSelected.
  /// </summary>
@@ -156,11 +163,11 @@ private sealed class NudgeButton{
  /// <summary>
  /// Uses the same bounds as dragging, but without snapping.
  /// </summary>
- internal void Apply(){if(scene.list.SelectedItem is not Fixture f)return;var p=StagePosition(f,scene.fixtures.IndexOf(f));scene.afr(new Point3D(Math.Clamp(p.X+nudge.Item2,-20,20),Math.Clamp(p.Y+nudge.Item3,0,12),Math.Clamp(p.Z+nudge.Item4,-15,15)));}
+ internal void Apply(){if(scene.list.SelectedItem is not Fixture f)return;var p=StagePosition(f,scene.fixtures.IndexOf(f));scene.MoveSelected(new Point3D(Math.Clamp(p.X+nudge.Item2,-20,20),Math.Clamp(p.Y+nudge.Item3,0,12),Math.Clamp(p.Z+nudge.Item4,-15,15)));}
 }
 private sealed class CameraPresetButton{
  public string camera=string.Empty;public dc scene=null!;
- internal void Apply(){scene.stageCamera=camera;scene.afh(false);}
+ internal void Apply(){scene.stageCamera=camera;scene.FitCamera(false);}
 }
 private sealed class StageViewSaver{
  public Show owner=null!;public dc scene=null!;
@@ -220,8 +227,8 @@ private sealed partial class dk{
   if(deck==null)window.AdvanceInsert();
   status.Text=$"Gravado em {name} • {start:0.00}s → {start+fadeTime+holdTime:0.00}s";
  }
- internal void PreviousConsolePage(){state.ConsolePage=Math.Max(0,state.ConsolePage-1);aja();}
- internal void NextConsolePage(){state.ConsolePage++;aja();}
+ internal void PreviousConsolePage(){state.ConsolePage=Math.Max(0,state.ConsolePage-1);RefreshSliders();}
+ internal void NextConsolePage(){state.ConsolePage++;RefreshSliders();}
  /// <summary>
  /// refreshing is set while values are assigned from code. Each slider shows the first channel in
  /// its list.
@@ -232,6 +239,42 @@ private sealed partial class dk{
  /// </summary>
  internal void UpdatePad(){Canvas.SetLeft(dot,state.PadX*pad.ActualWidth-6);Canvas.SetTop(dot,(1-state.PadY)*pad.ActualHeight-6);padText.Text=$"PAN {state.PadX:P0} • TILT {state.PadY:P0}";}
  internal void Pad_SizeChanged(object sender,SizeChangedEventArgs e)=>UpdatePad();
+}
+/// <summary>
+/// PALCO 3D: builds the stage view dc into host (the native preview window) or into Page, restores
+/// show.StageView, and puts the desk (BuildStageProgrammer) under the view. In Page the grid takes
+/// the scroller's height over Page's 10 px margins.
+/// </summary>
+void StagePage(Panel? host){
+ var s=new dc{aez=this,fixtures=show.Fixtures,saved=show.StageView,grid=new Grid(),toolbar=new WrapPanel(),view=new Viewport3D{Focusable=true,ClipToBounds=true},overlay=new Canvas{IsHitTestVisible=false,ClipToBounds=true},list=new ListBox{ItemsSource=show.Fixtures},tabs=new TabControl(),x=Box("",70),y=Box("",70),z=Box("",70),yaw=Box("",70),info=T("",12),console=new StackPanel(),cameraTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(16)}};
+ var st=s.state=s.saved??new StageViewState();s.sidebar=s.tabs;
+ CheckBox Option(string text,bool on)=>new(){Content=text,IsChecked=on,Foreground=Brushes.White,Margin=new Thickness(3)};
+ s.showLabels=Option("Rótulos",st.Labels);s.gizmo=Option("Gizmo X/Y/Z",st.Gizmo);s.floorGrid=Option("Grade no chão",st.Floor);s.trave=Option("Trave",st.Trave);s.roof=Option("Grid no teto",st.Grid);s.live=Option("DMX ao vivo",st.Live);s.snap=Option("Snap 0,25",st.Snap);s.suspended=Option("Suspenso",false);
+ s.zoom=new Slider{Minimum=.5,Maximum=40,Value=st.Zoom};s.stageCamera=st.Camera;s.orbitYaw=st.Yaw;s.orbitPitch=st.Pitch;s.cameraTarget=new Point3D(st.X,st.Y,st.Z);
+ var g=s.grid;g.ColumnDefinitions.Add(new ColumnDefinition());g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(st.Wide?0:310)});foreach(var h in new[]{GridLength.Auto,new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto})g.RowDefinitions.Add(new RowDefinition{Height=h});
+ // Viewport3D is hit only where a model is, so the mouse handlers sit on a Border with a background.
+ var area=new Border{Background=new SolidColorBrush(ColorFrom("#0B1016")),Child=new Grid{Children={s.view,s.overlay}}};
+ void Put(UIElement e,int row,int col){Grid.SetRow(e,row);Grid.SetColumn(e,col);g.Children.Add(e);}
+ Put(s.toolbar,0,0);Put(area,1,0);Put(s.info,2,0);Put(s.console,3,0);Put(s.tabs,0,1);Grid.SetRowSpan(s.tabs,4);s.tabs.Visibility=st.Wide?Visibility.Collapsed:Visibility.Visible;
+ foreach((string n,Action a) in new (string,Action)[]{("Focar seleção (F)",s.FocusSelection),("Resetar vista",s.ResetView),("Perspectiva",s.PerspectiveView),("Frente",s.FrontView),("Superior",s.TopView)})s.Tool(n,a);
+ foreach(var c in new[]{"Direita","Esquerda","Trás"})s.Tool(c,new CameraPresetButton{camera=c,scene=s}.Apply);
+ s.Tool("Organizar palco",s.OrganizeStage);s.Tool("Painel",s.ToggleSidebar);s.Tool("Mesa",s.ToggleWorkspace);if(host==null)s.Tool("Preview 3D nativo • DMX",OpenNativePreview);
+ var pos=new StackPanel();foreach((string n,TextBox b) in new[]{("X",s.x),("Y",s.y),("Z",s.z),("Yaw",s.yaw)}){var r=new WrapPanel();var l=T(n,12);l.Width=40;r.Children.Add(l);r.Children.Add(b);pos.Children.Add(r);}
+ pos.Children.Add(s.suspended);pos.Children.Add(B("APLICAR POSIÇÃO",s.ApplyFields,"#0D6EFD"));var mount=new WrapPanel();pos.Children.Add(mount);
+ foreach((string n,Action a) in new (string,Action)[]{("Trave",s.MountTruss),("Grid",s.MountGrid),("Chão",s.MountFloor),("Soltar",s.ClearMount)})mount.Children.Add(B(n,a));
+ var nudges=new UniformGrid{Columns=2};pos.Children.Add(nudges);foreach(var n in new[]{("X −",-.25,0d,0d),("X +",.25,0d,0d),("Y −",0d,-.25,0d),("Y +",0d,.25,0d),("Z −",0d,0d,-.25),("Z +",0d,0d,.25)})nudges.Children.Add(B(n.Item1,new NudgeButton{nudge=n,scene=s}.Apply));
+ var stage=new StackPanel();foreach(var c in new[]{s.showLabels,s.gizmo,s.floorGrid,s.trave,s.roof,s.live,s.snap})stage.Children.Add(c);stage.Children.Add(T("Zoom",12));stage.Children.Add(s.zoom);
+ foreach((string n,Action a) in new (string,Action)[]{("Organizar na trave",s.ArrangeTruss),("Organizar no grid",s.ArrangeGrid),("Salvar todas as posições",s.SaveAllPositions)})stage.Children.Add(B(n,a));
+ foreach((string n,object c) in new (string,object)[]{("Aparelhos",s.list),("Posição",pos),("Palco",stage)})s.tabs.Items.Add(new TabItem{Header=n,Content=c});s.tabs.SelectedIndex=st.Tab;
+ s.view.KeyDown+=s.View_KeyDown;s.view.KeyUp+=s.View_KeyUp;s.view.LostKeyboardFocus+=s.View_FocusLost;s.view.Loaded+=s.View_Loaded;s.view.Loaded+=s.AttachLamps;s.view.Unloaded+=s.View_Unloaded;s.view.Unloaded+=s.DetachLamps;s.view.SizeChanged+=s.View_SizeChanged;s.cameraTimer.Tick+=s.CameraTimer_Tick;
+ area.MouseRightButtonDown+=s.View_MouseRightButtonDown;area.MouseRightButtonUp+=s.View_MouseRightButtonUp;area.MouseMove+=s.View_OrbitMouseMove;area.MouseMove+=s.View_DragMouseMove;area.MouseLeftButtonDown+=s.View_MouseLeftButtonDown;area.MouseLeftButtonUp+=s.View_MouseLeftButtonUp;area.LostMouseCapture+=s.View_OrbitLostMouseCapture;area.LostMouseCapture+=s.View_DragLostMouseCapture;area.MouseWheel+=s.ZoomWheel;
+ s.showLabels.Checked+=s.LabelsChecked;s.showLabels.Unchecked+=s.LabelsUnchecked;s.gizmo.Checked+=s.GizmoChecked;s.gizmo.Unchecked+=s.GizmoUnchecked;s.floorGrid.Checked+=s.FloorGridChecked;s.floorGrid.Unchecked+=s.FloorGridUnchecked;s.trave.Checked+=s.TrussChecked;s.trave.Unchecked+=s.TrussUnchecked;s.roof.Checked+=s.RoofChecked;s.roof.Unchecked+=s.RoofUnchecked;s.zoom.ValueChanged+=s.ZoomChanged;
+ // Double-clicking a fixture in the list frames it (FitCamera on the selection).
+ s.list.SelectedItem=s.fixtures.FirstOrDefault(s.IsSavedSelection);s.list.SelectionChanged+=s.List_SelectionChanged;s.list.MouseDoubleClick+=s.View_FocusClick;s.ShowSelection();
+ BuildStageProgrammer((Panel)s.console,s.list,st);
+ // The page's view is the one Navigate and SaveClick store; the preview window leaves captureStageView to it.
+ if(host==null){captureStageView=new StageViewSaver{owner=show,scene=s}.Save;g.SetBinding(HeightProperty,new Binding("ActualHeight"){Source=PageScroll});g.Margin=new Thickness(0,-10,0,-10);}
+ (host??Page).Children.Add(g);
 }
 #endregion
 }

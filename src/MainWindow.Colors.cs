@@ -10,12 +10,13 @@ namespace WelraRen;
 public partial class MainWindow
 {
     /// <summary>
-    /// Builds the colour panel into field. Colour, dimmer, wheel and fade values persist in fields
+    /// Builds the colour panel into field (the TIMELINE colour tab) and returns the maker of the
+    /// colour clip its drag tile drops. Colour, dimmer, wheel and fade values persist in fields
     /// between openings.
     /// </summary>
-    void OpenColors()
+    Func<Clip> OpenColors(Panel field)
     {
-        var list = new ListBox { SelectionMode = SelectionMode.Extended, Height = 150, ItemTemplate = FixtureTemplate(true), ToolTip = "Selecione um ou mais aparelhos." };
+        var list = new ListBox { SelectionMode = SelectionMode.Extended, Height = 150, ToolTip = "Selecione um ou mais aparelhos." };
         // Mirrors the list selection into colorTargets by fixture id, so the choice comes back
         // next time the panel opens.
         list.SelectionChanged += (_, e) =>
@@ -23,11 +24,11 @@ public partial class MainWindow
             foreach (Fixture f in e.RemovedItems) colorTargets.Remove(f.Id);
             foreach (Fixture f in e.AddedItems) colorTargets.Add(f.Id);
         };
-        fixtures.ForEach(f => list.Items.Add(f));
+        show.Fixtures.OrderBy(f => f.Address).ToList().ForEach(f => list.Items.Add(f));
         foreach (var f in list.Items.Cast<Fixture>().Where(f => colorTargets.Contains(f.Id)).ToList()) list.SelectedItems.Add(f);
-        var all = Btn("Selecionar todos", () => list.SelectAll());
+        var all = B("Selecionar todos", () => list.SelectAll());
         field.Children.Add(new StackPanel { Children = { new TextBlock { Text = "Aparelhos" }, list, all } });
-        var swatch = new Border { Width = 42, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, BorderBrush = dim, BorderThickness = new(1) };
+        var swatch = new Border { Width = 42, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, BorderBrush = Brushes.DimGray, BorderThickness = new(1) };
         // White is added onto each of R, G and B, capped at 255. R 200 with W 100 shows 255.
         void Sw() => swatch.Background = new SolidColorBrush(Media.Color.FromRgb((byte)Math.Min(255, colorR + colorW), (byte)Math.Min(255, colorG + colorW), (byte)Math.Min(255, colorB + colorW)));
         var panel = new StackPanel();
@@ -57,7 +58,7 @@ public partial class MainWindow
         foreach (var element in new UIElement[] { r2, wheelBox, r3 }) wheelPanel.Children.Add(element);
         var presetPanel = new WrapPanel();
         foreach (var c in presetColors)
-            presetPanel.Children.Add(Btn(c.Item1, () =>
+            presetPanel.Children.Add(B(c.Item1, () =>
             {
                 // Each assignment fires that slider's ValueChanged, which stores the value and
                 // redraws the swatch.
@@ -65,10 +66,10 @@ public partial class MainWindow
                 green.Value = c.Item3;
                 blue.Value = c.Item4;
                 white.Value = c.Item5;
-            }));
+            }, c.Item6));
         Sw();
-        var fade = Cue($"{colorFade:0.##}", false);
-        var apply = Btn("Inserir atributos", () =>
+        var fade = Box($"{colorFade:0.##}", 75);
+        var apply = B("Inserir atributos", () =>
         {
             if (playing) return;
             var pick = list.SelectedItems.Cast<Fixture>().ToList();
@@ -105,6 +106,7 @@ public partial class MainWindow
             timelineFilter = "Todos";
             AdvanceInsert();
             Navigate(page);
+            MessageBox.Show($"Cor inserida em {added} unidade(s)");
         });
 
         // Unlike the apply button, this always writes all four colour roles and ignores fixture
@@ -127,6 +129,8 @@ public partial class MainWindow
             };
         }
 
-        field.Children.Add(new StackPanel { Children = { swatch, panel, new WrapPanel { Children = { Label("Fade"), fade } }, new StackPanel { Children = { r0, dimBox, r1 } }, wheelPanel, presetPanel, apply } });
+        field.Children.Add(new StackPanel { Children = { swatch, panel, new WrapPanel { Children = { T("Fade", 12), fade } }, new StackPanel { Children = { r0, dimBox, r1 } }, wheelPanel, presetPanel, apply } });
+        return CreateColor;
     }
+    static readonly (string, int, int, int, int, string)[] presetColors = { ("Red", 255, 0, 0, 0, "#C52B3B"), ("Green", 0, 255, 0, 0, "#198754"), ("Blue", 0, 0, 255, 0, "#2447A8"), ("Gold", 255, 170, 0, 0, "#926514"), ("Roxo", 170, 0, 255, 0, "#7533A5"), ("Ciano", 0, 255, 255, 0, "#0D6EFD"), ("Branco", 255, 255, 255, 255, "#626E80"), ("Preto", 0, 0, 0, 0, "#303030") };
 }

@@ -31,8 +31,26 @@ public partial class MainWindow {
   var applyPatch=new CheckBox{Content="Aplicar ao aparelho selecionado ou adicionar ao Patch",Margin=new Thickness(4)};head.Children.Add(applyPatch);
   var template=Combo(["Sem modelo",.. Profiles.All.Keys]);Field("Mapa base",template);
   List<ComboBox> picks=[];List<Slider> sliders=[];Fixture? test=null;int start=0,n=0;bool enabled=false;Fixture? target=null;
+  var vocabulary=roles;
   var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(40)};timer.Tick+=tick;fixture.SelectionChanged+=(_,_)=>load();template.SelectionChanged+=(_,_)=>{if(template.SelectedIndex>0)roles=Profiles.All[(string)template.SelectedItem!];refresh();};
   actions.Children.Add(B("PREPARAR FADERS",prepare,"#0D6EFD"));actions.Children.Add(B("LIBERAR TESTE",arm,"#198754"));actions.Children.Add(B("ZERAR / BLOQUEAR",zero,"#B02A37"));actions.Children.Add(B("SALVAR PERSONALIDADE",save,"#0D6EFD"));
+  // The main Tick is stopped while the dialog is open, so this tick keeps the output fresh; the faders reach the tested range only while the test is enabled.
+  void tick(object? s,EventArgs e){if(enabled&&test!=null)for(int i=0;i<n&&i<sliders.Count;i++)show.Frame[start-1+i]=(byte)sliders[i].Value;usb.Publish(black?new byte[512]:show.Frame);}
+  void load(){target=fixture.SelectedItem as Fixture;if(target!=null){addr.Text=target.Address.ToString();count.Text=target.Roles.Length.ToString();name.Text=target.Profile;roles=target.Roles;}else addr.Text=Math.Min(512,show.Fixtures.Select(f=>f.Address+f.Roles.Length).DefaultIfEmpty(1).Max()).ToString();refresh();}
+  // One row per channel: the role picks offer the vocabulary plus the template's or fixture's roles, which preselect the channel.
+  void refresh()
+  {rows.Children.Clear();picks.Clear();sliders.Clear();if(!int.TryParse(count.Text,out int c))return;var items=vocabulary.Union(roles).ToList();
+   for(int i=0;i<Math.Clamp(c,0,512);i++){var pick=new ComboBox{ItemsSource=items,SelectedItem=roles!=vocabulary&&i<roles.Length?roles[i]:vocabulary[0],Width=170,Margin=new Thickness(4)};var value=T("0",13);var slider=new Slider{Minimum=0,Maximum=255,Width=380,Margin=new Thickness(4),TickFrequency=1,IsSnapToTickEnabled=true};slider.ValueChanged+=(_,e)=>value.Text=$"{e.NewValue:0}";picks.Add(pick);sliders.Add(slider);rows.Children.Add(new StackPanel{Orientation=Orientation.Horizontal,Children={T($"CH {i+1:000}",13),pick,slider,value}});}}
+  void prepare(){var t=new Fixture{Name=name.Text,Profile=name.Text,Address=(int)Limit(addr,1,512),Roles=Enumerable.Repeat(vocabulary[0],(int)Limit(count,1,512)).ToArray()};Validate([t]);zero();test=t;start=t.Address;n=t.Roles.Length;refresh();status.Text=$"Faders prontos em A{start:000}–A{start+n-1:000}. Clique em LIBERAR TESTE.";}
+  void arm(){if(test==null)throw new Exception("Clique em PREPARAR FADERS primeiro.");enabled=true;status.Text=$"Teste liberado: os faders enviam A{start:000}–A{start+n-1:000}.";}
+  void zero(){enabled=false;foreach(var s in sliders)s.Value=0;if(test!=null)Array.Clear(show.Frame,start-1,n);status.Text="Faders zerados e teste bloqueado.";}
+  void save()
+  {var key=name.Text.Trim();if(key.Length==0||picks.Count==0)throw new Exception("Informe o nome do modelo e os canais.");var map=picks.Select(c=>(string)c.SelectedItem).ToArray();Fixture? f=null;int a=0;
+   if(applyPatch.IsChecked==true){a=(int)Limit(addr,1,512);if(target==null)f=PlanAutoPatch(show.Fixtures,key,map,1,a,key,false)[0];else{Validate(show.Fixtures.Where(x=>x!=target).Append(new Fixture{Address=a,Roles=map}));f=target;}}
+   SaveDetectedProfile(key,map);
+   // Patch order: validated above, then clear the old and new ranges, change the patch and save it. The fixture gets its own copy of the roles.
+   if(f!=null){if(f==target)ClearPatchRange(f.Address,f.Roles.Length);ClearPatchRange(a,map.Length);f.Profile=key;f.Roles=map.ToArray();f.Address=a;if(target==null)show.Fixtures.Add(f);SaveStartupPatch();}
+   status.Text=$"Personalidade {key} salva"+(f==null?".":$" e aplicada a {f.Name} em A{a:000}.");}
   playing=auto=false;playback.Stop();motion="Parado";effect="Nenhum";this.timer.Stop();
   try{timer.Start();w.ShowDialog();}finally{timer.Stop();zero();if(test!=null)Array.Clear(show.Frame,start-1,n);usb.Publish(black?new byte[512]:show.Frame);this.timer.Start();Navigate(page);}
  }
@@ -44,12 +62,12 @@ public partial class MainWindow {
   var tools=Row();var count=T("",13);var grid=Row();var buttons=new Dictionary<Guid,Button>();int anchor=-1;
   void Mark()
   {
-   count.Text=$"{fixtures.Count(f=>liveSelection?.Contains(f.Id)==true)}/{fixtures.Count} canais visíveis selecionados";
-   foreach(var f in fixtures)if(buttons.TryGetValue(f.Id,out var b))b.Background=new SolidColorBrush(ColorFrom(liveSelection?.Contains(f.Id)==true?"#0D6EFD":"#2B2F35"));
+   count.Text=$"{fixtures.Count(f=>liveSelection?.Contains(f.Id)!=false)}/{fixtures.Count} canais visíveis selecionados";
+   foreach(var f in fixtures)if(buttons.TryGetValue(f.Id,out var b))b.Background=new SolidColorBrush(ColorFrom(liveSelection?.Contains(f.Id)!=false?"#0D6EFD":"#2B2F35"));
   }
   tools.Children.Add(B("TODOS",()=>{if(liveSelection==null)liveSelection=new();foreach(var f in fixtures)liveSelection.Add(f.Id);Mark();}));
   tools.Children.Add(B("NENHUM",()=>{liveSelection=[];Mark();}));
-  tools.Children.Add(B("INVERTER",()=>{if(liveSelection==null)liveSelection=new();foreach(var f in fixtures)if(!liveSelection.Add(f.Id))liveSelection.Remove(f.Id);Mark();}));
+  tools.Children.Add(B("INVERTER",()=>{if(liveSelection==null)liveSelection=fixtures.Select(f=>f.Id).ToHashSet();foreach(var f in fixtures)if(!liveSelection.Add(f.Id))liveSelection.Remove(f.Id);Mark();}));
   tools.Children.Add(count);
   for(var i=0;i<fixtures.Count;i++)
   {
@@ -63,7 +81,7 @@ public partial class MainWindow {
     if(Keyboard.Modifiers==ModifierKeys.Shift&&anchor>=0){var a=anchor;var range=a<j?fixtures.Skip(a).Take(j-a+1).ToList():fixtures.Skip(j).Take(a-j+1).ToList();liveSelection??=new();foreach(var x in range)liveSelection.Add(x.Id);}
     else if(liveSelection==null){liveSelection=new(){f.Id};anchor=j;}
     else if(!liveSelection.Add(f.Id))liveSelection.Remove(f.Id);
-    if(liveSelection!=null&&liveSelection.Count==0)liveSelection=null;Mark();
+    Mark();
    };
    buttons.Add(f.Id,b);grid.Children.Add(b);
   }
@@ -177,6 +195,25 @@ public partial class MainWindow {
   var start=timelineRecord?SequentialStart(cursor):ShowEnd();
   show.Cues.Add(new Cue{Name=$"Cue {show.Cues.Count+1:00}",Start=start,Frame=output.ToArray()});
   RecordLiveLayers(show.Clips,start,6);AdvanceInsert();
+ }
+ // A movement runs on the fixtures it was set on; "Parado" stops it and forgets them.
+ void SetLiveMotion(string name,IEnumerable<Fixture> fixtures){motion=name;liveMotionIds=name=="Parado"?null:fixtures.Select(f=>f.Id).ToArray();}
+ IEnumerable<Fixture> MotionTargets()=>show.Fixtures.Where(f=>liveMotionIds?.Contains(f.Id)==true);
+ // With sequential insert on, a new block starts where the show's last block ends and the cursor then moves past it; off, `at` stands.
+ double SequentialStart(double at)=>sequentialInsert?Math.Max(at,ShowEnd()):at;
+ void AdvanceInsert(){if(sequentialInsert){cursor=ShowEnd();rangeStart=rangeEnd=null;}}
+ // A cue holds one frame: the live movement and live effect that Tick renders over it are kept as clips, one per fixture.
+ void RecordLiveLayers(List<Clip> clips,double start,double duration)
+ {
+  int i=0;if(motion!="Parado")foreach(var f in MotionTargets())clips.Add(new Clip{Track="Moving",Name=motion,FixtureId=f.Id,ChaseOffset=i++,Start=start,Duration=duration,Cycle=cycle,Amplitude=amplitude,Phase=phase});
+  // Tick's live rates: Strobo 4 Hz on/off, Pulse sin(6t), Chase one step every quarter second.
+  int j=0;if(effect!="Nenhum")foreach(var f in Selected())clips.Add(new Clip{Track=Kind(f),Name=effect,FixtureId=f.Id,ChaseOffset=j++,Start=start,Duration=duration,Cycle=effect switch{"Strobo"=>.5,"Pulse"=>Math.PI/3,_=>1},Phase=0});
+ }
+ // Manual control from the desk or the remote: what is on stage is frozen into show.Frame and playback and the auto show stop; writing pan/tilt also stops the live movement.
+ void BeginStageManual(bool motionChannels)
+ {
+  if(playing||auto){var stage=(byte[])output.Clone();playing=false;playback.Stop();StopAuto();show.Frame=stage;}
+  if(motionChannels)SetLiveMotion("Parado",[]);
  }
  static Color ColorFrom(string s)=>(Color)ColorConverter.ConvertFromString(s);
  IEnumerable<string> GroupNames()=>new[]{"Todos","EVVALOR","EVVALOR ST-S603","EVVALOR Atomic","Moving","Atomic","PAR LED"}.Concat(show.Fixtures.Select(f=>f.Group)).Concat(show.Clips.Select(c=>c.Group)).Where(g=>!string.IsNullOrWhiteSpace(g)).Distinct(StringComparer.OrdinalIgnoreCase);

@@ -135,19 +135,16 @@ namespace WelraRen
         }
 
         double[] CurrentBands() => audioInput != null ? syncedBands : new double[5];
-        AudioBeatInput audioInput;
         double audioBeat, audioLastTick, audioRate;
         int audioSerial;
         TextBlock? audioStatus;
         ProgressBar? audioMeter;
         readonly ProgressBar?[] bandMeters = new ProgressBar?[5];
-        double audioBandAmount, audioOffsetMs;
+        double audioOffsetMs;
         double lastSyncedBeat;
         readonly Queue<(double Time, double Beat, double[] Bands, double[] Onsets)> audioHistory = new();
         double[]? syncedBands, syncedOnsets;
         int audioDevice;
-        readonly AutoBank[] autoBanks;
-        readonly Stopwatch autoClock = new();
         void AudioControls()
         {
             H("TIME CODE AUDIO / sincronização musical"); Page.Children.Add(T("", 14));
@@ -175,6 +172,32 @@ namespace WelraRen
             audioInput = null;
             try { input?.Dispose(); }
             finally { UpdateAudioStatus(); }
+        }
+        void RefreshAudioInputs(ComboBox devices)
+        {
+            devices.Items.Clear();
+            for (var i = 0; i < NAudio.Wave.WaveInEvent.DeviceCount; i++)
+                devices.Items.Add($"{i} | {NAudio.Wave.WaveInEvent.GetCapabilities(i).ProductName}");
+            devices.SelectedIndex = devices.Items.Count == 0 ? -1 : Math.Clamp(audioDevice, 0, devices.Items.Count - 1);
+        }
+        // Started as BeginAudioRec starts its input; the device error reaches the button's message.
+        void StartAudioTimecode(ComboBox devices)
+        {
+            if (devices.SelectedIndex < 0) throw new Exception("Selecione uma entrada.");
+            audioDevice = devices.SelectedIndex;
+            StopAudioTimecode();
+            var input = new AudioBeatInput();
+            try { input.Start(audioDevice); }
+            catch { input.Dispose(); throw; }
+            audioInput = input; audioRate = autoBpm; audioSerial = 0;
+            ResetAudioPhase(); UpdateAudioStatus();
+        }
+        // Zeroes every channel but pan/tilt and move speed: the lights go dark, the heads stay where they are.
+        void ClearLightOutput()
+        {
+            foreach (var f in show.Fixtures)
+                for (int i = 0; i < f.Roles.Length; i++)
+                    if (f.Roles[i] is not ("pan" or "panFine" or "tilt" or "tiltFine" or "moveSpeed")) show.Frame[f.Address - 1 + i] = 0;
         }
         void ResetAudioPhase()
         {
@@ -291,30 +314,6 @@ namespace WelraRen
                 autoState.Text = auto ? $"● LIZ LUZ ATIVA  |  {autoBpm:0} BPM  |  {autoPreset}  |  {autoPalette}  |  {autoClock.Elapsed:mm\\:ss}" : "○ MODO MANUAL • automático parado";
         }
 
-        bool autoMove, autoChangeMove, autoAlternate, autoWheel;
-        double autoBpm = 120, autoColorBeats = 2, autoMoveBeats = 2, autoFxBeats = 8, autoFade = 25, autoStrobeHz = 8;
-        double autoMaster = 100, autoAmplitude = 80, autoPhase = 0;
-        string? autoPalette;
-        string autoPreset = "Padrão da casa";
-        static readonly string[] AutoFxRotation = { "Stop nas batidas", "Strobo alternado", "Parcial" };
-        static readonly string[] ParFx = { "Liquid", "Paint", "Pure" };
-        string autoShape = "360 contínuo";
-        int[]? autoWheelValues;
-        static readonly string[] AutoPresetNames = { "Padrão da casa", "Festa rápida", "Baixo forte", "FX por batida", "Parcial com wheel", "Strobo alternado", "Warm/Cool suave", "Efeito por batida", "Rainbow bass", "White House move", "FX rotativo 8 batidas", "Preset completo IA" };
-        bool autoFastShapes, autoFullRange;
-        static readonly string[] AutoShapes = { "360 contínuo", "Infinite True Lemniscate", "Hoop", "Inverse Hoop", "8 Lemniscate horizontal", "Spiral horizontal", "Inverse Spiral horizontal", "Square Spiral horizontal", "Triangle horizontal", "Square horizontal" };
-        static readonly Dictionary<string, string[]> AutoPalettes = new()
-        {
-            ["RGB/Branco"] = new[] { "Vermelho", "Verde", "Azul", "Branco" },
-            ["Quente"] = new[] { "Vermelho", "Amarelo", "Laranja" },
-            ["Frio"] = new[] { "Azul", "Ciano", "Roxo" },
-            ["Completa"] = new[] { "Vermelho", "Amarelo", "Verde", "Ciano", "Azul", "Magenta", "Branco" },
-            ["RGBW"] = new[] { "Vermelho", "Verde", "Azul", "Branco" }
-        };
-        double autoTapLast;
-        readonly List<double> autoTaps = new();
-        TextBlock? autoState;
-        Slider? bpmControl;
 
         Dictionary<string, string[]> detectedProfiles = new();
 
@@ -322,7 +321,7 @@ namespace WelraRen
         Show show = new(); byte[] output = new byte[DmxUsb.UniverseSize];
         string group = "Todos", motion = "Parado", page = "ILUMINAÇÃO", effect = "Nenhum";
         bool usbSearchRunning;
-        readonly HashSet<Guid> liveSelection = new();
+        HashSet<Guid>? liveSelection = new();
         double zoom = 1, cursor;
         bool black, auto, playing, snap = true, loop;
         double timelineLength = 60, cycle = 4, amplitude = 100, phase;
@@ -331,12 +330,12 @@ namespace WelraRen
         Cue? selectedCue;
         Clip? selectedClip;
         StackPanel inspector = new();
-        Stopwatch clock = new(), playback = new();
+        Stopwatch clock = Stopwatch.StartNew(), playback = new();
         byte[] initial = new byte[DmxUsb.UniverseSize];
         DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
-        DmxUsb? usb; TextBlock? timeLabel; Canvas? timeline; Line? head; string? savedPref, prefPath;
+        DmxUsb usb = new(); TextBlock? timeLabel; Canvas? timeline; Line? head; string? savedPref, prefPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelraRen", "usb-preference.txt");
         double trackWidth = 1120;
-        static readonly string[] LightEffects = { "Spot Bounce", "Stage Sweep", "Arc Pendulum", "Searchlight", "Trace", "Figure 8", "Depth Spiral", "360 Twist", "Infinite Atmospheric" };
+        static readonly string[] LightEffects = { "Blackout", "White", "Pulse", "Chase", "Strobo", "Blinder", "Golden", "Rainbow" };
         static readonly string[] FastMotionEffects = { "Câmera 360°", "Rota Strobo", "Pisca Strobo", "Acelerador", "360 Twist", "Infinite Atmospheric" };
         static readonly string[] MotionEffects = { "Spot Bounce", "Figure 8", "Stage Sweep", "Arc Pendulum", "Searchlight", "Depth Spiral", "360 Twist", "Infinite Atmospheric", "Câmera 360°", "Rota Strobo", "Pisca Strobo", "Acelerador" };
         double timelineScrollX, timelineScrollY;
@@ -373,7 +372,7 @@ namespace WelraRen
         Guid[]? liveMotionIds;
         double? rangeStart, rangeEnd;
         bool colorTabActive;
-        readonly HashSet<Guid> colorTargets = new();
+        HashSet<Guid> colorTargets = new();
         int colorR = 255, colorG = 255, colorB = 255, colorW, colorDim, colorWheel;
         bool colorUseDim, colorUseWheel;
         double colorFade;

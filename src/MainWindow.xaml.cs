@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
 using Media = System.Windows.Media;
 
 namespace WelraRen;
@@ -9,7 +11,7 @@ public partial class MainWindow : Window
 {
     AudioBeatInput? audioInput;
     double audioBandAmount = 70;
-    readonly AutoBank[] autoBanks;
+    readonly AutoBank[] autoBanks = [new(), new(), new(), new()];
     readonly Stopwatch autoClock = new();
     double autoBpm = 100, autoColorBeats = 16, autoMoveBeats = 8, autoFxBeats = 16,
         autoFade = 100, autoStrobeHz = 1, autoMaster = 100, autoAmplitude = 60, autoPhase = 20;

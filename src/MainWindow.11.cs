@@ -17,12 +17,12 @@ public partial class MainWindow : Window
             var tp=new TimelinePage{owner=this,posBox=Box($"{cursor:0.00}",70),restoreX=timelineScrollX,restoreY=timelineScrollY,workspace=new Grid{Focusable=true,Height=Math.Max(480,PageScroll.ActualHeight-190)}};
             var bar=Row();timeLabel=T(TimeSpan.FromSeconds(cursor).ToString(@"mm\:ss\.f"),16);timelineUndoButton=B("↶ DESFAZER",UndoTimeline);timelineRedoButton=B("↷ REFAZER",RedoTimeline);
             foreach(var b in new UIElement[]{B("● GRAVAR CUE",tp.RecordCue,"#A92336"),B("⏮ INÍCIO",tp.Rewind),B("▶ PLAY",StartTimeline,"#198754"),B("■ STOP",tp.Stop),B("LOOP",tp.ToggleLoop,loop?"#0D6EFD":null),B("SNAP",tp.ToggleSnap,snap?"#0D6EFD":null),B("ZOOM +",tp.ZoomIn),B("ZOOM −",tp.ZoomOut),B("AJUSTAR AO SHOW",tp.FitToShow),tp.posBox,B("IR",tp.GoToPosition),timeLabel,timelineUndoButton,timelineRedoButton,B("SAMPLES",tp.OpenSamples),B("PAD XY",tp.OpenMovingPad),B("PRÉVIA DMX OFFLINE",tp.PreviewDmx)})bar.Children.Add(b);
-            RefreshTimelineHistoryButtons();tp.filter=Combo(["Todos","Moving","Strobo","PAR LED"]);tp.filter.SelectedItem=timelineFilter;tp.filter.SelectionChanged+=tp.FilterChanged;bar.Children.Add(tp.filter);
+            RefreshTimelineHistoryButtons();
             BuildMasterSpeed(Row());BuildDeckControls(Row());
             var lanes=new List<(string name,string kind,Guid? id,bool motion)>{("CUES","",null,false)};
             foreach(var k in new[]{"Moving","Strobo","PAR LED"}.Where(tp.MatchesFilter)){lanes.Add((k,k,null,false));foreach(var f in show.Fixtures.Where(f=>Kind(f)==k).OrderBy(f=>f.Address)){lanes.Add((f.Name,k,f.Id,k=="Moving"));if(k=="Moving"&&show.Clips.Any(c=>c.FixtureId==f.Id&&!c.ColorLayer&&!IsMotion(c)))lanes.Add((f.Name+" / FX",k,f.Id,false));if(show.Clips.Any(c=>c.FixtureId==f.Id&&c.ColorLayer))lanes.Add((f.Name+" / COR",k,f.Id,false));}}
             tp.lanes=lanes;double height=34+lanes.Count*56;
-            timeline=new Canvas{Width=trackWidth,Height=height,Background=new SolidColorBrush(ColorFrom("#1B1E21")),ClipToBounds=true};var names=new Canvas{Width=150,Height=height};
+            timeline=new Canvas{Width=trackWidth,Height=height,Background=new SolidColorBrush(ColorFrom("#1B1E21")),ClipToBounds=true};var names=new Canvas{Width=150,Height=height+20};
             for(int i=0;i<lanes.Count;i++){var label=T(lanes[i].name,12);label.Width=140;Canvas.SetLeft(label,4);Canvas.SetTop(label,44+i*56);names.Children.Add(label);}
             PrepareMultiSelection();
             foreach(var q in show.Cues)Block(q,q.Name,0,q.Start,q.Fade+q.Hold,(s,d)=>{q.Start=s;q.Hold=Math.Max(0,d-q.Fade);},multiBlocks.Contains(q),"#495057");
@@ -33,12 +33,12 @@ public partial class MainWindow : Window
             tp.labelScroll=new ScrollViewer{Content=names,VerticalScrollBarVisibility=ScrollBarVisibility.Hidden};
             tp.scroll.ScrollChanged+=tp.ScrollChanged;tp.scroll.PreviewMouseWheel+=tp.ZoomWheel;tp.scroll.Loaded+=tp.RestoreScroll;
             // Insert tab: the stored kind, group and targets come back on every rebuild.
-            tp.kind=Combo(["Moving","Strobo","PAR LED"]);tp.kind.SelectedItem=lastInsertKind??"Moving";tp.fx=Combo([]);tp.targetGroup=Combo(GroupNames());tp.targetGroup.SelectedItem=timelineTargetGroup;tp.insertGroup=Combo(GroupNames());
+            tp.kind=Combo(["Moving","Strobo","PAR LED"]);tp.kind.SelectedItem=lastInsertKind??"Moving";tp.fx=Combo([]);tp.targetGroup=Combo(GroupNames());tp.targetGroup.SelectedItem=timelineTargetGroup;tp.insertGroup=Combo(GroupNames());tp.filter=Combo(["Todos","Moving","Strobo","PAR LED"]);tp.filter.SelectedItem=timelineFilter;
             tp.targets=new ListBox{SelectionMode=SelectionMode.Extended,Height=150};tp.RefreshTargets();
-            tp.kind.SelectionChanged+=tp.KindChanged;tp.fx.SelectionChanged+=tp.EffectChanged;tp.targetGroup.SelectionChanged+=tp.TargetGroupChanged;tp.targets.SelectionChanged+=tp.TargetsSelectionChanged;
+            tp.kind.SelectionChanged+=tp.KindChanged;tp.fx.SelectionChanged+=tp.EffectChanged;tp.targetGroup.SelectionChanged+=tp.TargetGroupChanged;tp.targets.SelectionChanged+=tp.TargetsSelectionChanged;tp.filter.SelectionChanged+=tp.FilterChanged;
             var sequential=new CheckBox{Content="Inserção sequencial (após o último bloco)",IsChecked=sequentialInsert,Margin=new Thickness(4)};sequential.Checked+=tp.EnableSequentialInsert;sequential.Unchecked+=tp.DisableSequentialInsert;
             tp.insertButton=B("INSERIR POR APARELHO",tp.InsertPerFixture,"#0D6EFD");var insert=new StackPanel{Margin=new Thickness(3)};
-            foreach(var e in new UIElement[]{T("Tipo e efeito",12),tp.kind,tp.fx,T("Grupo dos aparelhos",12),tp.targetGroup,tp.targets,new WrapPanel{Children={B("TODOS",tp.SelectAllTargets),B("NENHUM",tp.UnselectAllTargets),tp.insertButton}},T("Bloco de grupo",12),tp.insertGroup,B("INSERIR BLOCO DE GRUPO",tp.InsertGroupClip),sequential,DragTile("ARRASTAR BLOCO PARA A PISTA",tp.NewGroupClip)})insert.Children.Add(e);
+            foreach(var e in new UIElement[]{T("Tipo e efeito",12),tp.kind,tp.fx,T("Grupo dos aparelhos",12),tp.targetGroup,tp.targets,new WrapPanel{Children={B("TODOS",tp.SelectAllTargets),B("NENHUM",tp.UnselectAllTargets),tp.insertButton}},T("Bloco de grupo",12),tp.insertGroup,B("INSERIR BLOCO DE GRUPO",tp.InsertGroupClip),sequential,DragTile("ARRASTAR BLOCO PARA A PISTA",tp.NewGroupClip),T("Pistas visíveis",12),tp.filter})insert.Children.Add(e);
             tp.tabs=new TabControl();foreach(var (h,c) in new (string,UIElement)[]{("INSERIR",insert),("CORES",BuildColorTab()),("CENAS",BuildSceneTab())})tp.tabs.Items.Add(new TabItem{Header=h,Content=new ScrollViewer{Content=c}});
             tp.tabs.SelectedIndex=colorTabActive?1:sceneTabActive?2:0;tp.tabs.SelectionChanged+=tp.TabsChanged;
             // Tracks on top (labels, canvas); the side tabs and the inspector share the bottom row.

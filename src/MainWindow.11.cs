@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             /// Blocked during playback and audio recording. The last cue is taken to be the one
             /// Record just added, and it becomes the only selection.
             /// </summary>
-            internal void RecordCue(){if(owner.playing||owner.audioRec)return;owner.Record(true);owner.selectedCue=owner.show.Cues.Last();owner.selectedClip=null;owner.Navigate(owner.page);}
+            internal void RecordCue(){if(owner.playing||owner.audioRec)return;owner.Record(true);owner.selectedCue=owner.show.Cues.LastOrDefault();owner.selectedClip=null;owner.Navigate(owner.page);}
             internal void Rewind(){if(owner.playing)return;owner.cursor=0;owner.Navigate(owner.page);}
             internal void Stop(){owner.playing=false;owner.playback.Stop();}
             internal void ToggleLoop(){owner.loop=!owner.loop;owner.Navigate(owner.page);}

@@ -99,8 +99,8 @@ namespace WelraRen {
         static int remoteInt(JsonElement req,string name)=>Math.Clamp(req.GetProperty(name).GetInt32(),0,255);
         // What the fixture's channels send now (zeros during blackout, like the status reply's dmx).
         int[] Levels(Fixture f)=>output.Skip(f.Address-1).Take(f.Roles.Length).Select(b=>black?0:(int)b).ToArray();
-        // The remote's group of a fixture is its patch group; Fx is the kind the page draws.
-        static string Node(Fixture f)=>f.Group;
+        // The remote's group of a fixture is its patch group, "Todos" when it has none (GroupNames skips blank groups); Fx is the kind the page draws.
+        static string Node(Fixture f)=>string.IsNullOrWhiteSpace(f.Group)?"Todos":f.Group;
         string Fx(Fixture f)=>Kind(f);
 
         static double EaseSample(double t){t=Math.Clamp(t,0,1);return t*t*(3-2*t);}

@@ -135,7 +135,7 @@ public partial class MainWindow
         tile.MouseLeftButtonDown+=(_,e)=>{if(playing)return;origin=e.GetPosition(tile);down=tile.CaptureMouse();e.Handled=true;};
         tile.MouseLeftButtonUp+=(_,_)=>{down=false;tile.ReleaseMouseCapture();};
         tile.LostMouseCapture+=(_,_)=>down=false;
-        tile.MouseMove+=(_,e)=>{if(!down||e.LeftButton!=MouseButtonState.Pressed)return;var point=e.GetPosition(tile);if(Math.Abs(point.X-origin.X)<SystemParameters.MinimumHorizontalDragDistance&&Math.Abs(point.Y-origin.Y)<SystemParameters.MinimumVerticalDragDistance)return;down=false;tile.ReleaseMouseCapture();DragDrop.DoDragDrop(tile,new DataObject(TrackDragFormat,make()),DragDropEffects.Copy);};
+        tile.MouseMove+=(_,e)=>{if(!down||e.LeftButton!=MouseButtonState.Pressed)return;var point=e.GetPosition(tile);if(Math.Abs(point.X-origin.X)<SystemParameters.MinimumHorizontalDragDistance&&Math.Abs(point.Y-origin.Y)<SystemParameters.MinimumVerticalDragDistance)return;down=false;tile.ReleaseMouseCapture();try{DragDrop.DoDragDrop(tile,new DataObject(TrackDragFormat,make()),DragDropEffects.Copy);}catch(Exception ex){MessageBox.Show(ex.Message,"ObsaRa");}};
         return tile;
     }
 

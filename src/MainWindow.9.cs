@@ -248,7 +248,7 @@ private sealed partial class dk{
 void StagePage(Panel? host){
  var s=new dc{aez=this,fixtures=show.Fixtures,saved=show.StageView,grid=new Grid(),toolbar=new WrapPanel(),view=new Viewport3D{Focusable=true,ClipToBounds=true},overlay=new Canvas{IsHitTestVisible=false,ClipToBounds=true},list=new ListBox{ItemsSource=show.Fixtures},tabs=new TabControl(),x=Box("",70),y=Box("",70),z=Box("",70),yaw=Box("",70),info=T("",12),console=new StackPanel(),cameraTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(16)}};
  var st=s.state=s.saved??new StageViewState();s.sidebar=s.tabs;
- CheckBox Option(string text,bool on)=>new(){Content=text,IsChecked=on,Foreground=Brushes.White,Margin=new Thickness(3)};
+ CheckBox Option(string text,bool on)=>new(){Content=text,IsChecked=on,Margin=new Thickness(3)};
  s.showLabels=Option("Rótulos",st.Labels);s.gizmo=Option("Gizmo X/Y/Z",st.Gizmo);s.floorGrid=Option("Grade no chão",st.Floor);s.trave=Option("Trave",st.Trave);s.roof=Option("Grid no teto",st.Grid);s.live=Option("DMX ao vivo",st.Live);s.snap=Option("Snap 0,25",st.Snap);s.suspended=Option("Suspenso",false);
  s.zoom=new Slider{Minimum=.5,Maximum=40,Value=st.Zoom};s.stageCamera=st.Camera;s.orbitYaw=st.Yaw;s.orbitPitch=st.Pitch;s.cameraTarget=new Point3D(st.X,st.Y,st.Z);
  var g=s.grid;g.ColumnDefinitions.Add(new ColumnDefinition());g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(st.Wide?0:310)});foreach(var h in new[]{GridLength.Auto,new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto})g.RowDefinitions.Add(new RowDefinition{Height=h});

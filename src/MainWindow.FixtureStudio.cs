@@ -51,7 +51,7 @@ public partial class MainWindow {
    // Patch order: validated above, then clear the old and new ranges, change the patch and save it. The fixture gets its own copy of the roles.
    if(f!=null){if(f==target)ClearPatchRange(f.Address,f.Roles.Length);ClearPatchRange(a,map.Length);f.Profile=key;f.Roles=map.ToArray();f.Address=a;if(target==null)show.Fixtures.Add(f);SaveStartupPatch();}
    status.Text=$"Personalidade {key} salva"+(f==null?".":$" e aplicada a {f.Name} em A{a:000}.");}
-  playing=auto=false;playback.Stop();motion="Parado";effect="Nenhum";this.timer.Stop();
+  load();playing=auto=false;playback.Stop();motion="Parado";effect="Nenhum";this.timer.Stop();
   try{timer.Start();w.ShowDialog();}finally{timer.Stop();zero();if(test!=null)Array.Clear(show.Frame,start-1,n);usb.Publish(black?new byte[512]:show.Frame);this.timer.Start();Navigate(page);}
  }
  void BuildLiveSelection()
@@ -79,7 +79,7 @@ public partial class MainWindow {
    b.Click+=(_,_)=>
    {
     if(Keyboard.Modifiers==ModifierKeys.Shift&&anchor>=0){var a=anchor;var range=a<j?fixtures.Skip(a).Take(j-a+1).ToList():fixtures.Skip(j).Take(a-j+1).ToList();liveSelection??=new();foreach(var x in range)liveSelection.Add(x.Id);}
-    else if(liveSelection==null){liveSelection=new(){f.Id};anchor=j;}
+    else if(liveSelection==null||liveSelection.Count==0){liveSelection=new(){f.Id};anchor=j;}
     else if(!liveSelection.Add(f.Id))liveSelection.Remove(f.Id);
     Mark();
    };

@@ -372,7 +372,7 @@ namespace WelraRen
         Guid[]? liveMotionIds;
         double? rangeStart, rangeEnd;
         bool colorTabActive;
-        HashSet<Guid> colorTargets = new();
+        readonly HashSet<Guid> colorTargets = new();
         int colorR = 255, colorG = 255, colorB = 255, colorW, colorDim, colorWheel;
         bool colorUseDim, colorUseWheel;
         double colorFade;

@@ -154,9 +154,7 @@ public sealed class DmxUsb:IDisposable
         // the head of the combined report.
         try{var r=ScanD2xx();if(r.Length>0)return r;d2xxReport=scanReport;}catch(Exception e){d2xxReport=Explain(e);}
         devices.Clear();
-        string[] coms;
-        // A registry failure is kept in the report before it reaches the caller's status line.
-        try{coms=OpenDmxCom.Scan();}catch(Exception e){scanReport=d2xxReport+"\nVCP FT232R (0403:6001): "+Explain(e);throw;}
+        var coms=OpenDmxCom.Scan();
         foreach(var p in coms)devices["FT232R USB UART | Open DMX | "+p]=("VCP:"+p,0,-1);
         scanReport=d2xxReport+"\nVCP FT232R (0403:6001): "+(coms.Length==0?"nenhum":string.Join(", ",coms));
         return devices.Keys.ToArray();

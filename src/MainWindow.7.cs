@@ -160,8 +160,7 @@ public partial class MainWindow
         void Sync(){bool serial=mode.SelectedIndex<2;targetLabel.Text=serial?"Porta COM":mode.SelectedIndex==2?"IP ArtDMX":"Multicast sACN";universeLabel.Text=mode.SelectedIndex==3?"Universo sACN":"Net/SubNet/Universe Art-Net";}
         mode.SelectionChanged+=s.ModeChanged;s.UpdateMode();
         mode.SelectionChanged+=(_,_)=>Sync();Sync();r=Row();
-        // The COM list reads the registry; a failure shows in the hint instead of stopping the page.
-        try{s.RefreshPorts();}catch(Exception e){hint.Text=e.Message;}
+        s.RefreshPorts();
         r.Children.Add(B("CONECTAR PROTOCOLO",s.Connect,"#0D6EFD"));
         r.Children.Add(B("DESCONECTAR",s.Disconnect));
         r.Children.Add(B("ARMAR",s.Arm,"#198754"));

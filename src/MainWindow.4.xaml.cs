@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                     case "Pulse": Intensity(frame, f, (int)(dimmer * (.5 + .5 * Math.Sin(phase)))); break;
                     // Each quarter cycle moves the lit fixture by one. With Cycle 4 and local 1,
                     // step 1 lights the fixture whose index is 3.
-                    case "Chase": Intensity(frame, f, ((int)(local / c.Cycle * 4) + index) % 4 == 0 ? dimmer : 0); break;
+                    case "Chase": Intensity(frame, f, ((int)(local / c.Cycle * 4) + index - 1) % 4 == 0 ? dimmer : 0); break;
                     case "Strobo": Intensity(frame, f, Math.Sin(phase) >= 0 ? 255 : 0); break;
                     case "Blinder": Color(frame, f, 255, 255, 255, 255); Set(frame, f, "dimmer", 255); break;
                     case "Golden": Color(frame, f, 255, 170, 0, 0); Set(frame, f, "dimmer", 200); break;

@@ -105,7 +105,7 @@ namespace WelraRen
             if(list.SelectedItem is SceneMarker cur) nm.Text=cur.Name;
             list.SelectionChanged += (_,_) => {
                 if(list.SelectedItem is SceneMarker sm){ nm.Text=sm.Name;
-                    sm.Start=Math.Clamp(cursor,0,ShowEnd()); // marco NA linha do tempo
+                    cursor=Math.Clamp(sm.Start,0,ShowEnd()); // cursor no marco da linha do tempo
                     chosenScene=sm; rangeStart=sm.Start; rangeEnd=sm.End;
                     Refresh(); }
             };
@@ -121,7 +121,7 @@ namespace WelraRen
             p.Children.Add(B("▶ GO / EXECUTAR",()=>{
                 if(list.SelectedItem is not SceneMarker m){Status("Selecione uma cena. Use IR PARA CENA para conferir antes de executar.");return;}
                 Goto(Math.Clamp(m.Start,0,86400));
-                activeScene=show.Markers.FirstOrDefault(x=>x.Start<=m.End&&m.Start<=x.End)??m;
+                activeScene=m;
                 rangeStart=activeScene.Start;rangeEnd=activeScene.End;
                 Tick();                                  // dispara imediatamente
                 playback.Restart();playing=true;         // toca do começo até EXIT

@@ -385,7 +385,7 @@ public partial class MainWindow : Window
                 // The five ticks mark quarters of the clip. Example: for a 10 s clip the labels
                 // are 0s, 2.5s, 5s, 7.5s and 10s. Each label is kept at least 30 units from the
                 // right edge.
-                var text=new TextBlock{Text=$"{c.Duration*i/4:0.#}s",FontSize=MaxTimelineSpeed,IsHitTestVisible=false};
+                var text=new TextBlock{Text=$"{c.Duration*i/4:0.#}s",FontSize=10,IsHitTestVisible=false};
                 Canvas.SetLeft(text,Math.Min(left,Math.Max(0,width-30)));
                 bar.Children.Add(text);
             }

@@ -55,6 +55,7 @@ public partial class MainWindow
         var r3 = new RadioButton { IsChecked = !colorUseWheel, GroupName = "cwheel", Content = "Sem roda de cor" };
         r3.Checked += (_, _) => colorUseWheel = false;
         var wheelBox = Slider("Roda de cor", colorWheel, v => colorWheel = v);
+        panel.Children.Remove(wheelBox); panel.Children.Remove(dimBox);
         foreach (var element in new UIElement[] { r2, wheelBox, r3 }) wheelPanel.Children.Add(element);
         var presetPanel = new WrapPanel();
         foreach (var c in presetColors)

@@ -55,7 +55,7 @@ namespace WelraRen
             double progress = beat / period;
             int head = PositiveMod((int)Math.Floor(progress * 8 + fixtureIndex), 8);
             string pattern = atomicPattern == "Alternar padrões"
-                ? AtomicPatterns[1 + PositiveMod((int)Math.Floor(progress / 4), AtomicPatterns.Length - 1)]
+                ? AtomicPatterns[PositiveMod((int)Math.Floor(progress / 4), AtomicPatterns.Length - 1)]
                 : atomicPattern;
             Set(frame, f, "strobeRGB", atomicRgbHardwareStrobe ? (int)atomicRgbStrobe : 0);
             Set(frame, f, "modeRGB", atomicRgbHardwareStrobe ? (int)atomicRgbMode : 0);

@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     TextBlock autoState = null!;
     Slider bpmControl = null!;
     static readonly string[] AutoFxRotation = ["Pulse", "Chase", "Onda dimmer", "Chase reverso"];
-    static readonly string[] ParFx = ["Fixo", "Strobo", "Flash", "Pulse", "Chase", "Onda dimmer", "Alternado", "Respiração"];
+    static readonly string[] ParFx = ["Fixo", "Strobo", "Flash", "Pulse", "Chase", "Chase reverso", "Onda dimmer", "Alternado", "Respiração"];
     string autoPreset = "";
     static readonly string[] AutoPresetNames = ["Valsa", "Casamento", "15 anos", "Recepção", "Banda / forró", "Pop rock", "Eletrônica", "Funk / pista", "Azul & ciano", "Romântico", "Gospel"];
     bool autoFastShapes, autoFullRange;

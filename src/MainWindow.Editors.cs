@@ -14,50 +14,50 @@ public partial class MainWindow : Window
 {
     private sealed partial class PatchPage
     {
-        public MainWindow xv; public ListBox list; public ComboBox p; public TextBox name; public TextBox grp; public TextBox address; public TextBox roles; public TextBlock reference; public WrapPanel r;
+        public MainWindow owner; public ListBox list; public ComboBox p; public TextBox name; public TextBox grp; public TextBox address; public TextBox roles; public TextBlock reference; public WrapPanel r;
         internal void RemoveSelected()
         {
             // Without a selected fixture this does nothing. The clear-range, clip removal and
             // fixture removal all run only after the user confirms.
             if(list.SelectedItem is not Fixture f) return;
             if(MessageBox.Show("Remover aparelho, seus blocos individuais e limpar canais nos CUEs?","Patch",MessageBoxButton.YesNo)!=MessageBoxResult.Yes) return;
-            xv.ClearPatchRange(f.Address,f.Roles.Length);
+            owner.ClearPatchRange(f.Address,f.Roles.Length);
             // Clips on the main timeline and on every other timeline that point at this fixture's
             // id are dropped, so no clip is left referring to a removed fixture.
-            xv.show.Clips.RemoveAll(c=>c.FixtureId==f.Id);
-            foreach(TimelineDeckPage i in xv.show.OtherTimelines) i.Clips.RemoveAll(c=>c.FixtureId==f.Id);
-            xv.show.Fixtures.Remove(f);
-            xv.patchSelection=null;
-            xv.SaveStartupPatch();
+            owner.show.Clips.RemoveAll(c=>c.FixtureId==f.Id);
+            foreach(TimelineDeckPage i in owner.show.OtherTimelines) i.Clips.RemoveAll(c=>c.FixtureId==f.Id);
+            owner.show.Fixtures.Remove(f);
+            owner.patchSelection=null;
+            owner.SaveStartupPatch();
             // Navigating to the current page again rebuilds it, so the list shows the new fixture
             // set.
-            xv.Navigate(xv.page);
+            owner.Navigate(owner.page);
         }
-        internal void CopySelected(){if(list.SelectedItem is Fixture f)xv.patchClipboard=xv.CloneFixture(f);}
+        internal void CopySelected(){if(list.SelectedItem is Fixture f)owner.patchClipboard=owner.CloneFixture(f);}
         internal void PasteFixture()
         {
             // The clipboard fixture is cloned again on each paste, so it stays unchanged and can
             // be pasted many times.
-            var source=xv.patchClipboard;
+            var source=owner.patchClipboard;
             if(source==null) return;
-            var copy=xv.CloneFixture(source);
+            var copy=owner.CloneFixture(source);
             // Planning a single fixture from start address 1 with skipping enabled gives it the
             // first place that fits; `Single` throws if the plan does not return exactly one
             // entry.
-            var planned=MainWindow.PlanAutoPatch(xv.show.Fixtures,copy.Profile,copy.Roles,1,1,copy.Name+" cópia",true).Single();
+            var planned=MainWindow.PlanAutoPatch(owner.show.Fixtures,copy.Profile,copy.Roles,1,1,copy.Name+" cópia",true).Single();
             copy.Address=planned.Address;
             copy.Name=planned.Name;
             // Validation runs on a trial sequence with the copy appended. If it throws, the show
             // has not been changed yet.
-            MainWindow.Validate(xv.show.Fixtures.Append(copy));
-            xv.ClearPatchRange(copy.Address,copy.Roles.Length);
-            xv.show.Fixtures.Add(copy);
-            xv.patchSelection=copy.Id;
-            xv.SaveStartupPatch();
-            xv.Navigate(xv.page);
+            MainWindow.Validate(owner.show.Fixtures.Append(copy));
+            owner.ClearPatchRange(copy.Address,copy.Roles.Length);
+            owner.show.Fixtures.Add(copy);
+            owner.patchSelection=copy.Id;
+            owner.SaveStartupPatch();
+            owner.Navigate(owner.page);
         }
         internal void DuplicateSelected(){CopySelected();PasteFixture();}
-        internal void AddField(string label,FrameworkElement control){var panel=new StackPanel();panel.Children.Add(xv.T(label,12));panel.Children.Add(control);r.Children.Add(panel);}
+        internal void AddField(string label,FrameworkElement control){var panel=new StackPanel();panel.Children.Add(owner.T(label,12));panel.Children.Add(control);r.Children.Add(panel);}
         internal void AddFixture()
         {
             string profile=(string)p.SelectedItem;
@@ -66,19 +66,19 @@ public partial class MainWindow : Window
             var f=new Fixture{Name=name.Text,Group=grp.Text.Trim(),Profile=profile,Address=int.Parse(address.Text),Roles=Profiles.All[profile].ToArray()};
             // Validation comes before clearing and adding. A rejected fixture leaves the patch and
             // the cues untouched.
-            MainWindow.Validate(xv.show.Fixtures.Append(f));
-            xv.ClearPatchRange(f.Address,f.Roles.Length);
-            xv.show.Fixtures.Add(f);
-            xv.patchSelection=f.Id;
-            xv.SaveStartupPatch();
-            xv.Navigate(xv.page);
+            MainWindow.Validate(owner.show.Fixtures.Append(f));
+            owner.ClearPatchRange(f.Address,f.Roles.Length);
+            owner.show.Fixtures.Add(f);
+            owner.patchSelection=f.Id;
+            owner.SaveStartupPatch();
+            owner.Navigate(owner.page);
         }
         internal void ShowReference(){reference.Text=p.SelectedItem is string key?FixtureLibrary.Reference(key):"";}
         internal void OnProfileChanged(object sender,SelectionChangedEventArgs e){ShowReference();}
         internal void OnListSelectionChanged(object sender,SelectionChangedEventArgs e)
         {
             if(list.SelectedItem is not Fixture f) return;
-            xv.patchSelection=f.Id;
+            owner.patchSelection=f.Id;
             roles.Text=string.Join(" ",f.Roles);
             name.Text=f.Name;
             address.Text=f.Address.ToString();
@@ -104,17 +104,17 @@ public partial class MainWindow : Window
                 f.Address=newAddress;
                 // The fixture is edited in place before validation, so a failure must restore the
                 // old roles and address before the exception is rethrown to the caller.
-                try{MainWindow.Validate(xv.show.Fixtures);}
+                try{MainWindow.Validate(owner.show.Fixtures);}
                 catch{f.Roles=oldRoles;f.Address=oldAddress;throw;}
                 // Both the old range and the new range are cleared. Example: moving a 16-channel
                 // fixture from 1 to 33 clears channels 1–16 and 33–48.
-                xv.ClearPatchRange(oldAddress,oldRoles.Length);
-                xv.ClearPatchRange(f.Address,f.Roles.Length);
+                owner.ClearPatchRange(oldAddress,oldRoles.Length);
+                owner.ClearPatchRange(f.Address,f.Roles.Length);
             }
             f.Name=name.Text;
             f.Group=grp.Text.Trim();
-            xv.SaveStartupPatch();
-            xv.Navigate(xv.page);
+            owner.SaveStartupPatch();
+            owner.Navigate(owner.page);
         }
         internal void OnListKeyDown(object sender,KeyEventArgs e)
         {
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             }
             catch(Exception ex){e.Handled=true;MessageBox.Show(ex.Message,"Patch");}
         }
-        internal bool IsSelected(Fixture f){return f.Id==xv.patchSelection;}
+        internal bool IsSelected(Fixture f){return f.Id==owner.patchSelection;}
         internal void OnLoaded(object sender,RoutedEventArgs e){list.Focus();}
     }
     private sealed class AutoPatchEditor

@@ -15,35 +15,35 @@ namespace WelraRen {
                         // desk uniformly.
                         var desk=new Grid{Width=1060,Height=235,Background=new SolidColorBrush(ColorFrom("#292c2d")),Margin=new Thickness(2)};
                         desk.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(220)});desk.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(560)});desk.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(280)});
-                        var k=new dk{desk=desk,window=this,state=state,stageList=stageList};panel.Children.Add(new Border{Background=new SolidColorBrush(ColorFrom("#17191a")),CornerRadius=new CornerRadius(9),Padding=new Thickness(4),Child=new Viewbox{Stretch=Stretch.Uniform,Height=235,Child=desk}});
-                        var color=k.Column(0);var control=k.Column(2);var values=k.Column(1);
-                        k.targets=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),SelectionMode=SelectionMode.Multiple};
+                        var programmer=new StageProgrammer{desk=desk,window=this,state=state,stageList=stageList};panel.Children.Add(new Border{Background=new SolidColorBrush(ColorFrom("#17191a")),CornerRadius=new CornerRadius(9),Padding=new Thickness(4),Child=new Viewbox{Stretch=Stretch.Uniform,Height=235,Child=desk}});
+                        var color=programmer.Column(0);var control=programmer.Column(2);var values=programmer.Column(1);
+                        programmer.targets=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),SelectionMode=SelectionMode.Multiple};
                         // The saved programmer selection is restored by Id. If none of those Ids
                         // match, the fixture selected on the stage list is used.
-                        var selected=state.Programmer??new();foreach(Fixture f in k.targets.Items)if(selected.Contains(f.Id))k.targets.SelectedItems.Add(f);if(k.targets.SelectedItems.Count==0&&stageList.SelectedItem is Fixture one)k.targets.SelectedItems.Add(one);
-                        color.Children.Add(T("LX • SCANNER / APARELHOS",12));k.scanners=new UniformGrid{Columns=2,Rows=6};color.Children.Add(k.scanners);
+                        var selected=state.Programmer??new();foreach(Fixture f in programmer.targets.Items)if(selected.Contains(f.Id))programmer.targets.SelectedItems.Add(f);if(programmer.targets.SelectedItems.Count==0&&stageList.SelectedItem is Fixture one)programmer.targets.SelectedItems.Add(one);
+                        color.Children.Add(T("LX • SCANNER / APARELHOS",12));programmer.scanners=new UniformGrid{Columns=2,Rows=6};color.Children.Add(programmer.scanners);
                         var sel=new DockPanel();color.Children.Add(sel);
-                        sel.Children.Add(k.SmallButton("◀",k.PreviousScannerPage));sel.Children.Add(k.SmallButton("▶",k.NextScannerPage));sel.Children.Add(k.SmallButton("TODOS",k.SelectAllTargets));sel.Children.Add(k.SmallButton("LIMPAR",k.ClearTargets));k.RefreshScanners();
+                        sel.Children.Add(programmer.SmallButton("◀",programmer.PreviousScannerPage));sel.Children.Add(programmer.SmallButton("▶",programmer.NextScannerPage));sel.Children.Add(programmer.SmallButton("TODOS",programmer.SelectAllTargets));sel.Children.Add(programmer.SmallButton("LIMPAR",programmer.ClearTargets));programmer.RefreshScanners();
                         // A destination name that no longer exists falls back to the main
                         // timeline.
-                        k.dest=Combo(show.OtherTimelines.Select(d=>d.Name).Prepend(show.TimelineName));k.dest.SelectedItem=show.OtherTimelines.Any(k.IsDestination)?state.Destination:show.TimelineName;k.dest.SelectionChanged+=k.Dest_SelectionChanged;control.Children.Add(k.dest);k.dest.Margin=new Thickness(1);k.dest.FontSize=11;
-                        var cueLine=new WrapPanel();control.Children.Add(cueLine);k.fade=Box(state.CueFade,45);k.hold=Box(state.CueHold,45);k.fade.TextChanged+=k.Fade_TextChanged;k.hold.TextChanged+=k.Hold_TextChanged;
-                        cueLine.Children.Add(T("Fade",11));cueLine.Children.Add(k.fade);cueLine.Children.Add(T("Hold",11));cueLine.Children.Add(k.hold);
-                        k.status=T("",12);control.Children.Add(k.status);k.status.FontSize=10;k.status.Margin=new Thickness(1);control.Children.Add(B("● REC CUE →",k.RecordCue,"#A92336"));
-                        k.pad=new Canvas{Height=58,Background=new SolidColorBrush(ColorFrom("#101820")),ClipToBounds=true,Cursor=Cursors.Cross};control.Children.Add(k.pad);
-                        k.dot=new Ellipse{Width=12,Height=12,Fill=Brushes.DeepSkyBlue,IsHitTestVisible=false};k.pad.Children.Add(k.dot);k.padText=T("Clique ou arraste para posicionar",11);control.Children.Add(k.padText);k.padText.Margin=new Thickness(1);
-                        var pageLine=new DockPanel();values.Children.Add(pageLine);k.pageLabel=T("",11);k.all=new CheckBox{Content="DMX bruto 512",IsChecked=state.FullUniverse,Margin=new Thickness(3)};DockPanel.SetDock(k.all,Dock.Right);pageLine.Children.Add(k.all);
-                        k.sliders=new UniformGrid{Columns=8,Rows=1,Height=169};values.Children.Add(k.sliders);
-                        k.faderTemplate=(ControlTemplate)System.Windows.Markup.XamlReader.Parse(
+                        programmer.dest=Combo(show.OtherTimelines.Select(d=>d.Name).Prepend(show.TimelineName));programmer.dest.SelectedItem=show.OtherTimelines.Any(programmer.IsDestination)?state.Destination:show.TimelineName;programmer.dest.SelectionChanged+=programmer.Dest_SelectionChanged;control.Children.Add(programmer.dest);programmer.dest.Margin=new Thickness(1);programmer.dest.FontSize=11;
+                        var cueLine=new WrapPanel();control.Children.Add(cueLine);programmer.fade=Box(state.CueFade,45);programmer.hold=Box(state.CueHold,45);programmer.fade.TextChanged+=programmer.Fade_TextChanged;programmer.hold.TextChanged+=programmer.Hold_TextChanged;
+                        cueLine.Children.Add(T("Fade",11));cueLine.Children.Add(programmer.fade);cueLine.Children.Add(T("Hold",11));cueLine.Children.Add(programmer.hold);
+                        programmer.status=T("",12);control.Children.Add(programmer.status);programmer.status.FontSize=10;programmer.status.Margin=new Thickness(1);control.Children.Add(B("● REC CUE →",programmer.RecordCue,"#A92336"));
+                        programmer.pad=new Canvas{Height=58,Background=new SolidColorBrush(ColorFrom("#101820")),ClipToBounds=true,Cursor=Cursors.Cross};control.Children.Add(programmer.pad);
+                        programmer.dot=new Ellipse{Width=12,Height=12,Fill=Brushes.DeepSkyBlue,IsHitTestVisible=false};programmer.pad.Children.Add(programmer.dot);programmer.padText=T("Clique ou arraste para posicionar",11);control.Children.Add(programmer.padText);programmer.padText.Margin=new Thickness(1);
+                        var pageLine=new DockPanel();values.Children.Add(pageLine);programmer.pageLabel=T("",11);programmer.all=new CheckBox{Content="DMX bruto 512",IsChecked=state.FullUniverse,Margin=new Thickness(3)};DockPanel.SetDock(programmer.all,Dock.Right);pageLine.Children.Add(programmer.all);
+                        programmer.sliders=new UniformGrid{Columns=8,Rows=1,Height=169};values.Children.Add(programmer.sliders);
+                        programmer.faderTemplate=(ControlTemplate)System.Windows.Markup.XamlReader.Parse(
                                 "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" TargetType=\"Slider\">\n <Grid Background=\"Transparent\"><Border Width=\"5\" Background=\"#101112\" CornerRadius=\"2\" Margin=\"0,8\" HorizontalAlignment=\"Center\"/>\n <Track x:Name=\"PART_Track\" Orientation=\"Vertical\" IsDirectionReversed=\"False\" Minimum=\"{TemplateBinding Minimum}\" Maximum=\"{TemplateBinding Maximum}\" Value=\"{Binding Value, RelativeSource={RelativeSource TemplatedParent}, Mode=TwoWay}\">\n  <Track.DecreaseRepeatButton><RepeatButton Command=\"Slider.DecreaseLarge\" Opacity=\"0\" Focusable=\"False\"/></Track.DecreaseRepeatButton>\n  <Track.IncreaseRepeatButton><RepeatButton Command=\"Slider.IncreaseLarge\" Opacity=\"0\" Focusable=\"False\"/></Track.IncreaseRepeatButton>\n  <Track.Thumb><Thumb Height=\"23\" Width=\"26\"><Thumb.Template><ControlTemplate TargetType=\"Thumb\"><Border Background=\"#242728\" BorderBrush=\"#74797b\" BorderThickness=\"1\" CornerRadius=\"4\"><StackPanel VerticalAlignment=\"Center\" Margin=\"3\"><Border Height=\"1\" Background=\"#777\" Margin=\"0,1\"/><Border Height=\"2\" Background=\"#d9dddd\" Margin=\"0,1\"/><Border Height=\"1\" Background=\"#777\" Margin=\"0,1\"/></StackPanel></Border></ControlTemplate></Thumb.Template></Thumb></Track.Thumb>\n </Track></Grid><ControlTemplate.Triggers><Trigger Property=\"IsEnabled\" Value=\"False\"><Setter Property=\"Opacity\" Value=\"0.35\"/></Trigger></ControlTemplate.Triggers>\n</ControlTemplate>");
-                        k.refreshing=false;
+                        programmer.refreshing=false;
                         // The bank buttons step state.ConsolePage; RefreshSliders clamps it.
-                        k.channelSliders=new();pageLine.Children.Add(k.SmallButton("◀",k.PreviousConsolePage));
-                        pageLine.Children.Add(k.SmallButton("▶",k.NextConsolePage));pageLine.Children.Add(k.pageLabel);
-                        k.pad.SizeChanged+=k.Pad_SizeChanged;k.pad.MouseLeftButtonDown+=k.PadMouseDown;k.pad.MouseMove+=k.PadMouseMove;k.pad.MouseLeftButtonUp+=k.PadMouseUp;
-                        k.targets.SelectionChanged+=k.TargetsSelectionChanged;
+                        programmer.channelSliders=new();pageLine.Children.Add(programmer.SmallButton("◀",programmer.PreviousConsolePage));
+                        pageLine.Children.Add(programmer.SmallButton("▶",programmer.NextConsolePage));pageLine.Children.Add(programmer.pageLabel);
+                        programmer.pad.SizeChanged+=programmer.Pad_SizeChanged;programmer.pad.MouseLeftButtonDown+=programmer.PadMouseDown;programmer.pad.MouseMove+=programmer.PadMouseMove;programmer.pad.MouseLeftButtonUp+=programmer.PadMouseUp;
+                        programmer.targets.SelectionChanged+=programmer.TargetsSelectionChanged;
                         // The first bank is built here; later the selection and the bank buttons rebuild it.
-                        stageList.SelectionChanged+=k.StageListSelectionChanged;k.all.Checked+=k.UniverseChecked;k.all.Unchecked+=k.UniverseUnchecked;k.RefreshSliders();
+                        stageList.SelectionChanged+=programmer.StageListSelectionChanged;programmer.all.Checked+=programmer.UniverseChecked;programmer.all.Unchecked+=programmer.UniverseUnchecked;programmer.RefreshSliders();
   }
   string StartupPatchPath=>System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"WelraRen","startup-patch.json");
   /// <summary>

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
   var tools=Row();
   tools.Children.Add(B("FIXTURE MAPPER / DETECTOR",FixtureDetector,"#6741A5"));
   tools.Children.Add(B("+ AUTO PATCH",()=>{Navigate("AUTO PATCH");},"#0D6EFD"));
-  var list=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),Height=240,Margin=new System.Windows.Thickness(4),FontSize=14};var pg=new PatchPage{xv=this,list=list};
+  var list=new ListBox{ItemsSource=show.Fixtures.OrderBy(f=>f.Address).ToList(),Height=240,Margin=new System.Windows.Thickness(4),FontSize=14};var pg=new PatchPage{owner=this,list=list};
   tools.Children.Add(B("COPIAR  Ctrl+C",()=>{if(list.SelectedItem is Fixture f)patchClipboard=CloneFixture(f);list.Focus();}));
   tools.Children.Add(B("COLAR  Ctrl+V",()=>{pg.PasteFixture();list.Focus();}));
   tools.Children.Add(B("DUPLICAR  Ctrl+D",()=>{if(list.SelectedItem is Fixture)pg.DuplicateSelected();list.Focus();}));

@@ -13,15 +13,15 @@ using System.Windows.Threading;
 namespace WelraRen;
 public partial class MainWindow:Window{
 #region Moving lights
-private sealed partial class dc{
- public MainWindow aez=null!;public Viewport3D view=null!;public Canvas overlay=null!;public List<Fixture> fixtures=null!;public ListBox list=null!;public CheckBox showLabels=null!,gizmo=null!,floorGrid=null!,trave=null!,roof=null!,live=null!,snap=null!,suspended=null!;public Slider zoom=null!;public Dictionary<Model3D,Fixture> map=new();public List<NativeLamp> lamps=new();public Model3DGroup? staticScene;public TextBox x=null!,y=null!,z=null!,yaw=null!;public TextBlock info=null!;
+private sealed partial class StageView{
+ public MainWindow owner=null!;public Viewport3D view=null!;public Canvas overlay=null!;public List<Fixture> fixtures=null!;public ListBox list=null!;public CheckBox showLabels=null!,gizmo=null!,floorGrid=null!,trave=null!,roof=null!,live=null!,snap=null!,suspended=null!;public Slider zoom=null!;public Dictionary<Model3D,Fixture> map=new();public List<NativeLamp> lamps=new();public Model3DGroup? staticScene;public TextBox x=null!,y=null!,z=null!,yaw=null!;public TextBlock info=null!;
  public string stageCamera="Perspectiva";public double orbitYaw,orbitPitch;public Point3D cameraTarget;public HashSet<Key> held=new();public DispatcherTimer cameraTimer=null!;public System.Diagnostics.Stopwatch cameraClock=new();public bool orbiting,vertical,moved;public Point orbitOrigin,origin;public Vector3D? dragAxis;public Fixture? dragging;public Point3D original;public NativeLamp? dragLamp;public Transform3D? originalBody,originalLight;public StageViewState? saved;public StageViewState state=null!;public Panel toolbar=null!;public FrameworkElement sidebar=null!,console=null!;public Grid grid=null!;public TabControl tabs=null!;
  /// <summary>
  /// World point to view pixels for the orthographic camera: the inverse of View_DragMouseMove's
  /// basis (right = look × up, up = right × look), view.ActualWidth / camera.Width pixels per unit,
  /// the camera target at the view centre and screen Y downwards.
  /// </summary>
- internal Point afe(Point3D p,OrthographicCamera camera){var forward=camera.LookDirection;forward.Normalize();var right=Vector3D.CrossProduct(forward,camera.UpDirection);right.Normalize();var up=Vector3D.CrossProduct(right,forward);up.Normalize();double scale=view.ActualWidth/camera.Width;var d=p-camera.Position;return new Point(view.ActualWidth/2+Vector3D.DotProduct(d,right)*scale,view.ActualHeight/2-Vector3D.DotProduct(d,up)*scale);}
+ internal Point ToScreen(Point3D p,OrthographicCamera camera){var forward=camera.LookDirection;forward.Normalize();var right=Vector3D.CrossProduct(forward,camera.UpDirection);right.Normalize();var up=Vector3D.CrossProduct(right,forward);up.Normalize();double scale=view.ActualWidth/camera.Width;var d=p-camera.Position;return new Point(view.ActualWidth/2+Vector3D.DotProduct(d,right)*scale,view.ActualHeight/2-Vector3D.DotProduct(d,up)*scale);}
  internal void CameraTimer_Tick(object? sender,EventArgs e){
   // Elapsed time is capped at 0.1 s, so a stalled tick moves the camera at most one step of 0.1 s
   // instead of jumping.
@@ -71,11 +71,11 @@ private sealed partial class dc{
  internal void View_MouseLeftButtonDown(object sender,MouseButtonEventArgs e){
   if(orbiting)return;view.Focus();Fixture? hit=null;dragAxis=null;double nearest=double.PositiveInfinity;var mousePosition=e.GetPosition(view);
   if(gizmo.IsChecked==true&&list.SelectedItem is Fixture selectedFixture&&view.Camera is OrthographicCamera gizmoCamera){
-   var center=StagePosition(selectedFixture,fixtures.IndexOf(selectedFixture));var centerScreen=afe(center,gizmoCamera);
+   var center=StagePosition(selectedFixture,fixtures.IndexOf(selectedFixture));var centerScreen=ToScreen(center,gizmoCamera);
    foreach(var axis in new[]{new Vector3D(1,0,0),new Vector3D(0,1,0),new Vector3D(0,0,1)}){
     // An axis shorter than 6 px on screen (36 = 6²) is skipped because it is too short to grab
     // reliably.
-    var screenAxis=afe(center+axis*.65,gizmoCamera)-centerScreen;if(screenAxis.LengthSquared<36)continue;
+    var screenAxis=ToScreen(center+axis*.65,gizmoCamera)-centerScreen;if(screenAxis.LengthSquared<36)continue;
     // The ratio is the mouse position along the handle, where 1 is the handle tip. Clicks beyond
     // 1.2 miss the handle.
     double ratio=Vector.Multiply(mousePosition-centerScreen,screenAxis)/screenAxis.LengthSquared;if(ratio<MinTimelineSpeed||ratio>1.2)continue;
@@ -104,7 +104,7 @@ private sealed partial class dc{
   double worldPerPixel=orthographic.Width/view.ActualWidth;
   var viewForward=orthographic.LookDirection;viewForward.Normalize();var viewRight=Vector3D.CrossProduct(viewForward,orthographic.UpDirection);viewRight.Normalize();var viewUp=Vector3D.CrossProduct(viewRight,viewForward);viewUp.Normalize();var planMove=viewRight*(screenMove.X*worldPerPixel)-viewUp*(screenMove.Y*worldPerPixel);Point3D next;
   if(dragAxis is{} axis){
-   var screenAxis=afe(original+axis,orthographic)-afe(original,orthographic);
+   var screenAxis=ToScreen(original+axis,orthographic)-ToScreen(original,orthographic);
    // The screen move is projected onto the axis's on-screen image of one world unit. For example,
    // if the axis spans 50 px and the mouse moves 25 px along it, the light moves 0.5 units.
    next=screenAxis.LengthSquared>1?original+axis*(Vector.Multiply(screenMove,screenAxis)/screenAxis.LengthSquared):original;
@@ -127,12 +127,12 @@ private sealed partial class dc{
   // calls Drop again, and that second call must return at the null check.
   dragging=null;dragLamp=null;originalBody=null;originalLight=null;
   // A click that never moved past the dead zone saves nothing.
-  if(moved){aez.SaveStartupPatch();ShowSelection();}
+  if(moved){owner.SaveStartupPatch();ShowSelection();}
   if(view.IsMouseCaptured)view.ReleaseMouseCapture();
  }
  internal void View_MouseLeftButtonUp(object sender,MouseButtonEventArgs e)=>Drop();
  internal void View_DragLostMouseCapture(object sender,MouseEventArgs e)=>Drop();
- internal void Tool(string name,Action action){var b=aez.B(name,action,null);b.Padding=new Thickness(7,3,7,3);b.Margin=new Thickness(2);b.FontSize=12;toolbar.Children.Add(b);}
+ internal void Tool(string name,Action action){var b=owner.B(name,action,null);b.Padding=new Thickness(7,3,7,3);b.Margin=new Thickness(2);b.FontSize=12;toolbar.Children.Add(b);}
  /// <summary>
  /// The refit is queued at Loaded priority, so it runs after the new column width has been laid
  /// out.
@@ -149,36 +149,36 @@ private sealed partial class dc{
  internal void RestoreCamera(){if(!view.IsLoaded)return;if(saved==null){FitCamera(false);return;}UpdateCamera();}
  internal void View_SizeChanged(object sender,SizeChangedEventArgs e)=>DrawOverlay();
  /// <summary>
- /// A saved view's selection takes precedence over aez.stageSelected.
+ /// A saved view's selection takes precedence over owner.stageSelected.
  /// </summary>
- internal bool IsSavedSelection(Fixture f){Guid? selected=saved?.Selected??aez.stageSelected;if(!selected.HasValue)return false;return f.Id==selected.Value;}
+ internal bool IsSavedSelection(Fixture f){Guid? selected=saved?.Selected??owner.stageSelected;if(!selected.HasValue)return false;return f.Id==selected.Value;}
 }
 private sealed class CameraSpan{
- public Vector3D right;public Vector3D up;public dc scene=null!;
+ public Vector3D right;public Vector3D up;public StageView scene=null!;
  internal double Across(Point3D p)=>Math.Abs(Vector3D.DotProduct(p-scene.cameraTarget,right));
  internal double Upward(Point3D p)=>Math.Abs(Vector3D.DotProduct(p-scene.cameraTarget,up));
 }
 private sealed class NudgeButton{
- public (string,double,double,double) nudge;public dc scene=null!;
+ public (string,double,double,double) nudge;public StageView scene=null!;
  /// <summary>
  /// Uses the same bounds as dragging, but without snapping.
  /// </summary>
  internal void Apply(){if(scene.list.SelectedItem is not Fixture f)return;var p=StagePosition(f,scene.fixtures.IndexOf(f));scene.MoveSelected(new Point3D(Math.Clamp(p.X+nudge.Item2,-20,20),Math.Clamp(p.Y+nudge.Item3,0,12),Math.Clamp(p.Z+nudge.Item4,-15,15)));}
 }
 private sealed class CameraPresetButton{
- public string camera=string.Empty;public dc scene=null!;
+ public string camera=string.Empty;public StageView scene=null!;
  internal void Apply(){scene.stageCamera=camera;scene.FitCamera(false);}
 }
 private sealed class StageViewSaver{
- public Show owner=null!;public dc scene=null!;
+ public Show show=null!;public StageView scene=null!;
  internal void Save(){
   scene.state.Camera=scene.stageCamera;scene.state.Yaw=scene.orbitYaw;scene.state.Pitch=scene.orbitPitch;scene.state.X=scene.cameraTarget.X;scene.state.Y=scene.cameraTarget.Y;scene.state.Z=scene.cameraTarget.Z;scene.state.Zoom=scene.zoom.Value;
   scene.state.Trave=scene.trave.IsChecked==true;scene.state.Grid=scene.roof.IsChecked==true;scene.state.Floor=scene.floorGrid.IsChecked==true;scene.state.Snap=scene.snap.IsChecked==true;scene.state.Labels=scene.showLabels.IsChecked==true;scene.state.Gizmo=scene.gizmo.IsChecked==true;scene.state.Live=scene.live.IsChecked==true;
   scene.state.Wide=scene.sidebar.Visibility==Visibility.Collapsed;scene.state.Tab=scene.tabs.SelectedIndex;scene.state.Selected=(scene.list.SelectedItem as Fixture)?.Id;
-  owner.StageView=scene.state;
+  show.StageView=scene.state;
  }
 }
-private sealed partial class dk{
+private sealed partial class StageProgrammer{
  public Grid desk=null!;public MainWindow window=null!;public StageViewState state=null!;public ListBox targets=null!;public UniformGrid scanners=null!;public ComboBox dest=null!;public TextBox fade=null!;public TextBox hold=null!;public TextBlock status=null!;public bool refreshing;public Dictionary<Slider,int[]> channelSliders=null!;public Ellipse dot=null!;public Canvas pad=null!;public TextBlock padText=null!;public CheckBox all=null!;public UniformGrid sliders=null!;public TextBlock pageLabel=null!;public ControlTemplate faderTemplate=null!;public ListBox stageList=null!;
  internal StackPanel Column(int col){var panel=new StackPanel{Margin=new Thickness(6,2,6,2)};Grid.SetColumn(panel,col);desk.Children.Add(panel);return panel;}
  internal Button SmallButton(string text,Action action){
@@ -241,39 +241,39 @@ private sealed partial class dk{
  internal void Pad_SizeChanged(object sender,SizeChangedEventArgs e)=>UpdatePad();
 }
 /// <summary>
-/// PALCO 3D: builds the stage view dc into host (the native preview window) or into Page, restores
+/// PALCO 3D: builds the StageView into host (the native preview window) or into Page, restores
 /// show.StageView, and puts the desk (BuildStageProgrammer) under the view. In Page the grid takes
 /// the scroller's height over Page's 10 px margins.
 /// </summary>
 void StagePage(Panel? host){
- var s=new dc{aez=this,fixtures=show.Fixtures,saved=show.StageView,grid=new Grid(),toolbar=new WrapPanel(),view=new Viewport3D{Focusable=true,ClipToBounds=true},overlay=new Canvas{IsHitTestVisible=false,ClipToBounds=true},list=new ListBox{ItemsSource=show.Fixtures},tabs=new TabControl(),x=Box("",70),y=Box("",70),z=Box("",70),yaw=Box("",70),info=T("",12),console=new StackPanel(),cameraTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(16)}};
- var st=s.state=s.saved??new StageViewState();s.sidebar=s.tabs;
+ var stageView=new StageView{owner=this,fixtures=show.Fixtures,saved=show.StageView,grid=new Grid(),toolbar=new WrapPanel(),view=new Viewport3D{Focusable=true,ClipToBounds=true},overlay=new Canvas{IsHitTestVisible=false,ClipToBounds=true},list=new ListBox{ItemsSource=show.Fixtures},tabs=new TabControl(),x=Box("",70),y=Box("",70),z=Box("",70),yaw=Box("",70),info=T("",12),console=new StackPanel(),cameraTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(16)}};
+ var st=stageView.state=stageView.saved??new StageViewState();stageView.sidebar=stageView.tabs;
  CheckBox Option(string text,bool on)=>new(){Content=text,IsChecked=on,Margin=new Thickness(3)};
- s.showLabels=Option("Rótulos",st.Labels);s.gizmo=Option("Gizmo X/Y/Z",st.Gizmo);s.floorGrid=Option("Grade no chão",st.Floor);s.trave=Option("Trave",st.Trave);s.roof=Option("Grid no teto",st.Grid);s.live=Option("DMX ao vivo",st.Live);s.snap=Option("Snap 0,25",st.Snap);s.suspended=Option("Suspenso",false);
- s.zoom=new Slider{Minimum=.5,Maximum=40,Value=st.Zoom};s.stageCamera=st.Camera;s.orbitYaw=st.Yaw;s.orbitPitch=st.Pitch;s.cameraTarget=new Point3D(st.X,st.Y,st.Z);
- var g=s.grid;g.ColumnDefinitions.Add(new ColumnDefinition());g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(st.Wide?0:310)});foreach(var h in new[]{GridLength.Auto,new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto})g.RowDefinitions.Add(new RowDefinition{Height=h});
+ stageView.showLabels=Option("Rótulos",st.Labels);stageView.gizmo=Option("Gizmo X/Y/Z",st.Gizmo);stageView.floorGrid=Option("Grade no chão",st.Floor);stageView.trave=Option("Trave",st.Trave);stageView.roof=Option("Grid no teto",st.Grid);stageView.live=Option("DMX ao vivo",st.Live);stageView.snap=Option("Snap 0,25",st.Snap);stageView.suspended=Option("Suspenso",false);
+ stageView.zoom=new Slider{Minimum=.5,Maximum=40,Value=st.Zoom};stageView.stageCamera=st.Camera;stageView.orbitYaw=st.Yaw;stageView.orbitPitch=st.Pitch;stageView.cameraTarget=new Point3D(st.X,st.Y,st.Z);
+ var g=stageView.grid;g.ColumnDefinitions.Add(new ColumnDefinition());g.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(st.Wide?0:310)});foreach(var h in new[]{GridLength.Auto,new GridLength(1,GridUnitType.Star),GridLength.Auto,GridLength.Auto})g.RowDefinitions.Add(new RowDefinition{Height=h});
  // Viewport3D is hit only where a model is, so the mouse handlers sit on a Border with a background.
- var area=new Border{Background=new SolidColorBrush(ColorFrom("#0B1016")),Child=new Grid{Children={s.view,s.overlay}}};
+ var area=new Border{Background=new SolidColorBrush(ColorFrom("#0B1016")),Child=new Grid{Children={stageView.view,stageView.overlay}}};
  void Put(UIElement e,int row,int col){Grid.SetRow(e,row);Grid.SetColumn(e,col);g.Children.Add(e);}
- Put(s.toolbar,0,0);Put(area,1,0);Put(s.info,2,0);Put(s.console,3,0);Put(s.tabs,0,1);Grid.SetRowSpan(s.tabs,4);s.tabs.Visibility=st.Wide?Visibility.Collapsed:Visibility.Visible;
- foreach((string n,Action a) in new (string,Action)[]{("Focar seleção (F)",s.FocusSelection),("Resetar vista",s.ResetView),("Perspectiva",s.PerspectiveView),("Frente",s.FrontView),("Superior",s.TopView)})s.Tool(n,a);
- foreach(var c in new[]{"Direita","Esquerda","Trás"})s.Tool(c,new CameraPresetButton{camera=c,scene=s}.Apply);
- s.Tool("Organizar palco",s.OrganizeStage);s.Tool("Painel",s.ToggleSidebar);s.Tool("Mesa",s.ToggleWorkspace);if(host==null)s.Tool("Preview 3D nativo • DMX",OpenNativePreview);
- var pos=new StackPanel();foreach((string n,TextBox b) in new[]{("X",s.x),("Y",s.y),("Z",s.z),("Yaw",s.yaw)}){var r=new WrapPanel();var l=T(n,12);l.Width=40;r.Children.Add(l);r.Children.Add(b);pos.Children.Add(r);}
- pos.Children.Add(s.suspended);pos.Children.Add(B("APLICAR POSIÇÃO",s.ApplyFields,"#0D6EFD"));var mount=new WrapPanel();pos.Children.Add(mount);
- foreach((string n,Action a) in new (string,Action)[]{("Trave",s.MountTruss),("Grid",s.MountGrid),("Chão",s.MountFloor),("Soltar",s.ClearMount)})mount.Children.Add(B(n,a));
- var nudges=new UniformGrid{Columns=2};pos.Children.Add(nudges);foreach(var n in new[]{("X −",-.25,0d,0d),("X +",.25,0d,0d),("Y −",0d,-.25,0d),("Y +",0d,.25,0d),("Z −",0d,0d,-.25),("Z +",0d,0d,.25)})nudges.Children.Add(B(n.Item1,new NudgeButton{nudge=n,scene=s}.Apply));
- var stage=new StackPanel();foreach(var c in new[]{s.showLabels,s.gizmo,s.floorGrid,s.trave,s.roof,s.live,s.snap})stage.Children.Add(c);stage.Children.Add(T("Zoom",12));stage.Children.Add(s.zoom);
- foreach((string n,Action a) in new (string,Action)[]{("Organizar na trave",s.ArrangeTruss),("Organizar no grid",s.ArrangeGrid),("Salvar todas as posições",s.SaveAllPositions)})stage.Children.Add(B(n,a));
- foreach((string n,object c) in new (string,object)[]{("Aparelhos",s.list),("Posição",pos),("Palco",stage)})s.tabs.Items.Add(new TabItem{Header=n,Content=c});s.tabs.SelectedIndex=st.Tab;
- s.view.KeyDown+=s.View_KeyDown;s.view.KeyUp+=s.View_KeyUp;s.view.LostKeyboardFocus+=s.View_FocusLost;s.view.Loaded+=s.View_Loaded;s.view.Loaded+=s.AttachLamps;s.view.Unloaded+=s.View_Unloaded;s.view.Unloaded+=s.DetachLamps;s.view.SizeChanged+=s.View_SizeChanged;s.cameraTimer.Tick+=s.CameraTimer_Tick;
- area.MouseRightButtonDown+=s.View_MouseRightButtonDown;area.MouseRightButtonUp+=s.View_MouseRightButtonUp;area.MouseMove+=s.View_OrbitMouseMove;area.MouseMove+=s.View_DragMouseMove;area.MouseLeftButtonDown+=s.View_MouseLeftButtonDown;area.MouseLeftButtonUp+=s.View_MouseLeftButtonUp;area.LostMouseCapture+=s.View_OrbitLostMouseCapture;area.LostMouseCapture+=s.View_DragLostMouseCapture;area.MouseWheel+=s.ZoomWheel;
- s.showLabels.Checked+=s.LabelsChecked;s.showLabels.Unchecked+=s.LabelsUnchecked;s.gizmo.Checked+=s.GizmoChecked;s.gizmo.Unchecked+=s.GizmoUnchecked;s.floorGrid.Checked+=s.FloorGridChecked;s.floorGrid.Unchecked+=s.FloorGridUnchecked;s.trave.Checked+=s.TrussChecked;s.trave.Unchecked+=s.TrussUnchecked;s.roof.Checked+=s.RoofChecked;s.roof.Unchecked+=s.RoofUnchecked;s.zoom.ValueChanged+=s.ZoomChanged;
+ Put(stageView.toolbar,0,0);Put(area,1,0);Put(stageView.info,2,0);Put(stageView.console,3,0);Put(stageView.tabs,0,1);Grid.SetRowSpan(stageView.tabs,4);stageView.tabs.Visibility=st.Wide?Visibility.Collapsed:Visibility.Visible;
+ foreach((string n,Action a) in new (string,Action)[]{("Focar seleção (F)",stageView.FocusSelection),("Resetar vista",stageView.ResetView),("Perspectiva",stageView.PerspectiveView),("Frente",stageView.FrontView),("Superior",stageView.TopView)})stageView.Tool(n,a);
+ foreach(var c in new[]{"Direita","Esquerda","TrástageView"})stageView.Tool(c,new CameraPresetButton{camera=c,scene=stageView}.Apply);
+ stageView.Tool("Organizar palco",stageView.OrganizeStage);stageView.Tool("Painel",stageView.ToggleSidebar);stageView.Tool("Mesa",stageView.ToggleWorkspace);if(host==null)stageView.Tool("Preview 3D nativo • DMX",OpenNativePreview);
+ var pos=new StackPanel();foreach((string n,TextBox b) in new[]{("X",stageView.x),("Y",stageView.y),("Z",stageView.z),("Yaw",stageView.yaw)}){var r=new WrapPanel();var l=T(n,12);l.Width=40;r.Children.Add(l);r.Children.Add(b);pos.Children.Add(r);}
+ pos.Children.Add(stageView.suspended);pos.Children.Add(B("APLICAR POSIÇÃO",stageView.ApplyFields,"#0D6EFD"));var mount=new WrapPanel();pos.Children.Add(mount);
+ foreach((string n,Action a) in new (string,Action)[]{("Trave",stageView.MountTruss),("Grid",stageView.MountGrid),("Chão",stageView.MountFloor),("Soltar",stageView.ClearMount)})mount.Children.Add(B(n,a));
+ var nudges=new UniformGrid{Columns=2};pos.Children.Add(nudges);foreach(var n in new[]{("X −",-.25,0d,0d),("X +",.25,0d,0d),("Y −",0d,-.25,0d),("Y +",0d,.25,0d),("Z −",0d,0d,-.25),("Z +",0d,0d,.25)})nudges.Children.Add(B(n.Item1,new NudgeButton{nudge=n,scene=stageView}.Apply));
+ var stage=new StackPanel();foreach(var c in new[]{stageView.showLabels,stageView.gizmo,stageView.floorGrid,stageView.trave,stageView.roof,stageView.live,stageView.snap})stage.Children.Add(c);stage.Children.Add(T("Zoom",12));stage.Children.Add(stageView.zoom);
+ foreach((string n,Action a) in new (string,Action)[]{("Organizar na trave",stageView.ArrangeTruss),("Organizar no grid",stageView.ArrangeGrid),("Salvar todas as posições",stageView.SaveAllPositions)})stage.Children.Add(B(n,a));
+ foreach((string n,object c) in new (string,object)[]{("Aparelhos",stageView.list),("Posição",pos),("Palco",stage)})stageView.tabs.Items.Add(new TabItem{Header=n,Content=c});stageView.tabs.SelectedIndex=st.Tab;
+ stageView.view.KeyDown+=stageView.View_KeyDown;stageView.view.KeyUp+=stageView.View_KeyUp;stageView.view.LostKeyboardFocus+=stageView.View_FocusLost;stageView.view.Loaded+=stageView.View_Loaded;stageView.view.Loaded+=stageView.AttachLamps;stageView.view.Unloaded+=stageView.View_Unloaded;stageView.view.Unloaded+=stageView.DetachLamps;stageView.view.SizeChanged+=stageView.View_SizeChanged;stageView.cameraTimer.Tick+=stageView.CameraTimer_Tick;
+ area.MouseRightButtonDown+=stageView.View_MouseRightButtonDown;area.MouseRightButtonUp+=stageView.View_MouseRightButtonUp;area.MouseMove+=stageView.View_OrbitMouseMove;area.MouseMove+=stageView.View_DragMouseMove;area.MouseLeftButtonDown+=stageView.View_MouseLeftButtonDown;area.MouseLeftButtonUp+=stageView.View_MouseLeftButtonUp;area.LostMouseCapture+=stageView.View_OrbitLostMouseCapture;area.LostMouseCapture+=stageView.View_DragLostMouseCapture;area.MouseWheel+=stageView.ZoomWheel;
+ stageView.showLabels.Checked+=stageView.LabelsChecked;stageView.showLabels.Unchecked+=stageView.LabelsUnchecked;stageView.gizmo.Checked+=stageView.GizmoChecked;stageView.gizmo.Unchecked+=stageView.GizmoUnchecked;stageView.floorGrid.Checked+=stageView.FloorGridChecked;stageView.floorGrid.Unchecked+=stageView.FloorGridUnchecked;stageView.trave.Checked+=stageView.TrussChecked;stageView.trave.Unchecked+=stageView.TrussUnchecked;stageView.roof.Checked+=stageView.RoofChecked;stageView.roof.Unchecked+=stageView.RoofUnchecked;stageView.zoom.ValueChanged+=stageView.ZoomChanged;
  // Double-clicking a fixture in the list frames it (FitCamera on the selection).
- s.list.SelectedItem=s.fixtures.FirstOrDefault(s.IsSavedSelection);s.list.SelectionChanged+=s.List_SelectionChanged;s.list.MouseDoubleClick+=s.View_FocusClick;s.ShowSelection();
- BuildStageProgrammer((Panel)s.console,s.list,st);
+ stageView.list.SelectedItem=stageView.fixtures.FirstOrDefault(stageView.IsSavedSelection);stageView.list.SelectionChanged+=stageView.List_SelectionChanged;stageView.list.MouseDoubleClick+=stageView.View_FocusClick;stageView.ShowSelection();
+ BuildStageProgrammer((Panel)stageView.console,stageView.list,st);
  // The page's view is the one Navigate and SaveClick store; the preview window leaves captureStageView to it.
- if(host==null){captureStageView=new StageViewSaver{owner=show,scene=s}.Save;g.SetBinding(HeightProperty,new Binding("ActualHeight"){Source=PageScroll});g.Margin=new Thickness(0,-10,0,-10);}
+ if(host==null){captureStageView=new StageViewSaver{show=show,scene=stageView}.Save;g.SetBinding(HeightProperty,new Binding("ActualHeight"){Source=PageScroll});g.Margin=new Thickness(0,-10,0,-10);}
  (host??Page).Children.Add(g);
 }
 #endregion

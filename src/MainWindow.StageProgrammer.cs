@@ -7,7 +7,7 @@ namespace WelraRen;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class dk
+    private sealed partial class StageProgrammer
     {
         /// <summary>
         /// Maps the pointer to pan (left 0 to right 1) and tilt (bottom 0 to top 1), writes both to

@@ -11,7 +11,7 @@ using System.Windows.Shapes;
 namespace WelraRen;
 
 public partial class MainWindow : Window {
-    private sealed partial class dc {
+    private sealed partial class StageView {
         internal void DrawOverlay() {
             overlay.Children.Clear();
             // The overlay is cleared before the early return, so stale labels vanish even when
@@ -21,7 +21,7 @@ public partial class MainWindow : Window {
                 Fixture f = fixtures[i];
                 bool selected = ReferenceEquals(f, list.SelectedItem);
                 Point3D position = StagePosition(f, i);
-                Point screen = afe(position, camera);
+                Point screen = ToScreen(position, camera);
                 // A fixture whose anchor projects outside the view gets neither a label nor a
                 // gizmo.
                 if (screen.X < 0 || screen.X > view.ActualWidth || screen.Y < 0 || screen.Y > view.ActualHeight) continue;
@@ -51,7 +51,7 @@ public partial class MainWindow : Window {
                     (new Vector3D(0, 0, .65), Brushes.DeepSkyBlue, "Z")
                 ];
                 foreach ((Vector3D axis, SolidColorBrush brush, string name) in axes) {
-                    Point end = afe(position + axis, camera);
+                    Point end = ToScreen(position + axis, camera);
                     overlay.Children.Add(new Line { X1 = screen.X, Y1 = screen.Y, X2 = end.X, Y2 = end.Y, Stroke = brush, StrokeThickness = 3 });
                     TextBlock text = new() { Text = name, Foreground = brush, FontWeight = FontWeights.Bold };
                     Canvas.SetLeft(text, end.X);
@@ -197,7 +197,7 @@ public partial class MainWindow : Window {
                 bool pan = f.Roles.Contains("pan");
                 bool atomic = f.Profile.Contains("Atomic", StringComparison.OrdinalIgnoreCase);
                 // Colour priority is selected, then pan role, then Atomic profile, then default.
-                string color = f.Id == aez.stageSelected ? "#0D6EFD" : pan ? "#A98EDA" : atomic ? "#FD7E14" : "#20C997";
+                string color = f.Id == owner.stageSelected ? "#0D6EFD" : pan ? "#A98EDA" : atomic ? "#FD7E14" : "#20C997";
                 NativeLamp lamp = new(f, position, color);
                 lamps.Add(lamp);
                 scene.Children.Add(lamp.Body);
@@ -206,24 +206,24 @@ public partial class MainWindow : Window {
             foreach (NativeLamp lamp in lamps) scene.Children.Add(lamp.Light);
             view.Children.Add(new ModelVisual3D { Content = scene });
             UpdateCamera();
-            UpdateLamps(aez.output);
+            UpdateLamps(owner.output);
         }
 
         internal void UpdateLamps(byte[] frame) {
             foreach (NativeLamp lamp in lamps) lamp.Update(frame, live.IsChecked == true);
         }
 
-        internal void AttachLamps(object sender, RoutedEventArgs e) => aez.nativeViews.Add(UpdateLamps);
+        internal void AttachLamps(object sender, RoutedEventArgs e) => owner.nativeViews.Add(UpdateLamps);
 
         /// <summary>
         /// Delegate equality compares target and method, so this new method-group delegate removes
         /// the one AttachLamps added.
         /// </summary>
-        internal void DetachLamps(object sender, RoutedEventArgs e) => aez.nativeViews.Remove(UpdateLamps);
+        internal void DetachLamps(object sender, RoutedEventArgs e) => owner.nativeViews.Remove(UpdateLamps);
 
         internal void ShowSelection() {
             Fixture? f = list.SelectedItem as Fixture;
-            aez.stageSelected = f?.Id;
+            owner.stageSelected = f?.Id;
             if (f != null) {
                 Point3D p = StagePosition(f, fixtures.IndexOf(f));
                 x.Text = p.X.ToString("0.##");
@@ -244,15 +244,15 @@ public partial class MainWindow : Window {
             // The position is stored and saved first. ShowSelection then refreshes the fields and
             // rebuilds the scene from the stored state.
             StageStore(f, StageAttach(p, f.StageMount));
-            aez.SaveStartupPatch();
+            owner.SaveStartupPatch();
             ShowSelection();
         }
 
         internal void ApplyFields() {
             if (list.SelectedItem is not Fixture f) return;
             // Ranges match the 40 × 30 floor centred on the origin, with height from 0 to 12.
-            Point3D p = new(aez.Limit(x, -20, 20), aez.Limit(y, 0, 12), aez.Limit(z, -15, 15));
-            f.StageYaw = aez.Limit(yaw, -360, 360);
+            Point3D p = new(owner.Limit(x, -20, 20), owner.Limit(y, 0, 12), owner.Limit(z, -15, 15));
+            f.StageYaw = owner.Limit(yaw, -360, 360);
             f.StageSuspended = suspended.IsChecked == true;
             // A fixture that is not suspended cannot keep a truss or grid mount.
             if (!f.StageSuspended.Value) f.StageMount = "";
@@ -337,7 +337,7 @@ public partial class MainWindow : Window {
                     PlaceEvenly(group, 0, 2 - floorRow++ * .65, "");
                 }
             }
-            aez.SaveStartupPatch();
+            owner.SaveStartupPatch();
             ShowSelection();
             stageCamera = "Frente";
             FitCamera();
@@ -355,7 +355,7 @@ public partial class MainWindow : Window {
                 // untouched.
                 if (!StagePlaced(fixtures[i])) StageStore(fixtures[i], StagePosition(fixtures[i], i));
             }
-            aez.SaveStartupPatch();
+            owner.SaveStartupPatch();
             ShowSelection();
         }
 

@@ -281,7 +281,7 @@ public partial class MainWindow
         recClock.Stop(); StopAuto(); StopAudioTimecode();
         // The captured deck becomes canonical; leave it ready for playback/editing.
         cursor = 0; show.Frame = new byte[512];
-        zoom = Math.Clamp(1100 / Math.Max(30, ShowEnd() + MaxTimelineSpeed), .15, 150);
+        zoom = Math.Clamp(1100 / Math.Max(30, ShowEnd() + 10), .15, 150);
         if (redraw) Navigate("TIMELINE");
     }
 

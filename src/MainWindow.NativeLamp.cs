@@ -43,16 +43,16 @@ public partial class MainWindow
             double y0 = suspended && !string.IsNullOrEmpty(f.StageMount) ? .12 : 0;
             if(y0 > 0)
             {
-                Mr(baseGroup, StageBox(0, .035, 0, .34, .07, .34, "#B5BEC9"));
-                Mr(baseGroup, StageBox(0, .09, 0, .07, .10, .08, "#737E89"));
+                AddPart(baseGroup, StageBox(0, .035, 0, .34, .07, .34, "#B5BEC9"));
+                AddPart(baseGroup, StageBox(0, .09, 0, .07, .10, .08, "#737E89"));
             }
-            Mr(baseGroup, Shell(0, y0 + .065, 0, moving ? .39 : atomic ? .65 : .26, .13, moving ? .35 : MinTimelineSpeed, .035, "#22262C"));
-            Mr(baseGroup, Shell(0, y0 + .072, .001, moving ? .40 : atomic ? .66 : .27, .025, moving ? .355 : .255, .010, color));
+            AddPart(baseGroup, Shell(0, y0 + .065, 0, moving ? .39 : atomic ? .65 : .26, .13, moving ? .35 : .25, .035, "#22262C"));
+            AddPart(baseGroup, Shell(0, y0 + .072, .001, moving ? .40 : atomic ? .66 : .27, .025, moving ? .355 : .255, .010, color));
             if(moving)
             {
-                Mr(baseGroup, Shell(0, y0 + .065, .179, .15, .065, .008, .009, "#101820"));
-                Mr(baseGroup, Shell(-.027, y0 + .074, .185, .068, .026, .004, .003, "#3C7680"));
-                for(int i = 0; i < 3; i++) Mr(baseGroup, Disc(.025 + i * .018, y0 + .063, .186, .006, .004, "#818991", 8));
+                AddPart(baseGroup, Shell(0, y0 + .065, .179, .15, .065, .008, .009, "#101820"));
+                AddPart(baseGroup, Shell(-.027, y0 + .074, .185, .068, .026, .004, .003, "#3C7680"));
+                for(int i = 0; i < 3; i++) AddPart(baseGroup, Disc(.025 + i * .018, y0 + .063, .186, .006, .004, "#818991", 8));
             }
             double headY = y0 + (moving ? .36 : atomic ? .32 : .24);
             var head = basePose.Transform(new Point3D(0, headY, 0));
@@ -61,38 +61,38 @@ public partial class MainWindow
             {
                 // The yoke takes pan only, while the head pose takes both pan and tilt.
                 var yoke = new Model3DGroup { Transform = Pose(head, f.StageYaw, suspended, pan) }; Body.Children.Add(yoke);
-                Mr(yoke, Shell(0, -.16, 0, .38, .075, .20, .022, "#303740"));
-                foreach(double x in new[] { -.19, .19 }) { Mr(yoke, Shell(x, -.035, 0, .065, .30, .16, .025, "#303740")); Mr(yoke, Shell(x, .015, .081, .058, .10, .012, .016, "#444C55")); }
+                AddPart(yoke, Shell(0, -.16, 0, .38, .075, .20, .022, "#303740"));
+                foreach(double x in new[] { -.19, .19 }) { AddPart(yoke, Shell(x, -.035, 0, .065, .30, .16, .025, "#303740")); AddPart(yoke, Shell(x, .015, .081, .058, .10, .012, .016, "#444C55")); }
             }
             var h = new Model3DGroup { Transform = headPose }; Body.Children.Add(h);
-            void Ms(GeometryModel3D m) => Mr(h, m);
+            void AddHeadPart(GeometryModel3D m) => AddPart(h, m);
             // Light sits outside Body's scale, so the head point is pulled toward p by the same
             // factor to keep the beams on the lenses.
             Light.Transform = Pose(p + (head - p) * normalized, f.StageYaw, suspended, moving ? pan : null, moving ? tilt : null);
             if(atomic)
             {
-                Ms(Shell(0, 0, 0, .84, .48, .22, .025, "#252B33")); Ms(Shell(0, 0, .111, .80, .44, .025, .012, "#0C1015"));
+                AddHeadPart(Shell(0, 0, 0, .84, .48, .22, .025, "#252B33")); AddHeadPart(Shell(0, 0, .111, .80, .44, .025, .012, "#0C1015"));
                 foreach(double x in new[] { -.407, .407 })
                 {
-                    Ms(Shell(x, 0, .02, .025, .46, .22, .008, "#414951"));
-                    foreach(double y in new[] { -.20, .20 }) Ms(Disc(x, y, .13, .008, .008, "#929BA3", 8));
-                    Ms(Disc(x, 0, -.08, .043, .035, "#303740", 12));
+                    AddHeadPart(Shell(x, 0, .02, .025, .46, .22, .008, "#414951"));
+                    foreach(double y in new[] { -.20, .20 }) AddHeadPart(Disc(x, y, .13, .008, .008, "#929BA3", 8));
+                    AddHeadPart(Disc(x, 0, -.08, .043, .035, "#303740", 12));
                 }
-                for(int y = 0; y < 6; y++) Ms(Shell(0, -.245, -.09 + y * .03, .74, .012, .015, .004, "#414951"));
+                for(int y = 0; y < 6; y++) AddHeadPart(Shell(0, -.245, -.09 + y * .03, .74, .012, .015, .004, "#414951"));
             }
             else if(moving)
             {
-                Ms(Shell(0, 0, -.015, .31, .29, .33, .05, "#252B33"));
-                Ms(Disc(0, 0, .166, .143, .06, "#10151B", 16));
-                Ms(Disc(0, 0, .199, .126, .018, "#59616A", 16));
-                Ms(Disc(0, 0, .211, .121, .009, "#8A9DA5", 24));
-                for(int i = 0; i < 4; i++) Ms(Shell(0, .143, -.12 + i * .047, .170, .012, .018, .004, "#424A52"));
+                AddHeadPart(Shell(0, 0, -.015, .31, .29, .33, .05, "#252B33"));
+                AddHeadPart(Disc(0, 0, .166, .143, .06, "#10151B", 16));
+                AddHeadPart(Disc(0, 0, .199, .126, .018, "#59616A", 16));
+                AddHeadPart(Disc(0, 0, .211, .121, .009, "#8A9DA5", 24));
+                for(int i = 0; i < 4; i++) AddHeadPart(Shell(0, .143, -.12 + i * .047, .170, .012, .018, .004, "#424A52"));
             }
             else
             {
-                Ms(Disc(0, 0, -.015, .145, .33, "#242A31", 16));
-                for(int i = 0; i < 5; i++) Ms(Disc(0, 0, -.14 + i * .052, .151, .012, "#414951", 16));
-                Ms(Disc(0, 0, .170, .151, .055, "#11161C", 16)); Ms(Disc(0, 0, .199, .129, .018, "#515B64", 16));
+                AddHeadPart(Disc(0, 0, -.015, .145, .33, "#242A31", 16));
+                for(int i = 0; i < 5; i++) AddHeadPart(Disc(0, 0, -.14 + i * .052, .151, .012, "#414951", 16));
+                AddHeadPart(Disc(0, 0, .170, .151, .055, "#11161C", 16)); AddHeadPart(Disc(0, 0, .199, .129, .018, "#515B64", 16));
             }
             // Cells is at least 1 even when the fixture has no red or white slots.
             int cells = atomic ? Math.Max(1, Math.Max(reds.Length, whites.Length)) : 1;
@@ -110,23 +110,23 @@ public partial class MainWindow
                 var lm = new EmissiveMaterial(lenses[j]);
                 // All parts of one lens share a material, so one brush change lights them all,
                 // including the 18 discs of the non-moving head.
-                void Mt(GeometryModel3D m) { m.Material = m.BackMaterial = lm; Ms(m); }
+                void AddLensPart(GeometryModel3D m) { m.Material = m.BackMaterial = lm; AddHeadPart(m); }
                 if(atomic)
                 {
                     if(dual && !high)
                         foreach(double y in new[] { -.128, .128 })
                         {
-                            Mt(Shell(offset, y, .133, .70 / cells, .164, .008, .003, "#151515"));
-                            for(int i = 0; i < 3; i++) Ms(Shell(offset, y - .055 + i * .055, .139, .70 / cells, .004, .003, .001, "#272D32"));
+                            AddLensPart(Shell(offset, y, .133, .70 / cells, .164, .008, .003, "#151515"));
+                            for(int i = 0; i < 3; i++) AddHeadPart(Shell(offset, y - .055 + i * .055, .139, .70 / cells, .004, .003, .001, "#272D32"));
                         }
-                    else Mt(Shell(offset, 0, .133, .70 / cells, high ? .043 : .37, .008, .003, "#151515"));
+                    else AddLensPart(Shell(offset, 0, .133, .70 / cells, high ? .043 : .37, .008, .003, "#151515"));
                 }
-                else if(moving) Mt(Disc(0, 0, .222, .085, .012, "#151515", 24));
+                else if(moving) AddLensPart(Disc(0, 0, .222, .085, .012, "#151515", 24));
                 else
                 {
-                    Mt(Disc(0, 0, .213, .018, .012, "#151515", 12));
-                    for(int i = 0; i < 6; i++) { double a = i * Math.PI / 3; Mt(Disc(.05 * Math.Cos(a), .05 * Math.Sin(a), .213, .018, .012, "#151515", 12)); }
-                    for(int i = 0; i < 11; i++) { double a = i * 2 * Math.PI / 11; Mt(Disc(.10 * Math.Cos(a), .10 * Math.Sin(a), .213, .018, .012, "#151515", 12)); }
+                    AddLensPart(Disc(0, 0, .213, .018, .012, "#151515", 12));
+                    for(int i = 0; i < 6; i++) { double a = i * Math.PI / 3; AddLensPart(Disc(.05 * Math.Cos(a), .05 * Math.Sin(a), .213, .018, .012, "#151515", 12)); }
+                    for(int i = 0; i < 11; i++) { double a = i * 2 * Math.PI / 11; AddLensPart(Disc(.10 * Math.Cos(a), .10 * Math.Sin(a), .213, .018, .012, "#151515", 12)); }
                 }
                 beams[j] = new SolidColorBrush(Colors.Transparent);
                 var rm = new EmissiveMaterial(beams[j]);
@@ -210,7 +210,7 @@ public partial class MainWindow
         /// <summary>
         /// Every body part is also registered in HitParts.
         /// </summary>
-        private void Mr(Model3DGroup group, GeometryModel3D m) { group.Children.Add(m); HitParts.Add(m); }
+        private void AddPart(Model3DGroup group, GeometryModel3D m) { group.Children.Add(m); HitParts.Add(m); }
     }
 
     private sealed class TimelineUndoState

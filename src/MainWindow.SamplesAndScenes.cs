@@ -91,7 +91,7 @@ namespace WelraRen
                 var c=CopyClip(source);c.Start+=t0;show!.Clips.Add(c);
             }
             selectedClip=null;selectedCue=null;cursor=t0;rangeStart=rangeEnd=null;timelineFilter="Todos";timelineScrollX=timelineScrollY=0;
-            zoom=Math.Clamp(1100.0/Math.Max(30,ShowEnd()+MaxTimelineSpeed),.15,150);
+            zoom=Math.Clamp(1100.0/Math.Max(30,ShowEnd()+10),.15,150);
             Navigate("TIMELINE");
         }
 

@@ -78,7 +78,7 @@ private sealed partial class StageView{
     var screenAxis=ToScreen(center+axis*.65,gizmoCamera)-centerScreen;if(screenAxis.LengthSquared<36)continue;
     // The ratio is the mouse position along the handle, where 1 is the handle tip. Clicks beyond
     // 1.2 miss the handle.
-    double ratio=Vector.Multiply(mousePosition-centerScreen,screenAxis)/screenAxis.LengthSquared;if(ratio<MinTimelineSpeed||ratio>1.2)continue;
+    double ratio=Vector.Multiply(mousePosition-centerScreen,screenAxis)/screenAxis.LengthSquared;if(ratio<.25||ratio>1.2)continue;
     var projected=centerScreen+screenAxis*ratio;var distance=(mousePosition-projected).Length;
     // The click must fall within 8 px of the handle line. When several handles qualify, the
     // closest one wins.
@@ -182,7 +182,7 @@ private sealed partial class StageProgrammer{
  public Grid desk=null!;public MainWindow window=null!;public StageViewState state=null!;public ListBox targets=null!;public UniformGrid scanners=null!;public ComboBox dest=null!;public TextBox fade=null!;public TextBox hold=null!;public TextBlock status=null!;public bool refreshing;public Dictionary<Slider,int[]> channelSliders=null!;public Ellipse dot=null!;public Canvas pad=null!;public TextBlock padText=null!;public CheckBox all=null!;public UniformGrid sliders=null!;public TextBlock pageLabel=null!;public ControlTemplate faderTemplate=null!;public ListBox stageList=null!;
  internal StackPanel Column(int col){var panel=new StackPanel{Margin=new Thickness(6,2,6,2)};Grid.SetColumn(panel,col);desk.Children.Add(panel);return panel;}
  internal Button SmallButton(string text,Action action){
-  var button=window.B(text,action,null);button.FontSize=MaxTimelineSpeed;button.Margin=new Thickness(1);button.Padding=new Thickness(4,2,4,2);button.Height=20;button.Foreground=Brushes.White;
+  var button=window.B(text,action,null);button.FontSize=10;button.Margin=new Thickness(1);button.Padding=new Thickness(4,2,4,2);button.Height=20;button.Foreground=Brushes.White;
   var border=new FrameworkElementFactory(typeof(Border));border.SetValue(Border.CornerRadiusProperty,new CornerRadius(12));border.SetBinding(Border.BackgroundProperty,new Binding("Background"){RelativeSource=new RelativeSource(RelativeSourceMode.TemplatedParent)});
   var presenter=new FrameworkElementFactory(typeof(ContentPresenter));presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty,HorizontalAlignment.Center);presenter.SetValue(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center);border.AppendChild(presenter);
   button.Template=new ControlTemplate(typeof(Button)){VisualTree=border};return button;

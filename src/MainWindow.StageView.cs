@@ -30,7 +30,7 @@ public partial class MainWindow : Window {
                         Background = new SolidColorBrush(ColorFrom(selected ? "#1264A3" : "#202A35")),
                         CornerRadius = new CornerRadius(3),
                         Padding = new Thickness(4, 2, 4, 2),
-                        Child = new TextBlock { Text = $"{f.Address:000} • {f.Name}", FontSize = MaxTimelineSpeed, Foreground = Brushes.White }
+                        Child = new TextBlock { Text = $"{f.Address:000} • {f.Name}", FontSize = 10, Foreground = Brushes.White }
                     };
                     // DesiredSize is only valid after Measure, and centring needs it.
                     label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));

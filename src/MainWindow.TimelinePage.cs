@@ -8,12 +8,12 @@ public partial class MainWindow : Window
         /// Builds the TIMELINE page around a TimelinePage. Lane 0 holds the cues; each kind then has
         /// a group lane and a lane per fixture, plus " / FX" and " / COR" lanes for fixtures with
         /// light-effect or colour-layer clips. The track spans the show (or cursor) plus
-        /// MaxTimelineSpeed seconds, at least 30, at zoom pixels per second.
+        /// 10 seconds, at least 30, at zoom pixels per second.
         /// </summary>
         void Timeline()
         {
             timelineFilter??="Todos";inspector=new();
-            timelineLength=Math.Max(30,Math.Max(ShowEnd(),cursor)+MaxTimelineSpeed);trackWidth=Math.Clamp(timelineLength*zoom,600,100000);
+            timelineLength=Math.Max(30,Math.Max(ShowEnd(),cursor)+10);trackWidth=Math.Clamp(timelineLength*zoom,600,100000);
             var tp=new TimelinePage{owner=this,posBox=Box($"{cursor:0.00}",70),restoreX=timelineScrollX,restoreY=timelineScrollY,workspace=new Grid{Focusable=true,Height=Math.Max(480,PageScroll.ActualHeight-190)}};
             var bar=Row();timeLabel=T(TimeSpan.FromSeconds(cursor).ToString(@"mm\:ss\.f"),16);timelineUndoButton=B("↶ DESFAZER",UndoTimeline);timelineRedoButton=B("↷ REFAZER",RedoTimeline);
             foreach(var b in new UIElement[]{B("● GRAVAR CUE",tp.RecordCue,"#A92336"),B("⏮ INÍCIO",tp.Rewind),B("▶ PLAY",StartTimeline,"#198754"),B("■ STOP",tp.Stop),B("LOOP",tp.ToggleLoop,loop?"#0D6EFD":null),B("SNAP",tp.ToggleSnap,snap?"#0D6EFD":null),B("ZOOM +",tp.ZoomIn),B("ZOOM −",tp.ZoomOut),B("AJUSTAR AO SHOW",tp.FitToShow),tp.posBox,B("IR",tp.GoToPosition),timeLabel,timelineUndoButton,timelineRedoButton,B("SAMPLES",tp.OpenSamples),B("PAD XY",tp.OpenMovingPad),B("PRÉVIA DMX OFFLINE",tp.PreviewDmx)})bar.Children.Add(b);
@@ -74,11 +74,11 @@ public partial class MainWindow : Window
             internal void ZoomOut(){owner.zoom=Math.Max(.15,owner.zoom/1.5);owner.Navigate(owner.page);}
             internal void GoToPosition(){if(owner.playing)return;owner.cursor=owner.Limit(posBox,0,86400);owner.Navigate(owner.page);}
             /// <summary>
-            /// Fits the show plus MaxTimelineSpeed into 1100 px. The span is at least 30 so a short
+            /// Fits the show plus 10 s into 1100 px. The span is at least 30 so a short
             /// show doesn't zoom in too far, and the result stays in the same 0.15–150 range as the
             /// zoom buttons.
             /// </summary>
-            internal void FitToShow(){owner.zoom=Math.Clamp(1100/Math.Max(30,owner.ShowEnd()+MaxTimelineSpeed),.15,150);owner.timelineScrollX=0;owner.Navigate(owner.page);}
+            internal void FitToShow(){owner.zoom=Math.Clamp(1100/Math.Max(30,owner.ShowEnd()+10),.15,150);owner.timelineScrollX=0;owner.Navigate(owner.page);}
             internal void OpenSamples()=>owner.Navigate("SAMPLES");
             internal void OpenMovingPad()=>owner.OpenMovingPad(true);
             internal void PreviewDmx()

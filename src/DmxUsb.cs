@@ -378,8 +378,8 @@ public sealed class DmxUsb:IDisposable
             output.Send(frame,false);
             if(stop)return;
             connected=true;
-            string udpMode=mode;bool networkMode=udpMode=="Art-Net"||udpMode=="sACN";
-            status=udpMode+(networkMode?" • envio UDP (sem confirmação)":" • porta aberta")+" • "+target;
+            bool networkMode=mode=="Art-Net"||mode=="sACN";
+            status=mode+(networkMode?" • envio UDP (sem confirmação)":" • porta aberta")+" • "+target;
             while(!stop)
             {
                 var watch=Stopwatch.StartNew();

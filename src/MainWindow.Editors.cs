@@ -151,7 +151,7 @@ public partial class MainWindow : Window
             // The channel count must be an integer from 1 to 512.
             if(!int.TryParse(channels.Text,out int n)||n<1||n>512) throw new Exception("Canais por aparelho: informe um inteiro de 1 a 512.");
             if(Profiles.All[key].Length==n) return (key,Profiles.All[key],false);
-            var match=Profiles.All.FirstOrDefault(p=>Family(p.Key)==Family(key)&&p.Value.Length==n);
+            var match=Profiles.All.FirstOrDefault(p=>FixtureLibrary.Family(p.Key)==FixtureLibrary.Family(key)&&p.Value.Length==n);
             if(match.Key!=null) return (match.Key,match.Value,false);
             custom.Visibility=Visibility.Visible;
             // An empty custom box gives placeholder names. Example: n=3 gives raw001 raw002
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
             if(map.Length!=n) throw new Exception($"O mapa personalizado precisa conter exatamente {n} funções.");
             // The custom profile name carries the channel count. Example: 12 channels gives "…
             // 12CH (personalizado)".
-            return ($"{Family(key)} {n}CH (personalizado)",map,true);
+            return ($"{FixtureLibrary.Family(key)} {n}CH (personalizado)",map,true);
         }
         internal List<Fixture> Plan()
         {

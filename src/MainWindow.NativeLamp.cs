@@ -105,7 +105,6 @@ public partial class MainWindow
                 // .0925 and .2775.
                 double offset = atomic ? (j % cells - (cells - 1) / 2.0) * .74 / cells : 0;
                 bool high = dual && j >= cells;
-                double localY = 0;
                 lenses[j] = new SolidColorBrush(Colors.Black);
                 var lm = new EmissiveMaterial(lenses[j]);
                 // All parts of one lens share a material, so one brush change lights them all,
@@ -130,7 +129,7 @@ public partial class MainWindow
                 }
                 beams[j] = new SolidColorBrush(Colors.Transparent);
                 var rm = new EmissiveMaterial(beams[j]);
-                rays[j] = new GeometryModel3D(Cone(offset * normalized, localY * normalized, atomic ? 5 : 9,
+                rays[j] = new GeometryModel3D(Cone(offset * normalized, 0, atomic ? 5 : 9,
                     atomic ? .48 : 1, (atomic ? .14 : .23) * normalized), rm) { BackMaterial = rm };
                 // Beams go only into Light and never into HitParts.
                 Light.Children.Add(rays[j]);

@@ -56,7 +56,7 @@ namespace WelraRen {
                 else if(cmd!="status"){if(audioRec&&cmd!="recStop")throw new Exception("Gravação de áudio em andamento; controle manual bloqueado.");
                 if(cmd=="play"){if(!playing)StartTimeline();}else if(cmd=="stop")StopProgrammer();
                 else if(cmd=="auto"){if(req.GetProperty("on").GetBoolean()){if(!auto)StartAuto();}else if(auto)StopAuto();}
-                else if(cmd=="motion"||cmd=="effect"){var name=req.GetProperty("name").GetString()??"";var g=req.GetProperty("group").GetString()??"";if(!GroupNames().Contains(g)||!show.Fixtures.Any(f=>Node(f)==g))throw new Exception("Grupo inválido");if(cmd=="motion"&&!MotionEffects.Append("Parado").Contains(name))throw new Exception("Movimento inválido");if(cmd=="effect"&&!new[]{"Pulse","Chase","Blinder","Strobo","Nenhum"}.Contains(name))throw new Exception("Efeito inválido");if(playing||auto||group!=g)BeginStageManual(false);group=g;liveSelection=null;if(cmd=="motion"){SetLiveMotion(name,Selected());if(name!="Parado"){cycle=DefaultMotionCycle(name);amplitude=DefaultMotionAmplitude(name);}}else effect=name;}
+                else if(cmd=="motion"||cmd=="effect"){var name=req.GetProperty("name").GetString()??"";var g=req.GetProperty("group").GetString()??"";if(!GroupNames().Contains(g)||!show.Fixtures.Any(f=>RemoteGroup(f)==g))throw new Exception("Grupo inválido");if(cmd=="motion"&&!MotionEffects.Append("Parado").Contains(name))throw new Exception("Movimento inválido");if(cmd=="effect"&&!new[]{"Pulse","Chase","Blinder","Strobo","Nenhum"}.Contains(name))throw new Exception("Efeito inválido");if(playing||auto||group!=g)BeginStageManual(false);group=g;liveSelection=null;if(cmd=="motion"){SetLiveMotion(name,Selected());if(name!="Parado"){cycle=DefaultMotionCycle(name);amplitude=DefaultMotionAmplitude(name);}}else effect=name;}
                 else if(cmd=="motionSettings"){cycle=Math.Clamp(RequiredDouble(req,"cycle"),0.5,40);amplitude=Math.Clamp(RequiredDouble(req,"amplitude"),0,100);phase=Math.Clamp(RequiredDouble(req,"phase"),0,180);}
                 else if(cmd=="autoPreset"){string name=req.GetProperty("name").GetString()??"";if(!AutoPresetNames.Contains(name))throw new Exception("Preset inválido");ApplyAutoPreset(name);UpdateAutoState();}
                 else if(cmd=="autoSettings"){string name=req.GetProperty("name").GetString()??"";double value=req.GetProperty("value").GetDouble();if(!double.IsFinite(value))throw new Exception("Valor inválido");
@@ -76,7 +76,7 @@ namespace WelraRen {
                 else if(cmd=="attribute"||cmd=="color"||cmd=="xy"){
                 var g=req.GetProperty("group").GetString()??"";
                 if(!GroupNames().Contains(g))throw new Exception("Grupo inválido; atualize a lista.");
-                var fixtures=show.Fixtures.Where(f=>Node(f)==g).ToArray();
+                var fixtures=show.Fixtures.Where(f=>RemoteGroup(f)==g).ToArray();
                 if(req.TryGetProperty("fixture",out var fixtureRequest)){var fid=fixtureRequest.GetString();if(fid!=null&&fid!="")fixtures=fixtures.Where(f=>f.Id.ToString()==fid).ToArray();}
                 if(fixtures.Length==0)throw new Exception("Grupo sem aparelhos.");
                 if(cmd=="xy"){int x=remoteInt(req,"x"),y=remoteInt(req,"y");BeginStageManual(true);foreach(var f in fixtures){Axis(show.Frame,f,"pan",x/255.0);Axis(show.Frame,f,"tilt",y/255.0);}}
@@ -90,7 +90,7 @@ namespace WelraRen {
                 int value=remoteInt(req,"value");BeginStageManual(role=="pan"||role=="tilt");
                 foreach(var f in fixtures){if(role=="pan"||role=="tilt")Axis(show.Frame,f,role,value/255.0);else Set(show.Frame,f,role,value);}}
                     }else throw new Exception("Comando desconhecido");Tick();}
-                return JsonSerializer.Serialize(new {ok=true,protocol=5,registeredUser=RemoteRegisteredUser,blackout=black,playing,auto,recording=audioRec,loop,motion,effect,cycle,amplitude,phase,bpm=autoBpm,master=autoMaster,autoAmplitude,fade=autoFade,preset=autoPreset,palette=autoPalette,palettes=AutoPalettes.Keys.ToArray(),audioActive=audioInput!=null,audioBpm=audioRate,presets=AutoPresetNames,motions=MotionEffects,deck=show.TimelineName,decks=show.OtherTimelines.Select(d=>d.Name).Prepend(show.TimelineName).ToArray(),position=cursor,duration=ShowEnd(),cues=show.Cues.Take(200).Select(c=>new{name=c.Name,start=c.Start,fade=c.Fade}),fixtures=show.Fixtures.Select(f=>new{Id=f.Id.ToString(), f.Name, Group=Node(f), f.Address, shape=Fx(f), roles=f.Roles, levels=Levels(f)}),dmx=black?new int[512]:output.Select(b=>(int)b).ToArray(),groups=GroupNames().Where(g=>show.Fixtures.Any(f=>Node(f)==g)).ToArray(),patch=show.Fixtures.Count,usb=usb.Status});
+                return JsonSerializer.Serialize(new {ok=true,protocol=5,registeredUser=RemoteRegisteredUser,blackout=black,playing,auto,recording=audioRec,loop,motion,effect,cycle,amplitude,phase,bpm=autoBpm,master=autoMaster,autoAmplitude,fade=autoFade,preset=autoPreset,palette=autoPalette,palettes=AutoPalettes.Keys.ToArray(),audioActive=audioInput!=null,audioBpm=audioRate,presets=AutoPresetNames,motions=MotionEffects,deck=show.TimelineName,decks=show.OtherTimelines.Select(d=>d.Name).Prepend(show.TimelineName).ToArray(),position=cursor,duration=ShowEnd(),cues=show.Cues.Take(200).Select(c=>new{name=c.Name,start=c.Start,fade=c.Fade}),fixtures=show.Fixtures.Select(f=>new{Id=f.Id.ToString(), f.Name, Group=RemoteGroup(f), f.Address, shape=Kind(f), roles=f.Roles, levels=Levels(f)}),dmx=black?new int[512]:output.Select(b=>(int)b).ToArray(),groups=GroupNames().Where(g=>show.Fixtures.Any(f=>RemoteGroup(f)==g)).ToArray(),patch=show.Fixtures.Count,usb=usb.Status});
         }
 
         // "stop" from the remote: timeline playback, the live movement and the live effect stop.
@@ -99,9 +99,8 @@ namespace WelraRen {
         static int remoteInt(JsonElement req,string name)=>Math.Clamp(req.GetProperty(name).GetInt32(),0,255);
         // What the fixture's channels send now (zeros during blackout, like the status reply's dmx).
         int[] Levels(Fixture f)=>output.Skip(f.Address-1).Take(f.Roles.Length).Select(b=>black?0:(int)b).ToArray();
-        // The remote's group of a fixture is its patch group, "Todos" when it has none (GroupNames skips blank groups); Fx is the kind the page draws.
-        static string Node(Fixture f)=>string.IsNullOrWhiteSpace(f.Group)?"Todos":f.Group;
-        string Fx(Fixture f)=>Kind(f);
+        // The remote's group of a fixture is its patch group, "Todos" when it has none (GroupNames skips blank groups).
+        static string RemoteGroup(Fixture f)=>string.IsNullOrWhiteSpace(f.Group)?"Todos":f.Group;
 
         static double EaseSample(double t){t=Math.Clamp(t,0,1);return t*t*(3-2*t);}
         Clip? PreviousSample(Clip c)=>show.Clips.LastOrDefault(p=>p!=c&&p.SmoothSample&&p.Track==c.Track&&p.Group==c.Group&&p.FixtureId==c.FixtureId&&Math.Abs(p.Start+p.Duration-c.Start)<.001);

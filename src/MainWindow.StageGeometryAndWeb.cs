@@ -25,7 +25,6 @@ namespace WelraRen
 {
     public partial class MainWindow : Window
     {
-        internal static string Family(string key) { return FixtureLibrary.Family(key); }
         // The truss geometry that StageBar and StageFrame add to, passed by ref while the static scene is built.
         struct StageScene { public Model3DGroup structure; }
         // The camera shift that RenderingOffset applies to a dragged lamp.
@@ -141,14 +140,14 @@ namespace WelraRen
                 // The version must have exactly three parts (Build set, Revision unset). It is
                 // compared with the installed Major.Minor.Build, so the installed revision is
                 // ignored.
-                if (!Version.TryParse(root.GetProperty("version").GetString(), out Version? version) || version == null || version.Build < 0 || version.Revision >= 0 || !HttpsUri(root.GetProperty("url").GetString(), out Uri task)) throw new InvalidDataException("Manifesto inválido.");
+                if (!Version.TryParse(root.GetProperty("version").GetString(), out Version? version) || version == null || version.Build < 0 || version.Revision >= 0 || !HttpsUri(root.GetProperty("url").GetString(), out Uri download)) throw new InvalidDataException("Manifesto inválido.");
                 if (version.CompareTo(new Version(current.Major, current.Minor, current.Build)) <= 0) { UpdateButton.Content = "ATUALIZAÇÕES"; if (manual) MessageBox.Show(this, "Você está atualizado. Versão " + current.ToString(3) + ".", "ObsaRa Update Center"); return; }
                 UpdateButton.Content = "NOVA VERSÃO " + version;
                 // Automatic checks only relabel the button; dialogs and the browser prompt appear
                 // only for manual checks.
                 if (!manual) return;
                 string notes = root.GetProperty("notes").GetString() ?? "";
-                if (MessageBox.Show(this, "Instalada: " + current.ToString(3) + "\nDisponível: " + version + "\n\n" + notes + "\n\nAbrir o download no navegador? Instale somente após encerrar o show e salvar seus projetos.", "ObsaRa Update Center", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes) Process.Start(new ProcessStartInfo(task.AbsoluteUri) { UseShellExecute = true });
+                if (MessageBox.Show(this, "Instalada: " + current.ToString(3) + "\nDisponível: " + version + "\n\n" + notes + "\n\nAbrir o download no navegador? Instale somente após encerrar o show e salvar seus projetos.", "ObsaRa Update Center", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes) Process.Start(new ProcessStartInfo(download.AbsoluteUri) { UseShellExecute = true });
             }
             catch (Exception) { if (manual) MessageBox.Show(this, "Não foi possível verificar a atualização. Confira a internet e o endereço do servidor. O software continua funcionando.", "ObsaRa Update Center"); }
             finally { updateBusy = false; if ((string)UpdateButton.Content == "VERIFICANDO...") UpdateButton.Content = "ATUALIZAÇÕES"; }

@@ -30,14 +30,14 @@ public partial class MainWindow
         field.Children.Add(new StackPanel { Children = { new TextBlock { Text = "Aparelhos" }, list, all } });
         var swatch = new Border { Width = 42, Height = 22, HorizontalAlignment = HorizontalAlignment.Left, BorderBrush = Brushes.DimGray, BorderThickness = new(1) };
         // White is added onto each of R, G and B, capped at 255. R 200 with W 100 shows 255.
-        void Sw() => swatch.Background = new SolidColorBrush(Media.Color.FromRgb((byte)Math.Min(255, colorR + colorW), (byte)Math.Min(255, colorG + colorW), (byte)Math.Min(255, colorB + colorW)));
+        void UpdateSwatch() => swatch.Background = new SolidColorBrush(Media.Color.FromRgb((byte)Math.Min(255, colorR + colorW), (byte)Math.Min(255, colorG + colorW), (byte)Math.Min(255, colorB + colorW)));
         var panel = new StackPanel();
         Slider Slider(string name, int val, Action<int> change)
         {
             var label = T($"{name}: {val}", 11); panel.Children.Add(label);
             // Snapping to ticks of 1 keeps the int cast exact.
             var s = new Slider { Minimum = 0, Maximum = 255, Value = val, TickFrequency = 1, IsSnapToTickEnabled = true };
-            s.ValueChanged += (_, e) => { var v = (int)e.NewValue; change(v); label.Text = $"{name}: {v}"; Sw(); };
+            s.ValueChanged += (_, e) => { var v = (int)e.NewValue; change(v); label.Text = $"{name}: {v}"; UpdateSwatch(); };
             panel.Children.Add(s); return s;
         }
         var red = Slider("Vermelho (R)", colorR, v => colorR = v);
@@ -68,7 +68,7 @@ public partial class MainWindow
                 blue.Value = c.Item4;
                 white.Value = c.Item5;
             }, c.Item6));
-        Sw();
+        UpdateSwatch();
         var fade = Box($"{colorFade:0.##}", 75);
         var apply = B("Inserir atributos", () =>
         {

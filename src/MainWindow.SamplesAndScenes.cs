@@ -21,7 +21,6 @@ namespace WelraRen
 {
     public partial class MainWindow : Window
     {
-        // ================= PAGES =================
         void SamplePage(){
             H("SAMPLE STUDIO / Biblioteca de shows"); Page.Children.Add(T("",14));
             var cards=new WrapPanel(); Page.Children.Add(cards);
@@ -157,7 +156,6 @@ namespace WelraRen
             }
         }
 
-        // ================= STRUCTURAL 3D PATCH =================
         static bool StagePlaced(Fixture f) => f.StageX is {} x && f.StageY is {} y && f.StageZ is {} z &&
             double.IsFinite(x)&&double.IsFinite(y)&&double.IsFinite(z) && Math.Abs(x)<=20 && y>=0 && y<=12 && Math.Abs(z)<=15;
         static Point3D StagePosition(Fixture f,int index) => StagePlaced(f) ? new(f.StageX!.Value,f.StageY!.Value,f.StageZ!.Value)

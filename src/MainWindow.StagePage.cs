@@ -12,7 +12,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 namespace WelraRen;
 public partial class MainWindow:Window{
-#region Moving lights
+#region PALCO 3D
 private sealed partial class StageView{
  public MainWindow owner=null!;public Viewport3D view=null!;public Canvas overlay=null!;public List<Fixture> fixtures=null!;public ListBox list=null!;public CheckBox showLabels=null!,gizmo=null!,floorGrid=null!,trave=null!,roof=null!,live=null!,snap=null!,suspended=null!;public Slider zoom=null!;public Dictionary<Model3D,Fixture> map=new();public List<NativeLamp> lamps=new();public Model3DGroup? staticScene;public TextBox x=null!,y=null!,z=null!,yaw=null!;public TextBlock info=null!;
  public string stageCamera="Perspectiva";public double orbitYaw,orbitPitch;public Point3D cameraTarget;public HashSet<Key> held=new();public DispatcherTimer cameraTimer=null!;public System.Diagnostics.Stopwatch cameraClock=new();public bool orbiting,vertical,moved;public Point orbitOrigin,origin;public Vector3D? dragAxis;public Fixture? dragging;public Point3D original;public NativeLamp? dragLamp;public Transform3D? originalBody,originalLight;public StageViewState? saved;public StageViewState state=null!;public Panel toolbar=null!;public FrameworkElement sidebar=null!,console=null!;public Grid grid=null!;public TabControl tabs=null!;

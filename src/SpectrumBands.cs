@@ -40,34 +40,34 @@ internal sealed class SpectrumBands
         }
         FastFourierTransform.FFT(true, 12, fft);
 
-        for (int floor = 0; floor < 5; floor++)
+        for (int band = 0; band < 5; band++)
         {
             double energy = 0;
             for (int i = 1; i < N / 2; i++)
             {
                 double hz = i * (double)Rate / N;
-                if (hz < edges[floor] || hz >= edges[floor + 1]) continue;
+                if (hz < edges[band] || hz >= edges[band + 1]) continue;
                 energy += fft[i].X * fft[i].X + fft[i].Y * fft[i].Y;
             }
             // The factor 2 restores the discarded negative-frequency half, and 0.375 is the Hann
             // window's mean square.
             double magnitude = Math.Sqrt(energy * 2 / 0.375);
             double logLevel = Math.Log(1 + 1000 * magnitude);
-            double rise = Math.Max(0, logLevel - previous[floor]);
-            previous[floor] = logLevel;
-            fluxBase[floor] += 0.06 * (rise - fluxBase[floor]);
+            double rise = Math.Max(0, logLevel - previous[band]);
+            previous[band] = logLevel;
+            fluxBase[band] += 0.06 * (rise - fluxBase[band]);
             // Onset strength is the rise above its slow average (α 0.06), scaled to 0..1, then
             // decaying by 0.72 per hop.
             double impulse = magnitude > 0.001
-                ? Math.Clamp((rise - fluxBase[floor] * 1.3) / Math.Max(0.1, fluxBase[floor] * 3), 0, 1) : 0;
-            transients[floor] = Math.Max(impulse, transients[floor] * 0.72);
+                ? Math.Clamp((rise - fluxBase[band] * 1.3) / Math.Max(0.1, fluxBase[band] * 3), 0, 1) : 0;
+            transients[band] = Math.Max(impulse, transients[band] * 0.72);
 
             // Escala dinâmica por faixa: nenhum grave morto poluído por outras frequências.
-            peaks[floor] = Math.Max(0.015, Math.Max(magnitude, peaks[floor] * 0.997));
+            peaks[band] = Math.Max(0.015, Math.Max(magnitude, peaks[band] * 0.997));
             // Below 0.001 counts as silence. Peaks decay by 0.997 per hop but never drop below
             // 0.015. Levels rise at rate 0.55 and fall at 0.16.
-            double target = magnitude < 0.001 ? 0 : Math.Clamp(magnitude / peaks[floor], 0, 1);
-            levels[floor] += (target > levels[floor] ? 0.55 : 0.16) * (target - levels[floor]);
+            double target = magnitude < 0.001 ? 0 : Math.Clamp(magnitude / peaks[band], 0, 1);
+            levels[band] += (target > levels[band] ? 0.55 : 0.16) * (target - levels[band]);
         }
     }
     /// <summary>

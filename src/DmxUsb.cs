@@ -267,9 +267,9 @@ public sealed class DmxUsb:IDisposable
     public void Disarm(){lock(gate){armed=false;startupRelease=false;}}
     public void Publish(byte[] frame)
     {
-        if(frame.Length!=512)throw new ArgumentException("DMX requer 512 canais");
+        if(frame.Length!=UniverseSize)throw new ArgumentException("DMX requer 512 canais");
         // Channel 1 goes to data[1]. Offset 0 stays the start code.
-        lock(gate){Buffer.BlockCopy(frame,0,data,1,512);last=Stopwatch.GetTimestamp();}
+        lock(gate){Buffer.BlockCopy(frame,0,data,1,UniverseSize);last=Stopwatch.GetTimestamp();}
     }
     static void WaitUs(int us)
     {

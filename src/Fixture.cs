@@ -47,6 +47,6 @@ public class Cue
     /// <summary>
     /// 512 channel bytes with no start code, the same length Publish requires.
     /// </summary>
-    public byte[] Frame { get; set; } = new byte[512];
+    public byte[] Frame { get; set; } = new byte[DmxUsb.UniverseSize];
     public override string ToString()=>$"{Start:0.0}s   {Name}   Fade {Fade:0.0}s / Hold {Hold:0.0}s";
 }

@@ -280,7 +280,7 @@ public partial class MainWindow
         audioRec = false;
         recClock.Stop(); StopAuto(); StopAudioTimecode();
         // The captured deck becomes canonical; leave it ready for playback/editing.
-        cursor = 0; show.Frame = new byte[512];
+        cursor = 0; show.Frame = new byte[DmxUsb.UniverseSize];
         zoom = Math.Clamp(1100 / Math.Max(30, ShowEnd() + 10), .15, 150);
         if (redraw) Navigate("TIMELINE");
     }
@@ -354,7 +354,7 @@ public partial class MainWindow
         var t = deckFadeClock.Elapsed.TotalSeconds / deckFadeSeconds;
         if (t >= 1 || !playing) { deckFadeFrom = null; return; }
         var current = (byte[])frame.Clone();
-        Array.Copy(deckFadeFrom, frame, 512);
+        Array.Copy(deckFadeFrom, frame, DmxUsb.UniverseSize);
         FadeFrame(frame, current, Math.Clamp(t, 0d, 1d));
     }
 

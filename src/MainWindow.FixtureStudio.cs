@@ -35,7 +35,7 @@ public partial class MainWindow {
   var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(40)};timer.Tick+=tick;fixture.SelectionChanged+=(_,_)=>load();template.SelectionChanged+=(_,_)=>{if(template.SelectedIndex>0)roles=Profiles.All[(string)template.SelectedItem!];refresh();};
   actions.Children.Add(B("PREPARAR FADERS",prepare,"#0D6EFD"));actions.Children.Add(B("LIBERAR TESTE",arm,"#198754"));actions.Children.Add(B("ZERAR / BLOQUEAR",zero,"#B02A37"));actions.Children.Add(B("SALVAR PERSONALIDADE",save,"#0D6EFD"));
   // The main Tick is stopped while the dialog is open, so this tick keeps the output fresh; the faders reach the tested range only while the test is enabled.
-  void tick(object? s,EventArgs e){if(enabled&&test!=null)for(int i=0;i<n&&i<sliders.Count;i++)show.Frame[start-1+i]=(byte)sliders[i].Value;usb.Publish(black?new byte[512]:show.Frame);}
+  void tick(object? s,EventArgs e){if(enabled&&test!=null)for(int i=0;i<n&&i<sliders.Count;i++)show.Frame[start-1+i]=(byte)sliders[i].Value;usb.Publish(black?new byte[DmxUsb.UniverseSize]:show.Frame);}
   void load(){target=fixture.SelectedItem as Fixture;if(target!=null){addr.Text=target.Address.ToString();count.Text=target.Roles.Length.ToString();name.Text=target.Profile;roles=target.Roles;}else addr.Text=Math.Min(512,show.Fixtures.Select(f=>f.Address+f.Roles.Length).DefaultIfEmpty(1).Max()).ToString();refresh();}
   // One row per channel: the role picks offer the vocabulary plus the template's or fixture's roles, which preselect the channel.
   void refresh()
@@ -52,7 +52,7 @@ public partial class MainWindow {
    if(f!=null){if(f==target)ClearPatchRange(f.Address,f.Roles.Length);ClearPatchRange(a,map.Length);f.Profile=key;f.Roles=map.ToArray();f.Address=a;if(target==null)show.Fixtures.Add(f);SaveStartupPatch();}
    status.Text=$"Personalidade {key} salva"+(f==null?".":$" e aplicada a {f.Name} em A{a:000}.");}
   load();playing=auto=false;playback.Stop();motion="Parado";effect="Nenhum";this.timer.Stop();
-  try{timer.Start();w.ShowDialog();}finally{timer.Stop();zero();if(test!=null)Array.Clear(show.Frame,start-1,n);usb.Publish(black?new byte[512]:show.Frame);this.timer.Start();Navigate(page);}
+  try{timer.Start();w.ShowDialog();}finally{timer.Stop();zero();if(test!=null)Array.Clear(show.Frame,start-1,n);usb.Publish(black?new byte[DmxUsb.UniverseSize]:show.Frame);this.timer.Start();Navigate(page);}
  }
  void BuildLiveSelection()
  {
@@ -97,7 +97,7 @@ public partial class MainWindow {
   foreach(var n in new[]{"LIVE","TIMELINE","SAMPLES","AUTO PATCH","PATCH","CALIBRAÇÃO","AUTOMÁTICO","CANAIS","PALCO 3D","DMX","PIXEL FX"}){var b=B(UiLanguage.T(n),()=>Navigate(n),n=="AUTO PATCH"?"#0D6EFD":null);b.Tag=n;Navigation.Children.Add(b);}
   RefreshLanguage();
   LanguageButton.Click+=(_,_)=>UiLanguage.Choose(this,RefreshLanguage);
-  LoadDetectedProfiles();LoadStartupPatch();Navigate("LIVE");usb.Publish(new byte[512]);
+  LoadDetectedProfiles();LoadStartupPatch();Navigate("LIVE");usb.Publish(new byte[DmxUsb.UniverseSize]);
   timer.Tick+=(_,_)=>Tick();timer.Start();
   LoadUsbPreference();usb.EnableAuto();
   var search=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};search.Tick+=async(_,_)=>await SearchUsbAsync();search.Start();

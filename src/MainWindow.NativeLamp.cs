@@ -221,6 +221,6 @@ public partial class MainWindow
         /// <summary>
         /// One 512-byte frame is stored with each undo snapshot.
         /// </summary>
-        public byte[] Frame { get; init; } = new byte[512];
+        public byte[] Frame { get; init; } = new byte[DmxUsb.UniverseSize];
     }
 }

@@ -11,5 +11,5 @@ public class TimelineDeckPage
     /// <summary>
     /// Holds 512 channel values, without the start code byte that UniversalDmx.Send requires.
     /// </summary>
-    public byte[] Frame { get; set; } = new byte[512];
+    public byte[] Frame { get; set; } = new byte[DmxUsb.UniverseSize];
 }

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using WelraRen;
 using NAudio.Wave;
 using System.Diagnostics;
 using System.Text.Json;
